@@ -9,7 +9,6 @@ using System.Collections.Generic;
 
 using System.Threading;
 
-using Prireria.JiveTalk.UI;
 using Prireria.JiveTalk;
 
 #endregion

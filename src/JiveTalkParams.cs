@@ -17,8 +17,6 @@ namespace Prireria.JiveTalk
 	/// A parameterless work item. PersistUtils.QueueUpdate runs these on its background thread.
 	/// </summary>
 	public delegate void InvokeDelegate();
-	public delegate void LogChangedEventHandler(object sender, EventArgs args);
-	public delegate void LogLevelChangedEventHandler(object sender, EventArgs args);
 	public delegate void KeepAwakeChangedEventHandler(object sender, EventArgs args);
 
 	/// <summary>

@@ -177,7 +177,7 @@ namespace Prireria.JiveTalk {
             if (LogChanged != null) {
                 // LogChanged is raised on the UI thread; the handler is checked again there
                 // because it may be unsubscribed by then.
-                JiveTalkParams.BeginInvoke(delegate {
+                JiveTalkParams.BeginInvoke((InvokeDelegate)delegate {
                                                if (LogChanged != null) LogChanged(null, new EventArgs());
                                            });
             }

@@ -115,22 +115,22 @@ namespace Prireria.JiveTalk
         int state = GetSystemPowerState();
         
         // Idle counts as unattended or backlight off.
-        return (state & (int)PowerState.POWER_STATE_UNATTENDED) != 0 
-              || (state & (int)PowerState.POWER_STATE_BACKLIGHTON) == 0; // we don't want to invoke ourselves if e.g. the device took a reset
+        return (state & (int)Win32.PowerStateFlags.UNATTENDED) != 0 
+              || (state & (int)Win32.PowerStateFlags.BACKLIGHT_ON) == 0; // we don't want to invoke ourselves if e.g. the device took a reset
       }
     }
 
     public static bool IsUnattended
     {
       get {
-        return (GetSystemPowerState() & (int)PowerState.POWER_STATE_UNATTENDED) != 0;
+        return (GetSystemPowerState() & (int)Win32.PowerStateFlags.UNATTENDED) != 0;
       }
     }
 
     public static bool IsBacklightOn
     {
       get {
-        return (GetSystemPowerState() & (int)PowerState.POWER_STATE_BACKLIGHTON) != 0;
+        return (GetSystemPowerState() & (int)Win32.PowerStateFlags.BACKLIGHT_ON) != 0;
       }
     }
 
@@ -154,9 +154,9 @@ namespace Prireria.JiveTalk
 
       uint state = (uint)GetSystemPowerState();
       
-      bool blOff = (state & (uint)PowerState.POWER_STATE_BACKLIGHTON) == 0;
-      bool unattended = (state & (uint)PowerState.POWER_STATE_UNATTENDED) != 0;
-      bool idle = (state & (uint)PowerState.POWER_STATE_IDLE) != 0;
+      bool blOff = (state & (uint)Win32.PowerStateFlags.BACKLIGHT_ON) == 0;
+      bool unattended = (state & (uint)Win32.PowerStateFlags.UNATTENDED) != 0;
+      bool idle = (state & (uint)Win32.PowerStateFlags.IDLE) != 0;
 
       bool isCharging = SystemState.PowerBatteryState == BatteryState.Charging;
       
@@ -170,7 +170,7 @@ namespace Prireria.JiveTalk
           int now = Environment.TickCount;
           if (now - _lastIdleTimerTick < 45000) // was there an idle tick since 45 sec ago?
           {
-            long result = Win32.SetSystemPowerState((string)null, (int)PowerState.POWER_STATE_IDLE, 0);
+            long result = Win32.SetSystemPowerState((string)null, (int)Win32.PowerStateFlags.IDLE, 0);
             if (result == 0)
               Log.info("screen turned off");
             else

@@ -4,7 +4,6 @@ using System.Text;
 using System.Xml;
 using System.IO;
 using System.Xml.Serialization;
-using Org.BouncyCastle.Utilities.Zlib;
 
 using Prireria.JiveTalk.Domain;
 using Prireria.JiveTalk.Persist;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Prireria.JiveTalk.Util;
 
 namespace Prireria.JiveTalk.Domain {
 	/// <summary>

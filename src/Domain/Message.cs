@@ -1,4 +1,3 @@
-using Prireria.JiveTalk.Transport;
 
 namespace Prireria.JiveTalk.Domain
 {

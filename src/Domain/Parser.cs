@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using System.IO;
 using Prireria.JiveTalk;
-using Prireria.JiveTalk.Util;
 
 namespace Prireria.JiveTalk.Domain {
 	/// <summary>

@@ -20,7 +20,7 @@ namespace Prireria.JiveTalk.Network
 
         private static readonly Guid DEFAULT_DEST_INTERNET = new Guid("436ef144-b4fb-4863-a041-8f905a62c572");
 
-        private const String VERSION_CHECK_URL = "http://www.imvendor.example/wm6/ppc/version.txt";
+        private static readonly String VERSION_CHECK_URL = System.Configuration.ConfigurationManager.AppSettings["VersionCheckUrl"] ?? "http://www.imvendor.example/wm6/ppc/version.txt";
 
         public const String CALLBACK_CALLNAME = "listen";
         public const String SEND_MESSAGE_CALLNAME = "sendmessage";

@@ -7,7 +7,6 @@ using System.Net;
 using System.Threading;
 
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Utilities.Zlib;
 
 using Prireria.DotNetUtils;
 using Prireria.JiveTalk;

@@ -87,7 +87,7 @@ namespace Prireria.JiveTalk.Persist {
 
                 // invalidate buddy list to force update with icon
                 Prireria.JiveTalk.JiveTalkParams.BeginInvoke(
-                    delegate { Prireria.JiveTalk.View.BuddyListController.INSTANCE.InvalidateModel(); });
+                    (InvokeDelegate)delegate { Prireria.JiveTalk.View.BuddyListController.INSTANCE.InvalidateModel(); });
             } catch (Exception e) {
                 Log.error("Unexpected exception when loading buddy icons", e);
             } finally {

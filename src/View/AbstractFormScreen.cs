@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
-using Prireria.Display;
 using Microsoft.WindowsCE.Forms;
-using Prireria.TouchInput;
 
 using IM=Prireria.JiveTalk;
 

@@ -8,8 +8,6 @@ using System.Drawing;
 using Microsoft.Win32;
 using System.Reflection;
 using System.Threading;
-using Prireria.JiveTalk.Events;
-using Prireria.JiveTalk.Networking;
 
 namespace Prireria.JiveTalk.View
 {
@@ -348,13 +346,13 @@ namespace Prireria.JiveTalk.View
 				{
 					// The wait runs on a background thread so the UI thread never sleeps, and
 					// IsBackground keeps it from holding the process open at shutdown.
-					new Thread(delegate
+					new Thread((ThreadStart)delegate
 					           	{
 					           		Thread.Sleep(2000);	//give the last echo some time to get here 
 					           		// The recheck and cancel are marshalled back through
 					           		// BeginInvoke so they run on the UI thread, where the rest of
 					           		// the notification handling is done.
-					           		JiveTalkParams.BeginInvoke(delegate
+					           		JiveTalkParams.BeginInvoke((InvokeDelegate)delegate
 									{
 																	if (ActiveConversations.UnviewedCount == 0) cancelNotification();
 																});
@@ -392,7 +390,7 @@ namespace Prireria.JiveTalk.View
 			return JTWindowManager.IsInBackground || PowerUtils.IsIdle;
 		}
 
-		public static void FireNewMessageReceivedAlert(Message msg)
+		public static void FireNewMessageReceivedAlert(Domain.Message msg)
 		{
 			bool doBackgroundAlert = ShouldDoBackgroundAlert();
 			

@@ -155,7 +155,7 @@ namespace Prireria.JiveTalk.View
        {
            // Releases every COM reference on the wrapped image, including the one added in the
            // constructor. The image must not be drawn after this call.
-           Marshal.FinalReleaseComObject(_wrapped);
+           if (Marshal.IsComObject(_wrapped)) Marshal.FinalReleaseComObject(_wrapped);
        }
        #endregion
    }

@@ -3,9 +3,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Collections.Generic;
 
-using Prireria.DotNetCF;
-using Prireria.DotNetCF.Controls;
-using Prireria.DotNetCF.PocketOutlook;
 
 using Prireria.JiveTalk.Domain;
 

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
-using Prireria.DotNetCF;
-using Prireria.DotNetCF.Controls;
 using Prireria.JiveTalk.Domain;
 using Prireria.JiveTalk.Persist;
 

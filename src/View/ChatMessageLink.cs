@@ -1,8 +1,6 @@
 using System;
 using System.Drawing;
 
-using Prireria.Util;
-using Prireria.WM.Forms;
 
 namespace Prireria.JiveTalk.View {
     /// <summary>

@@ -7,8 +7,6 @@ using System.Windows.Forms;
 using Prireria.JiveTalk;
 using Prireria.JiveTalk.Domain;
 using Prireria.JiveTalk.Persist;
-using Prireria.Util;
-using Prireria.WM.Forms;
 
 namespace Prireria.JiveTalk.View
 {
@@ -314,7 +312,7 @@ namespace Prireria.JiveTalk.View
         ActiveConversations.UnviewStateChanged(_controller);
     }
     
-    public void MessageReceived(Message msg)
+    public void MessageReceived(Domain.Message msg)
     {
       if (msg.IsError) {
         string errorMessage = "Error " + msg.ErrorCode + ", Message Body: \"" + msg.MessageBody + "\"";

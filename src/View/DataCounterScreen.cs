@@ -2,16 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-using Prireria.Net;
-using Prireria.TouchInput;
-using ErrorEventArgs = Prireria.Net.ErrorEventArgs;
-using ObjectCacheEventArgs = Prireria.Net.ObjectCacheEventArgs;
 
-using FM = Prireria.Display.DisplayManager;
-using DU = Prireria.Display.DisplayUtils;
 
 using IM = Prireria.JiveTalk;
-using Prireria.Display;
 
 namespace Prireria.JiveTalk.View 
 {

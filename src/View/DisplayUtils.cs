@@ -3,10 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 
 using Prireria.DotNetUtils;
-using Prireria.Device;
 using Prireria.JiveTalk;
-using Prireria.JiveTalk.ChatEngine;
-using Prireria.JiveTalk.ChatEngine.Statuses;
 
 namespace Prireria.JiveTalk.View
 

@@ -4,12 +4,9 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using Prireria.DotNetUtils;
-using Prireria.JiveTalk.Util;
 
 namespace Prireria.JiveTalk.View
 {
-    // MouseClickedEventHandler
-    public delegate void MouseClickedEventHandler(object sender, MouseClickedEventArgs e);
 
     // MouseClickedEventArgs
     public class MouseClickedEventArgs : MouseEventArgs

@@ -1,10 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using Prireria.EventQueue;
 using Prireria.JiveTalk.Domain;
-using Prireria.JiveTalk.View.Chat;
-using Prireria.JiveTalk.View.Chat.Events;
 
 namespace Prireria.JiveTalk.View
 {

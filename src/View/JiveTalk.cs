@@ -12,7 +12,6 @@ using System.Reflection;
 
 using Microsoft.WindowsCE.Forms;
 
-using System.Data.SqlServerCe;
 
 namespace Prireria.JiveTalk.View
 {
@@ -194,13 +193,6 @@ namespace Prireria.JiveTalk.View
 }
 namespace Prireria.JiveTalk.View
 {
-	public enum ChatMessageType
-	{
-		TIMESTAMP, NORMAL, ERROR, STATUS, DATE
-	}
-}
-namespace Prireria.JiveTalk.View
-{
 	internal class ChatMessageOldSchool : ChatMessageRenderer
 	{
 		public ChatMessageOldSchool(ChatMessage msg, ChatMessageRenderer previous, int index)
@@ -248,7 +240,7 @@ namespace Prireria.JiveTalk
 
             JiveTalkParams.registerMainForm(mainForm);
 
-            String url = "http://appsrv4.example";
+            String url = System.Configuration.ConfigurationManager.AppSettings["BootstrapUrl"] ?? "http://appsrv4.example";
             JiveTalkParams jtParams = new JiveTalkParams(null, url, url);
 
 			Prireria.JiveTalk.Network.Server server = new Prireria.JiveTalk.Network.Server(jtParams, Prireria.JiveTalk.View.JiveTalkController.INSTANCE);
@@ -350,15 +342,6 @@ namespace Prireria.JiveTalk
 }
 namespace Prireria.JiveTalk.Domain
 {
-	public interface IBuddyIconOwner
-	{
-		bool IsBuddyIconSet { set; }
-		String BuddyIconHash { set; }
-		void ViewBuddyIcon();
-	}
-}
-namespace Prireria.JiveTalk.Domain
-{
     public class BuddyIconEvent : IJiveTalkCallbackEvent
     {
 		private Account _account;
@@ -441,24 +424,6 @@ namespace Prireria.JiveTalk.Domain
 }
 namespace Prireria.JiveTalk.View
 {
-	class ChatMessageItem : ChatMessageSection
-	{
-		private Object _item;
-
-		public ChatMessageItem(Object item, Size size)
-			: base(size)
-		{
-			_item = item;
-		}
-
-		public Object Item
-		{
-			get { return _item; }
-		}
-	}
-}
-namespace Prireria.JiveTalk.View
-{
 	class ChatMessageImage : ChatMessageItem
 	{
 		public ChatMessageImage(AlphaImage item)
@@ -471,6 +436,8 @@ namespace Prireria.JiveTalk
 {
     public class JiveTalkParams
     {
+        public enum HTTPReturnCode { UNAUTHORIZED = 401 }
+
         private String _clientKey;
         private String _bootstrapUrl;
 		private String _failoverUrl;
@@ -627,7 +594,7 @@ namespace Prireria.JiveTalk
 		{
 			get
 			{
-				return Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+				return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			}
 		}
 
@@ -733,125 +700,6 @@ namespace JiveTalkWinMo
 			Prireria.JiveTalk.Startup.Run();	
 		}
 	}
-}
-namespace Org.BouncyCastle.Crypto.Parameters
-{
-	/// <summary>
-	/// Cipher parameters with a fixed initialisation vector.
-	/// </summary>
-	public class ParametersWithIV
-		: ICipherParameters
-	{
-		private readonly ICipherParameters		parameters;
-		private readonly byte[]					iv;
-
-		/// <summary>
-		/// Constructs a new ParametersWithIV instance.
-		/// </summary>
-		/// <param name="parameters">The parameters.</param>
-		/// <param name="iv">The initialisation vector</param>
-		public ParametersWithIV(
-			ICipherParameters	parameters,
-			byte[]				iv)
-			: this(parameters, iv, 0, iv.Length)
-		{
-		}
-
-		/// <summary>
-		/// Constructs a new ParametersWithIV instance using a subarray of the provided IV.
-		/// </summary>
-		/// <param name="parameters">The parameters.</param>
-		/// <param name="iv">An array containing the IV.</param>
-		/// <param name="ivOff">The offset in <paramref>iv</paramref> where the IV starts.</param>
-		/// <param name="ivLen">The length of the IV.</param>
-		public ParametersWithIV(
-			ICipherParameters	parameters,
-			byte[]				iv,
-			int					ivOff,
-			int					ivLen)
-		{
-			if (parameters == null)
-				throw new ArgumentNullException("parameters");
-			if (iv == null)
-				throw new ArgumentNullException("iv");
-
-			this.parameters = parameters;
-			this.iv = new byte[ivLen];
-			Array.Copy(iv, ivOff, this.iv, 0, ivLen);
-		}
-
-		public byte[] GetIV()
-		{
-			return (byte[]) iv.Clone();
-		}
-
-		public ICipherParameters Parameters
-		{
-			get { return parameters; }
-		}
-	}
-}
-namespace Org.BouncyCastle.Crypto.Parameters
-{
-	/// <summary>
-	/// Basic key parameter. Parameter set represents a fixed key parameter.
-	/// </summary>
-	public class KeyParameter
-		: ICipherParameters
-	{
-		private readonly byte[] key;
-
-		public KeyParameter(
-			byte[] key)
-		{
-			if (key == null)
-				throw new ArgumentNullException("key");
-
-			this.key = (byte[]) key.Clone();
-		}
-
-		public KeyParameter(
-			byte[]	key,
-			int		keyOff,
-			int		keyLen)
-		{
-			if (key == null)
-				throw new ArgumentNullException("key");
-			if (keyOff < 0 || keyOff > key.Length)
-				throw new ArgumentOutOfRangeException("keyOff");
-			if (keyLen < 0 || (keyOff + keyLen) > key.Length)
-				throw new ArgumentOutOfRangeException("keyLen");
-
-			this.key = new byte[keyLen];
-			Array.Copy(key, keyOff, this.key, 0, keyLen);
-		}
-
-		public byte[] GetKey()
-		{
-			return (byte[]) key.Clone();
-		}
-	}
-}
-namespace Org.BouncyCastle.Crypto
-{
-    public class DataLengthException
-        : CryptoException
-    {
-        public DataLengthException()
-            : base()
-        {
-        }
-
-        public DataLengthException(string message)
-            : base(message)
-        {
-        }
-
-        public DataLengthException(string message, Exception exception)
-            : base(message, exception)
-        {
-        }
-    }
 }
 namespace Prireria.JiveTalk.View
 {

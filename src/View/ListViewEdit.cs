@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using Prireria.JiveTalk.Util;
 
 namespace Prireria.JiveTalk.View
 {

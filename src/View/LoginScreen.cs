@@ -5,8 +5,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 
 using Prireria.JiveTalk.Domain;
-using Prireria.JiveTalk.Domain.Service;
-using Prireria.JiveTalk.Utils;
 
 namespace Prireria.JiveTalk.View
 {

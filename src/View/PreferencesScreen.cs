@@ -3,7 +3,6 @@
 using System;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using Prireria.JiveTalk.Util;
 using Prireria.JiveTalk.Domain;
 using Prireria.JiveTalk;
 using System.Drawing;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 
-using Prireria.JiveTalk.Transport;
 using Prireria.JiveTalk.Domain;
 using Prireria.JiveTalk.Persist;
 

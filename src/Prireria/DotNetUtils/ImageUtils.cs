@@ -114,9 +114,10 @@ namespace Prireria.DotNetUtils
 
         public static IImage LoadImageDirect(string fullResourceName)
         {
-            // Assumes the manifest resource stream is a MemoryStream; GetBuffer may be longer than
+            // Copies the manifest resource stream into a MemoryStream; GetBuffer may be longer than
             // the data, so ms.Length is passed as the real size.
-            MemoryStream ms = (MemoryStream)Assembly.GetExecutingAssembly().GetManifestResourceStream(fullResourceName);
+            MemoryStream ms = new MemoryStream();
+            Assembly.GetExecutingAssembly().GetManifestResourceStream(fullResourceName).CopyTo(ms);
             byte[] buffer = ms.GetBuffer();
             uint length = (uint)ms.Length;
             IImage image;
@@ -155,6 +156,7 @@ namespace Prireria.DotNetUtils
         {
             // Creates the Windows Mobile imaging factory COM object; a new instance is made on
             // every call.
+            if (Environment.OSVersion.Platform != PlatformID.WinCE) return new ManagedImagingFactory();
             IImagingFactory factory = (IImagingFactory)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("327ABDA8-072B-11D3-9D7B-0000F81EF32E")));
             return factory;
         }

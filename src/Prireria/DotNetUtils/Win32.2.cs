@@ -104,6 +104,24 @@ namespace Prireria.DotNetUtils
 		InterpolationHintBicubic          = 4
 	}
 
+	// Slots in imaging.h order; the unused ones before CreateBitmapFromImage are placeholders.
+	[ComVisible(true), ComImport,
+	Guid("327ABDA7-072B-11D3-9D7B-0000F81EF32E"),
+	InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+	public interface IImagingFactory
+	{
+		[PreserveSig]
+		uint CreateImageFromStream();
+		[PreserveSig]
+		uint CreateImageFromFile();
+		[PreserveSig]
+		uint CreateImageFromBuffer([MarshalAs(UnmanagedType.LPArray)] byte[] buffer, uint size, BufferDisposalFlag disposalFlag, [Out] out IImage image);
+		[PreserveSig]
+		uint CreateNewBitmap();
+		[PreserveSig]
+		uint CreateBitmapFromImage(IImage image, uint width, uint height, PixelFormatID pixelFormat, InterpolationHint hints, [Out] out IBitmapImage bitmap);
+	}
+
 	/// <summary>
 	/// The declaration order sets the vtable slots, so it must match the native interface and its
 	/// GUID. PreserveSig returns the HRESULT instead of throwing.

@@ -108,6 +108,7 @@ namespace Prireria.DotNetUtils
         public static extern bool SetForegroundWindow(IntPtr hWnd);
         [DllImport("coredll.dll")]
         internal static extern int GetDeviceCaps(IntPtr hdc, int nIndex);
+        public const int LOGPIXELSX = 88;
 
         public const int GWL_WNDPROC   = -4;
         public const int GWL_STYLE     = -16;

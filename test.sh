@@ -1,0 +1,24 @@
+#!/usr/bin/env bash
+# Installs the Debian packages that are missing, builds the program, its stand-ins and the tests,
+# and runs the tests under Xvfb with mono. Ends with "N passed, N failed".
+set -e
+cd "$(dirname "$0")"
+sudo=$([ "$(id -u)" = 0 ] || echo sudo)
+need=""
+for p in mono-devel libmono-system-windows-forms4.0-cil libgdiplus libxss1 xvfb xauth; do
+	dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
+done
+if [ -n "$need" ]; then
+	$sudo apt-get update -qq
+	DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq $need >/dev/null
+fi
+dotnet build tests -nologo -v q -clp:ErrorsOnly
+runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
+set +e
+xvfb-run -a -s "-screen 0 240x320x24" mono "$runner" tests/bin/Debug/net48/JiveTalk.Tests.dll -noshadow -parallel none | tee /tmp/jivetalk-tests.log
+rc=${PIPESTATUS[0]}
+set -e
+line=$(grep -o "Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*" /tmp/jivetalk-tests.log | tail -1)
+read total errors failed skipped <<<"$(echo "$line" | tr -dc '0-9 ' | tr -s ' ')"
+echo "$((total - errors - failed - skipped)) passed, $((failed + errors)) failed"
+[ "$rc" = 0 ] && [ -n "$line" ]
