@@ -5,14 +5,16 @@ set -e
 cd "$(dirname "$0")"
 sudo=$([ "$(id -u)" = 0 ] || echo sudo)
 need=""
-for p in mono-devel libmono-system-windows-forms4.0-cil libgdiplus libxss1 xvfb xauth; do
+for p in mono-devel libmono-system-windows-forms4.0-cil libgdiplus libxss1 xvfb xauth matchbox-window-manager; do
 	dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then
 	$sudo apt-get update -qq
 	DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq $need >/dev/null
 fi
+[ "$1" = --install ] && exit 0
 dotnet build tests -nologo -v q -clp:ErrorsOnly
+dotnet build stubs/server -nologo -v q -clp:ErrorsOnly
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 set +e
 xvfb-run -a -s "-screen 0 240x320x24" mono "$runner" tests/bin/Debug/net48/JiveTalk.Tests.dll -noshadow -parallel none | tee /tmp/jivetalk-tests.log

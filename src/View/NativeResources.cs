@@ -97,7 +97,7 @@ namespace Prireria.JiveTalk.View
         private Brush GetSolidBrush(Color color) {
             Brush brush;
             if (!brushes.TryGetValue(color, out brush)) {
-                brush = new SolidBrush(color);
+                brush = new SolidBrush(Color.FromArgb(255, color)); // the device draws every colour opaque
                 brushes[color] = brush;
             }
             return brush;
@@ -106,7 +106,7 @@ namespace Prireria.JiveTalk.View
         private Pen GetPen(Color color) {
             Pen pen;
             if (!pens.TryGetValue(color, out pen)) {
-                pen = new Pen(color);
+                pen = new Pen(Color.FromArgb(255, color));
                 pens[color] = pen;
             }
             return pen;
