@@ -42,7 +42,7 @@ namespace Prireria.JiveTalk.View
 
         private static void Startup_ShutdownEvent(object sender, EventArgs args) {
             if (_instance != null) {
-                _instance.Dispose();
+                ((IDisposable)_instance).Dispose();
                 _instance = null;
             }
         }
