@@ -26,7 +26,8 @@ namespace JiveTalk.Tests
 			File.Delete(Path.Combine(Dir, "JiveTalk.sdf"));
 			string exe = Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/server/bin/Debug/net48/server.exe"));
 			Directory.CreateDirectory(IconDir);
-			_server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --http 8390 --socket 8391 --icons \"" + IconDir + "\" --version 1.0.0.0")
+			int port = new Uri(System.Configuration.ConfigurationManager.AppSettings["BootstrapUrl"]).Port;
+			_server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --http " + port + " --socket " + (port + 1) + " --icons \"" + IconDir + "\" --version 1.0.0.0")
 				{ UseShellExecute = false, RedirectStandardOutput = true });
 			_server.BeginOutputReadLine();
 			Thread.Sleep(1500);
