@@ -663,7 +663,7 @@ namespace Prireria.JiveTalk.View
                         MessageBoxDefaultButton.Button1)) return;
             }
 
-            ProgressDialog.ShowProgress("Shutting down...");
+            IProgressForm progress = ProgressDialog.ShowProgress("Shutting down...");
 
             // Shutdown runs off the UI thread so the progress dialog stays responsive. Marking the
             // thread as background means it does not keep the process alive on its own.
@@ -673,7 +673,11 @@ namespace Prireria.JiveTalk.View
                  {
                      JiveTalkParams.Server.Shutdown();
                  }
-                 Startup.Exit();
+                 // Exit runs on the UI thread once the progress dialog's own message loop has
+                 // ended: a quit posted inside that loop would end only that loop.
+                 View.Invoke(new InvokeDelegate(progress.Cancel));
+                 while (((Form)progress).Modal) System.Threading.Thread.Sleep(50);
+                 JiveTalkParams.BeginInvoke(new InvokeDelegate(Startup.Exit));
              }) { IsBackground = true }.Start();
         }
 
