@@ -257,7 +257,7 @@ namespace Prireria.JiveTalk
                 }
                 else if (Preferences.INSTANCE.IsLoginOnStart)
                 {
-                    View.BuddyListController ctlr = (View.BuddyListController)View.JTWindowManager.TopScreen;
+                    View.BuddyListController ctlr = View.BuddyListController.INSTANCE;
                     ctlr.DoLoginAll();
                 }
 
