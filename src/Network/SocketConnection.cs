@@ -369,6 +369,8 @@ namespace Prireria.JiveTalk.Network
                 }
                 catch (Exception ex)
                 {
+                    // stop() may null the socket while this loop reads it; that is no error.
+                    if (_stop) break;
                     Log.error("Unexpected exception", ex);
                     _server.stopOnError(ex);
                 }
