@@ -42,8 +42,9 @@ namespace Prireria.JiveTalk.Network
                 {
                     Monitor.Wait(this, timeout);
                 }
+                // A collector that got its packet was already removed by the listener.
+                if (_packet == null) _conn.removePacketCollector(this);
             }
-            _conn.removePacketCollector(this);
             return _packet;
         }
     }
