@@ -261,7 +261,7 @@ namespace Prireria.JiveTalk.Domain
                 _savedCustomMessage = msg;
                 _savedMode = mode;
 
-                Accounts.SaveAccount(this, false, true);
+                Accounts.SaveAccount(this, false, _password != null);
             }
 
             _mode = mode;
