@@ -178,7 +178,7 @@ namespace Prireria.JiveTalk.Stubs
 
 		static void Handle(Socket s, int reqid, Dictionary<string, string> p)
 		{
-			string call = Get(p, "call"), xml;
+			string call = Get(p, "call");
 			Session ss;
 			lock (L)
 			{
@@ -200,14 +200,16 @@ namespace Prireria.JiveTalk.Stubs
 					Flush();
 					return;
 				}
-				Console.WriteLine(call + " " + Get(p, "account"));
-				xml = Call(ss, call, p);
-				Flush();
 			}
-			// The client registers its reply collector only after writing the request.
+			// The client registers its reply collector only after writing the request. The events
+			// a call makes follow its reply.
 			Thread.Sleep(100);
 			lock (L)
-				Send(s, reqid, "200", xml, ss.Plain);
+			{
+				Console.WriteLine(call + " " + Get(p, "account"));
+				Send(s, reqid, "200", Call(ss, call, p), ss.Plain);
+				Flush();
+			}
 		}
 
 		static string Call(Session ss, string call, Dictionary<string, string> p)
@@ -297,9 +299,10 @@ namespace Prireria.JiveTalk.Stubs
 				Acct a;
 				if (!accts.TryGetValue(key, out a))
 					accts[key] = a = new Acct { Key = key, Svc = svc, User = user, Pwd = pwd };
+				// A refused AIM sign-on carries the error id the client turns into its AOL message.
 				if (a.Pwd != pwd)
 				{
-					sb.Append("<account error=\"true\" msg=\"Incorrect password for " + X(key) + "\">" + X(key) + "</account>");
+					sb.Append("<account error=\"true\" msg=\"" + (svc == "aim" ? "aim.signon.exception" : "Incorrect password for " + X(key)) + "\">" + X(key) + "</account>");
 					continue;
 				}
 				sb.Append("<account>" + X(key) + "</account>");
