@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Prireria.JiveTalk;
+using Prireria.JiveTalk.View;
 using Xunit;
 
 namespace JiveTalk.Tests
@@ -35,7 +36,11 @@ namespace JiveTalk.Tests
 			_ui.SetApartmentState(ApartmentState.STA);
 			_ui.Start();
 			Answer("Activate", DialogResult.No);
+			// Kept for the first-start test, whichever test runs first.
+			WaitFor(() => (FirstScreen = Ui(() => JTWindowManager.TopScreen)) is LoginScreen);
 		}
+
+		public static IScreen FirstScreen;
 
 		public static string IconDir { get { return Path.Combine(Dir, "icons"); } }
 
