@@ -538,6 +538,8 @@ namespace Prireria.JiveTalk.View
 			{
 				menu.Add(DisplayUtils.CreateMenuSeparator());
 				menu.Add(_menuItemDelete);
+				// As in the buddy list's menu, a logged-in account cannot be deleted.
+				_menuItemDelete.Enabled = !_account.IsLoggedIn;
 			}
 			return menu;
         }
