@@ -198,6 +198,9 @@ namespace JiveTalk.Tests
 			LogIn(a);
 			Select(a);
 			Assert.False(AppFixture.Ui(() => Blc.RightSoftKeyMenuItems.First(m => m.Text == "Delete Account").Enabled));
+			s = Open("Edit Account", "Edit Account");
+			Assert.False(AppFixture.Ui(() => s.RightSoftKeyMenuItems.First(m => m.Text == "Delete").Enabled));
+			Click(s, "Cancel");
 			LogOut(a);
 			Select(a);
 			Click(Blc, "Delete Account");
