@@ -15,6 +15,7 @@ fi
 [ "$1" = --install ] && exit 0
 dotnet build tests -nologo -v q -clp:ErrorsOnly
 dotnet build stubs/server -nologo -v q -clp:ErrorsOnly
+export MONO_IOMAP=all
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 set +e
 xvfb-run -a -s "-screen 0 240x320x24" bash -c "matchbox-window-manager -use_titlebar no & mono $runner tests/bin/Debug/net48/JiveTalk.Tests.dll -noshadow -parallel none" | tee /tmp/jivetalk-tests.log
