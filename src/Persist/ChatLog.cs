@@ -243,9 +243,7 @@ namespace Prireria.JiveTalk.Persist {
 					DateTime startTime = rs.GetDateTime(1);
 					DateTime endTime = rs.IsDBNull(2) ? DateTime.MinValue : rs.GetDateTime(2);
 					int participantId = rs.GetInt32(3);
-					// NickName is a nullable column, but here it is read as if it were always
-					// present.
-					string nickName = rs.GetString(4);
+					string nickName = rs.IsDBNull(4) ? null : rs.GetString(4);
 					List<ChatParticipant> participants = new List<ChatParticipant>(1);
 					participants.Add(new ChatParticipant(participantId, buddy.UserName, nickName));
 					result.Add(new ChatSession(chatId, buddy.Account, null, startTime, endTime, participants));

@@ -208,12 +208,13 @@ namespace Prireria.JiveTalk.View
         }
 
         /// <summary>
-        /// Only the log subscription is removed; the level subscription stays so menu checks keep
-        /// tracking.
+        /// Both subscriptions are removed; Activated adds them again and brings the checks up to
+        /// date.
         /// </summary>
         public void Deactivated()
         {
             Log.LogChanged -= LogChangedHandler;
+            Log.LevelChanged -= LevelChangedHandler;
         }
 
         /// <summary>
