@@ -291,7 +291,8 @@ namespace Prireria.JiveTalk.View
         public void OnMouseMove(object sender, MouseEventArgs e)
         {
             // Moves are ignored until the mouse-up that ends the tap which cancelled quick scroll.
-            if (_cancelingQuickScroll)
+            // A stylus never hovers, so a move with no button held (a desktop mouse) is no drag.
+            if (_cancelingQuickScroll || e.Button == MouseButtons.None)
                 return;
 
             if(_quickScrollMode)
