@@ -19,6 +19,7 @@ namespace JiveTalk.Tests
 	{
 		public static readonly string Dir = Path.GetDirectoryName(typeof(AppFixture).Assembly.Location);
 		Process _server;
+		string _serverArgs;
 		Thread _ui;
 
 		public AppFixture()
@@ -27,14 +28,27 @@ namespace JiveTalk.Tests
 			string exe = Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/server/bin/Debug/net48/server.exe"));
 			Directory.CreateDirectory(IconDir);
 			int port = new Uri(System.Configuration.ConfigurationManager.AppSettings["BootstrapUrl"]).Port;
-			_server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --http " + port + " --socket " + (port + 1) + " --icons \"" + IconDir + "\" --version 1.0.0.0")
-				{ UseShellExecute = false, RedirectStandardOutput = true });
-			_server.BeginOutputReadLine();
-			Thread.Sleep(1500);
+			_serverArgs = "\"" + exe + "\" --http " + port + " --socket " + (port + 1) + " --icons \"" + IconDir + "\" --version 1.0.0.0";
+			StartServer();
 			_ui = new Thread(Startup.Run) { IsBackground = true };
 			_ui.SetApartmentState(ApartmentState.STA);
 			_ui.Start();
 			Answer("Activate", DialogResult.No);
+		}
+
+		void StartServer()
+		{
+			_server = Process.Start(new ProcessStartInfo("mono", _serverArgs) { UseShellExecute = false, RedirectStandardOutput = true });
+			_server.BeginOutputReadLine();
+			Thread.Sleep(1500);
+		}
+
+		/// <summary>Stops the stand-in server and starts it again: it has forgotten every session.</summary>
+		public void RestartServer()
+		{
+			_server.Kill();
+			_server.WaitForExit();
+			StartServer();
 		}
 
 		public static string IconDir { get { return Path.Combine(Dir, "icons"); } }
