@@ -70,7 +70,7 @@ namespace JiveTalk.Tests
 			LogScreen screen = AppFixture.Ui(() => new LogScreen(BuddyListController.INSTANCE));
 			AppFixture.Ui(() => JTWindowManager.PushScreen(screen, true));
 			Click(screen, "Debug");
-			AppFixture.WaitFor(() => Log.Level == LogLevel.DEBUG && Menu(screen).Single(m => m.Checked).Text == "Debug");
+			AppFixture.WaitFor(() => Log.Level == LogLevel.DEBUG && Menu(screen).Where(m => m.Checked).Select(m => m.Text).SingleOrDefault() == "Debug");
 			Click(screen, "Dump Info");
 			AppFixture.WaitFor(() => AppFixture.Ui(() => screen.Controls[0].Text).Contains("[DUMPINFO] bootUrl: " + JiveTalkParams.Server.BootstrapUrl));
 			Click(screen, "Move To End");
@@ -84,7 +84,7 @@ namespace JiveTalk.Tests
 			Click(screen, "Close");
 			AppFixture.WaitFor(() => AppFixture.Ui(() => JTWindowManager.GetWindow(screen)) == null);
 			AppFixture.Ui(() => Log.Level = LogLevel.INFO);
-			Thread.Sleep(500);
+			AppFixture.Ui(() => { });
 			Assert.Equal(0, changes);
 
 			Log.write("HISTORY", "saved line");
@@ -154,21 +154,22 @@ namespace JiveTalk.Tests
 			Log.Clear();
 			JiveTalkParams.Server.CheckVersion();
 			AppFixture.WaitFor(() => Log.LogContents.ToString().Contains("latest version: 1.0.0.0"));
-			Thread.Sleep(500);
+			AppFixture.Ui(() => { });
 			Assert.False(Shown("is now available"));
 
 			Later(() => JiveTalkController.INSTANCE.InfoUpdated("version", "2.0.0.0"));
 			Assert.Contains("Current Version: 1.0.0.0", AppFixture.Answer("Version 2.0.0.0 of PrireriaIM is now available", DialogResult.No));
 			Preferences.INSTANCE.SaveNewVersionAlert(false);
 			Later(() => JiveTalkController.INSTANCE.InfoUpdated("version", "2.0.0.0"));
-			Thread.Sleep(500);
-			Preferences.INSTANCE.SaveNewVersionAlert(true);
+			AppFixture.Ui(() => { });
 			Assert.False(Shown("is now available"));
+			Preferences.INSTANCE.SaveNewVersionAlert(true);
 		}
 
 		[Fact]
 		public void ConnectionShowsTheServersSignOffAndSignsOnAgainAfterARestart()
 		{
+			bool login = Home();
 			Account a = new Account("aim:histconn");
 			LogIn(a);
 			Packet.callHttp(JiveTalkParams.Server.BootstrapUrl, "signon", new Dictionary<string, string>
@@ -183,6 +184,7 @@ namespace JiveTalk.Tests
 			AppFixture.Ui(() => BuddyListController.DoLogout(a));
 			AppFixture.WaitFor(() => !a.IsLoggedIn);
 			AppFixture.Ui(() => Accounts.RemoveAccount(a));
+			Back(login);
 		}
 
 		/// <summary>Closes the Add Account screen shown over the buddy list at a first start; Back shows
@@ -200,8 +202,11 @@ namespace JiveTalk.Tests
 
 		static void Back(bool login)
 		{
-			if (login)
-				AppFixture.Ui(() => JTWindowManager.PushScreen(new LoginScreen(true), true));
+			if (!login)
+				return;
+			AppFixture.WaitFor(() => AppFixture.Ui(() => JTWindowManager.TopScreen) == BuddyListController.INSTANCE);
+			AppFixture.Ui(() => JTWindowManager.PushScreen(new LoginScreen(true), true));
+			AppFixture.WaitFor(() => AppFixture.Ui(() => JTWindowManager.TopScreen) is LoginScreen);
 		}
 
 		static void LogIn(Account a)
