@@ -42,8 +42,10 @@ namespace Prireria.JiveTalk.Network
                 {
                     Monitor.Wait(this, timeout);
                 }
+                // A consumed collector is removed by the listening loop that consumed it.
+                if (_packet == null)
+                    _conn.removePacketCollector(this);
             }
-            _conn.removePacketCollector(this);
             return _packet;
         }
     }
