@@ -231,8 +231,6 @@ namespace Prireria.JiveTalk
 
         public string BuddyListGroupBy
         {
-            // The default here is Group, but BuddyGrouping reads the same key with None as its
-            // default. With nothing stored, the two report different groupings.
             get { return this.GetValue(PREFERENCE_BUDDYLIST_GROUP_BY, BUDDYLIST_GROUP_BY_GROUP); }
         }
 
@@ -297,11 +295,11 @@ namespace Prireria.JiveTalk
         }
 
         /// <summary>
-        /// This shares the key with BuddyListGroupBy but defaults to None instead of Group.
+        /// This shares the key and the default with BuddyListGroupBy.
         /// </summary>
         public string BuddyGrouping
         {
-            get { return GetValue(PREFERENCE_BUDDYLIST_GROUP_BY, BUDDYLIST_GROUP_NONE); }
+            get { return GetValue(PREFERENCE_BUDDYLIST_GROUP_BY, BUDDYLIST_GROUP_BY_GROUP); }
         }
 
         public void SaveBuddyGrouping(string val)

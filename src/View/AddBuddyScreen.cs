@@ -40,7 +40,11 @@ namespace Prireria.JiveTalk.View {
         }
 
         public AddBuddyScreen(Group group) {
-            _groupName = group.Name;
+            // The chats, offline and all-buddies groups are named by internal keys, which are no
+            // group to add to. An account's group names its account instead.
+            _account = group.Account;
+            if (group.IsRealGroup && !group.IsAllGroup)
+                _groupName = group.Name;
 
             _isNew = true;
             InitScreen();
