@@ -149,7 +149,7 @@ namespace Prireria.JiveTalk {
             QueuedLogEntry entry;
             entry.level = level;
             entry.msg = msg;
-            _logEntries.Add(entry);
+            lock (_logEntries) _logEntries.Add(entry);
             _logNotifier.Set();
         }
 
@@ -189,7 +189,7 @@ namespace Prireria.JiveTalk {
                     // Each entry is removed only after it is written, so entries stay in queue
                     // order.
                     DoWrite(_logEntries[0]);
-                    _logEntries.RemoveAt(0);
+                    lock (_logEntries) _logEntries.RemoveAt(0);
                 }
                 // The 10-second timeout is a fallback in case a signal is missed.
                 _logNotifier.WaitOne(10000, false); // Wakes up every 10 seconds to check for more logs.
