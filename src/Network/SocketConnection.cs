@@ -369,6 +369,8 @@ namespace Prireria.JiveTalk.Network
                 }
                 catch (Exception ex)
                 {
+                    // stop() may null the socket before the read starts; that ends the loop too.
+                    if (_stop) break;
                     Log.error("Unexpected exception", ex);
                     _server.stopOnError(ex);
                 }
