@@ -242,8 +242,7 @@ namespace Prireria.JiveTalk.View
                 if (column == 0 && index != 0)
                 {
                     cellY += _cellHeight;
-                    // Adds the running cellY for each new row, not _cellHeight.
-                    _totalClientHeight += cellY;
+                    _totalClientHeight += _cellHeight;
                 }
                 // Vertical centering uses the nominal content height, not the image height.
                 int emotionY   = cellY + (_cellHeight - cellContentHeight) / 2;
@@ -287,6 +286,13 @@ namespace Prireria.JiveTalk.View
             _offscreen_buffer = Graphics.FromImage(_offscreen_buffer_img);
             _offscreen_buffer.Clear(Color.White);
             needsRepaint = true;
+        }
+
+        // The arrows and Enter come to picker_KeyDown, as on the device, rather than moving the
+        // focus.
+        protected override bool IsInputKey(Keys keyData)
+        {
+            return true;
         }
 
         public void picker_KeyDown(Object sender, KeyEventArgs e) 
