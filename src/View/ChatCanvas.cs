@@ -597,6 +597,12 @@ namespace Prireria.JiveTalk.View
       MarkScrollOnKeyMove();
     }
 
+    // The arrows and Enter come here, as on the device, rather than moving the focus.
+    protected override bool IsInputKey(Keys keyData)
+    {
+      return true;
+    }
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
       switch (e.KeyCode) {
