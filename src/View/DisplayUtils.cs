@@ -208,7 +208,7 @@ namespace Prireria.JiveTalk.View
 			if (text.Length == displayableLength) return displayableLength;
 			
 			string line = text.Substring(0, displayableLength);
-			string remainingText = text.Substring(displayableLength + 1);
+			string remainingText = text.Substring(displayableLength);
 			if (remainingText.IndexOf(" ") == 0) return displayableLength;
 			if (line.LastIndexOf(" ") == 0) line = text.Substring(0, displayableLength).TrimStart(new char[] { ' '});
 			if (line.LastIndexOf(" ") != -1) return line.LastIndexOf(" ");
