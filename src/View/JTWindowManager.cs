@@ -116,6 +116,8 @@ namespace Prireria.JiveTalk.View
 			{
 				dupe.MinimizeBox = !isDialog;
 				dupe.Show();
+				// Show leaves a shown window behind others here; the device brings it to the front.
+				dupe.Activate();
 				return dupe;
 			}
 			else
@@ -149,6 +151,7 @@ namespace Prireria.JiveTalk.View
 				{
 					topWindow.Show();
 				}
+				topWindow.Activate();
 
 				// The screen is registered after it is shown.
 				screenMap[screen] = topWindow;
