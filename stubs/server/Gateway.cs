@@ -347,7 +347,8 @@ namespace Prireria.JiveTalk.Stubs
 			Notify(a);
 		}
 
-		// A message to a signed-on account is pushed, to a known one kept for its next sign-on.
+		// A message to a signed-on account is pushed, to a known one kept for its next sign-on; an
+		// account away with a status message answers with it as an auto-reply.
 		static void Deliver(Acct from, string to, string body)
 		{
 			Acct t = Find(from, to);
@@ -361,10 +362,14 @@ namespace Prireria.JiveTalk.Stubs
 			if (fb != null && fb.Blocked)
 				return;
 			string m = "<m a=" + Q(t.Key) + " f=" + Q(fb != null ? fb.Name : from.User) + " to=" + Q(t.User) + ts;
-			if (t.Sess != null)
-				Push(t, m + ">" + X(body) + "</m>");
-			else
+			if (t.Sess == null)
 				t.Offline.Add(m + " mo=\"true\">" + X(body) + "</m>");
+			else
+			{
+				Push(t, m + ">" + X(body) + "</m>");
+				if (t.Mode == "away" && !string.IsNullOrEmpty(t.Msg))
+					Push(from, "<m a=" + Q(from.Key) + " f=" + Q(to) + " to=" + Q(from.User) + ts + " ma=\"true\">" + X(t.Msg) + "</m>");
+			}
 		}
 
 		// A buddy name means the account of the owner's service with that user, else any with it.
