@@ -81,6 +81,9 @@ namespace Prireria.JiveTalk.View {
 
             _conversations.Remove(c);
             _conversationsList.Remove(controller);
+            // An ended chat is no longer unread; listeners (the new-message bubble) are told.
+            if (_unviewedConversationsList.Remove(controller) && UnreadConversationEvent != null)
+                UnreadConversationEvent(controller, new EventArgs());
         }
 
         /// <summary>
