@@ -204,9 +204,6 @@ namespace Prireria.JiveTalk.View
 
         protected void CreateEmoticonEntries() 
         {
-            // The total height is rebuilt from scratch on each call.
-            _totalClientHeight = 0;
-
             this.entries = new List<EmoticonEntry>();
             SuspendLayout(); 
 
@@ -225,6 +222,8 @@ namespace Prireria.JiveTalk.View
            
             _cellWidth   = clientArea / columns;
             _cellHeight  = cellContentHeight * EmoticonEntry.CELL_HEIGHT_MULTIPLIER;
+            // The total height is rebuilt on each call, from the first row.
+            _totalClientHeight = _cellHeight;
 
             int cellY         = 0 + margin;
             AlphaImage origImg;
