@@ -94,15 +94,17 @@ namespace syritia.windowsce.forms
 		{
 			if(window == null) return;
 			window.Text = caption;
-			label.Text = WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]*>", ""));
+			label.Text = caption + "\n" + WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]*>", ""));
 		}
 
-		// Shown without taking activation, so the program's own window stays the active one.
+		// Shown without taking activation, so the program's own window stays the active one: a
+		// caption-less popup, which X shows over the program without the window manager focusing it.
 		private class Bubble : Form
 		{
 			public Bubble()
 			{
-				FormBorderStyle = FormBorderStyle.FixedToolWindow;
+				FormBorderStyle = FormBorderStyle.None;
+				BackColor = SystemColors.Info;
 				ClientSize = new Size(240, 100);
 				ControlBox = false;
 				TopMost = true;
@@ -113,6 +115,16 @@ namespace syritia.windowsce.forms
 			protected override bool ShowWithoutActivation
 			{
 				get { return true; }
+			}
+
+			protected override CreateParams CreateParams
+			{
+				get
+				{
+					CreateParams cp = base.CreateParams;
+					cp.Style = unchecked((int)0x80000000); // WS_POPUP
+					return cp;
+				}
 			}
 		}
 	}
