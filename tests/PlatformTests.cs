@@ -89,6 +89,7 @@ namespace JiveTalk.Tests
 					while (true)
 					{
 						Packet p = Packet.readPacketBlocking(peer);
+						Thread.Sleep(100); // the client registers for the reply after writing the call
 						if (p.RawXml.Contains("call=ping"))
 							Packet.writePacket(peer, p.ID, new Dictionary<string, string> { { "code", "200" } }, new Dictionary<string, string>(), "reply");
 					}
