@@ -204,9 +204,6 @@ namespace Prireria.JiveTalk.View
 
         protected void CreateEmoticonEntries() 
         {
-            // The total height is rebuilt from scratch on each call.
-            _totalClientHeight = 0;
-
             this.entries = new List<EmoticonEntry>();
             SuspendLayout(); 
 
@@ -225,6 +222,8 @@ namespace Prireria.JiveTalk.View
            
             _cellWidth   = clientArea / columns;
             _cellHeight  = cellContentHeight * EmoticonEntry.CELL_HEIGHT_MULTIPLIER;
+            // The total height is rebuilt on each call, from the first row.
+            _totalClientHeight = _cellHeight;
 
             int cellY         = 0 + margin;
             AlphaImage origImg;
@@ -242,8 +241,7 @@ namespace Prireria.JiveTalk.View
                 if (column == 0 && index != 0)
                 {
                     cellY += _cellHeight;
-                    // Adds the running cellY for each new row, not _cellHeight.
-                    _totalClientHeight += cellY;
+                    _totalClientHeight += _cellHeight;
                 }
                 // Vertical centering uses the nominal content height, not the image height.
                 int emotionY   = cellY + (_cellHeight - cellContentHeight) / 2;
@@ -287,6 +285,13 @@ namespace Prireria.JiveTalk.View
             _offscreen_buffer = Graphics.FromImage(_offscreen_buffer_img);
             _offscreen_buffer.Clear(Color.White);
             needsRepaint = true;
+        }
+
+        // The arrows and Enter come to picker_KeyDown, as on the device, rather than moving the
+        // focus.
+        protected override bool IsInputKey(Keys keyData)
+        {
+            return true;
         }
 
         public void picker_KeyDown(Object sender, KeyEventArgs e) 
