@@ -15,9 +15,19 @@ namespace JiveTalk.Tests
 	/// through the program's menus and screens.
 	/// </summary>
 	[Collection("App")]
-	public class AccountsTests
+	public class AccountsTests : IDisposable
 	{
 		static BuddyListController Blc { get { return BuddyListController.INSTANCE; } }
+
+		// The Add Account screen of a first start, which these screens replace, is put back after.
+		readonly bool _addAccountWasOpen = AppFixture.Ui(() => JTWindowManager.TopScreen is LoginScreen);
+
+		public void Dispose()
+		{
+			if (!_addAccountWasOpen || AppFixture.Ui(() => JTWindowManager.TopScreen is LoginScreen)) return;
+			AppFixture.Ui(() => JTWindowManager.PushScreen(new LoginScreen(true), true));
+			AppFixture.WaitFor(() => AppFixture.Ui(() => JTWindowManager.TopScreen) is LoginScreen);
+		}
 
 		// Runs code on the UI thread without waiting: it may open a message box.
 		static void Post(Action a)
