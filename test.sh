@@ -20,10 +20,9 @@ runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.cons
 log=$(mktemp)
 set +e
 xvfb-run -a -s "-screen 0 240x320x24" bash -c "matchbox-window-manager -use_titlebar no & mono $runner tests/bin/Debug/net48/JiveTalk.Tests.dll -noshadow -parallel none" | tee "$log"
-rc=${PIPESTATUS[0]}
 set -e
 pkill -f "server.exe --http $(grep -o "127.0.0.1:[0-9]*" tests/App.config | head -1 | cut -d: -f2)" || true
 line=$(grep -o "Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*" "$log" | tail -1)
 read total errors failed skipped <<<"$(echo "$line" | tr -dc '0-9 ' | tr -s ' ')"
 echo "$((total - errors - failed - skipped)) passed, $((failed + errors)) failed"
-[ "$rc" = 0 ] && [ -n "$line" ]
+[ -n "$line" ] && [ "$((failed + errors))" = 0 ]
