@@ -293,8 +293,16 @@ namespace JiveTalk.Tests
 			AppFixture.Ui(() => Preferences.INSTANCE.SaveChatUseServiceEmoticons(false));
 			try
 			{
+				System.Drawing.Bitmap mask = AppFixture.Ui(() => Field<System.Drawing.Bitmap>(typeof(EmoticonEntry), "maskCellImage"));
 				EmoticonPicker all = AppFixture.Ui(() => new EmoticonPicker(p.AB, Screen(ab)));
 				int bottom = AppFixture.Ui(() => Field<List<EmoticonEntry>>(all, "entries").Last().Bottom);
+				Assert.Equal(Math.Max(System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height, bottom + EmoticonPicker.MARGIN), all.TotalClientHeight);
+				// its cells free the mask the earlier picker's cells made
+				Assert.Throws<ArgumentException>(() => mask.Width);
+				// a resize builds the cells again, with the same scroll range
+				List<EmoticonEntry> cells = AppFixture.Ui(() => Field<List<EmoticonEntry>>(all, "entries"));
+				AppFixture.Ui(() => all.Height = 100);
+				Assert.NotSame(cells, AppFixture.Ui(() => Field<List<EmoticonEntry>>(all, "entries")));
 				Assert.Equal(Math.Max(System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height, bottom + EmoticonPicker.MARGIN), all.TotalClientHeight);
 			}
 			finally

@@ -214,6 +214,7 @@ namespace Prireria.JiveTalk.View
 				if (!string.Equals(path, savedSoundPath))
 				{
 					path = savedSoundPath;
+					if (soundHandle != IntPtr.Zero) SoundPlayer.DeleteSoundHandle(soundHandle);
 					soundHandle = SoundPlayer.GetSoundHandle(path);
 					changesMade = true;
 					Log.info("key changed: " + key.Name + ", sound: " + path);
@@ -337,7 +338,7 @@ namespace Prireria.JiveTalk.View
 				// A zero unviewed count still updates the bubble, but it must stay silent because
 				// there is nothing new to announce.
 				bool silent = !shouldPlaySound || unviewed == 0;
-				bool alertOnUpdate = !shouldPlaySound;
+				bool alertOnUpdate = shouldPlaySound;
 				notify.Update("PrireriaIM", msg, silent, alertOnUpdate);
 				notify.Active = true;
 

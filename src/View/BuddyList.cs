@@ -679,16 +679,20 @@ namespace Prireria.JiveTalk.View
             // bitmaps are made once per width.
             if (_panelBackgroundSelected == null || _panelBackgroundSelected.Width != ListWidth)
             {
+                if (_panelBackgroundSelected != null) _panelBackgroundSelected.Dispose();
                 _panelBackgroundSelected = new Bitmap(ListWidth, _nodeRowHeight, PixelFormat.Format32bppRgb);
                 g = Graphics.FromImage(_panelBackgroundSelected);
                 paintPanelBackground(g, true, _nodeRowHeight, 0);
+                g.Dispose();
             }
 
             if (_panelBackgroundNotSelected == null || _panelBackgroundNotSelected.Width != ListWidth)
             {
+                if (_panelBackgroundNotSelected != null) _panelBackgroundNotSelected.Dispose();
                 _panelBackgroundNotSelected = new Bitmap(ListWidth, _nodeRowHeight, PixelFormat.Format32bppRgb);
                 g = Graphics.FromImage(_panelBackgroundNotSelected);
                 paintPanelBackground(g, false, _nodeRowHeight, 0);
+                g.Dispose();
             }
         }
 
@@ -701,7 +705,8 @@ namespace Prireria.JiveTalk.View
             AlphaImage alimg = ImageSet.GetAlphaImage(selected ? "barbkg_sel" : "barbkg").ResizeByScale();
 
             Bitmap img = new Bitmap(alimg.Width, alimg.Height);
-            alimg.Draw(Graphics.FromImage(img), 0, 0);
+            using (Graphics ig = Graphics.FromImage(img))
+                alimg.Draw(ig, 0, 0);
             // The source strip is panelHeight tall, taken from the bottom of the selected image or
             // the top of the other. This assumes the image is at least panelHeight tall.
             Rectangle srcRect = new Rectangle(0, selected ? img.Height - panelHeight : 0, img.Width, panelHeight);
@@ -719,6 +724,7 @@ namespace Prireria.JiveTalk.View
             g.DrawLine(NativeResources.Pen(c), 0, y, ListWidth, y);
             c = Color.FromArgb(selected ? 0x606060 : 0x909090);
             g.DrawLine(NativeResources.Pen(c), 0, y + panelHeight - 1, ListWidth, y + panelHeight - 1);
+            img.Dispose();
         }
 
         private void paintAccountBar(Graphics g, int y, bool selected, int row, AccountBarNode accountBar)

@@ -668,8 +668,8 @@ namespace Prireria.JiveTalk.View
       }
     }
 
-    void IDisposable.Dispose() {
-      base.Dispose();
+    protected override void Dispose(bool disposing) {
+      base.Dispose(disposing);
 
       // dispose the old graphics and image
       if (_offscreen_buffer != null) {
@@ -678,7 +678,7 @@ namespace Prireria.JiveTalk.View
       }
       if (_offscreen_buffer_img != null) {
         _offscreen_buffer_img.Dispose();
-        _offscreen_buffer = null;
+        _offscreen_buffer_img = null;
       }
 
       if (_buddyIconGraphics != null)

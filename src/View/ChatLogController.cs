@@ -86,6 +86,15 @@ namespace Prireria.JiveTalk.View
         private void Relayout()
         {
             _screenPanel.SuspendLayout();
+            // the labels, their own fonts and a chat canvas no longer shown are released
+            for (int i = _screenPanel.Controls.Count - 1; i >= 0; i--)
+            {
+                Control c = _screenPanel.Controls[i];
+                if (c == _listView) continue;
+                Font f = c.Font;
+                c.Dispose();
+                if (f != _screenPanel.Font) f.Dispose();
+            }
             _screenPanel.Controls.Clear();
 
             Label lblBuddyCaption = new Label();
@@ -123,7 +132,7 @@ namespace Prireria.JiveTalk.View
 
             Label lbl2 = new Label();
             lbl2.Location = new Point(fimg.Right + 5, currY);
-            lbl2.Width = _screenPanel.Width - lblAccountCaption.Location.X - 5;
+            lbl2.Width = _screenPanel.Width - lbl2.Left - 5;
             lbl2.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             lbl2.Text = _contact.Account.UIDisplayName;
             _screenPanel.Controls.Add(lbl2);

@@ -78,7 +78,7 @@ namespace Prireria.JiveTalk.View
             // draw "header" section
             Rectangle headerRect = new Rectangle(0, y, canvasWidth, height+1);
             graphics.FillRectangle(NativeResources.SolidBrush(headerColor), headerRect);
-            graphics.DrawRectangle(new Pen(headerColor), headerRect);
+            graphics.DrawRectangle(NativeResources.Pen(headerColor), headerRect);
 
             int from_width = columnWidth - 2;
             string timestampDisplay = "";
@@ -106,6 +106,8 @@ namespace Prireria.JiveTalk.View
                 graphics.DrawString(timestampDisplay, Fonts.font_headerTimeClassic,
                     NativeResources.SolidBrush(text_color_date_line), textRect, right);
             }
+            left.Dispose();
+            right.Dispose();
 
             // now render the message itself
             renderMessage(graphics, lines, x, y + height + 5, color, textSize, isPingpong && GetChatMessage.IsOutgoing);

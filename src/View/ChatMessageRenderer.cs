@@ -458,7 +458,7 @@ namespace Prireria.JiveTalk.View
                             {
                                 int sep = lineText.IndexOf(c);
                                 // sep > 0 keeps a mark at position 0 from being split off alone.
-                                if (sep > 0 && sep <= charsOnFirstLine)
+                                if (sep > 0 && sep < charsOnFirstLine)
                                 {
                                     cLine.Add(new ChatMessageText(lineText.Substring(0, sep + 1)));
                                     items.Insert(0, new ChatMessageText(lineText.Substring(sep + 1)));

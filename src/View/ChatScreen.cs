@@ -185,9 +185,9 @@ namespace Prireria.JiveTalk.View
               int _previousReturnTick = _lastReturnTypedTick;
               _lastReturnTypedTick = Environment.TickCount;
 
-              // TickCount wraps, but the subtraction still gives the right gap across the wrap.
-              // Deactivated resets the last tick to 0.
-              if (_lastReturnTypedTick - _previousReturnTick < DOUBLE_ENTER_TICK_INTERVAL) {
+              // TickCount wraps, but the subtraction, taken unsigned, still gives the right gap
+              // across the wrap and against the 0 that Deactivated resets the last tick to.
+              if ((uint)(_lastReturnTypedTick - _previousReturnTick) < DOUBLE_ENTER_TICK_INTERVAL) {
                 SwitchToNextChat();
               }
             }

@@ -179,7 +179,7 @@ namespace Prireria.JiveTalk.View {
                 x = (size.Width - width) / 2;
                 // The preview box is centred on the overlay, but its top is capped at 40 pixels
                 // below this strip so it never sits higher than that.
-                y = Math.Min(Height + 40, (size.Height - height) / 2);
+                y = Math.Max(Height + 40, (size.Height - height) / 2);
 
                 Rectangle rect = new Rectangle(x, y, width, height);
                 g.FillRectangle(NativeResources.SolidBrush(ChatMessageRenderer.tooltip_background), rect);
@@ -189,6 +189,7 @@ namespace Prireria.JiveTalk.View {
                 StringFormat stringFormat = new StringFormat();
                 DisplayUtils.DrawStringEllipsis(g, name, Fonts.font_buddyListLabel,
                     Color.Black, new Rectangle(x, y, lblSize.Width, lblSize.Height));
+                stringFormat.Dispose();
             }
 
         }

@@ -160,7 +160,7 @@ namespace Prireria.JiveTalk.View
         /// Plus (+) country code prefixes, such as USA: +1 are supported.
         /// (in C#'s quoted string, '\d' is interpreted as a '\', 'd' -- '\' needs to be quoted too)
         /// </summary>
-        private static string phonePattern = "((\\+\\d{1,3}(-| |.)?\\(?\\d\\)?(-| |.)?\\d{1,5})|(\\(?\\d{2,6}\\)?))(-| |.)?(\\d{3,4})(-| |.)?(\\d{4})(( x| ext)\\d{1,5}){0,1}";
+        private static string phonePattern = "((\\+\\d{1,3}(-| |\\.)?\\(?\\d\\)?(-| |\\.)?\\d{1,5})|(\\(?\\d{2,6}\\)?))(-| |\\.)?(\\d{3,4})(-| |\\.)?(\\d{4})(( x| ext)\\d{1,5}){0,1}";
 
         private static Regex urlRegex = new Regex(urlPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static Regex emailRegex = new Regex(emailPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);

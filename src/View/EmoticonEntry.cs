@@ -63,6 +63,8 @@ namespace Prireria.JiveTalk.View
 
             // The mask is static, so every new entry replaces it and the last entry's size wins.
             // This works because all cells in a picker share one size.
+            if (maskCellGraphics != null) maskCellGraphics.Dispose();
+            if (maskCellImage != null) maskCellImage.Dispose();
             maskCellImage = new Bitmap(_w, _h);
             maskCellGraphics = Graphics.FromImage(maskCellImage);
             maskCellGraphics.FillRectangle(NativeResources.SolidBrush(Color.Black), new Rectangle(0, 0, _w, _h));
@@ -77,7 +79,8 @@ namespace Prireria.JiveTalk.View
         {
             // give offset for hight
             Rectangle rect = new Rectangle(_hx, _hy - yoffset, _w, _h);
-            g.DrawRectangle(new Pen(highlightColor, 2), rect);
+            using (Pen pen = new Pen(highlightColor, 2))
+                g.DrawRectangle(pen, rect);
         }
 
         internal void DoHighlight(Graphics g, int yoffset)

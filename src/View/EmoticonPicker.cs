@@ -134,13 +134,15 @@ namespace Prireria.JiveTalk.View
             return -1;
         }
 
-        protected virtual void OnResize(EventArgs e)
+        protected override void OnResize(EventArgs e)
         {
             
-            // Entries are rebuilt and flagged for repainting into the existing buffer; the buffer
-            // itself is not resized here.
+            // Entries are rebuilt for the screen's width, the scroll range gets its margins and
+            // floor again as in the constructor, and the buffer is rebuilt to match.
             needsRepaint = true;
             CreateEmoticonEntries();
+            _totalClientHeight = Math.Max(_totalClientHeight + DisplayUtils.scaleh(MARGIN) * 2, Screen.PrimaryScreen.WorkingArea.Height);
+            initBuffer();
             Invalidate();
             base.OnResize(e);
         }
@@ -517,6 +519,7 @@ namespace Prireria.JiveTalk.View
             // Returning to the chat screen is done here, so every close path goes back to the
             // chat.
             JTWindowManager.PushScreen(chatScreen, true);
+            Dispose();
             return true;
         }
 
@@ -566,6 +569,11 @@ namespace Prireria.JiveTalk.View
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing && _offscreen_buffer != null)
+            {
+                _offscreen_buffer.Dispose();
+                _offscreen_buffer_img.Dispose();
             }
             base.Dispose(disposing);
         }
