@@ -59,10 +59,6 @@ namespace Prireria.JiveTalk
                 }
                 if (c == '&')
                 {
-                    if (start > lastEmit)
-                    { // append string
-                        temp.Append(chars, lastEmit, start - lastEmit);
-                    }
                     // A reference like "&#123;" with exactly three digits is kept as written; any
                     // other & becomes &amp;. "&#12;" is escaped.
                     if (!((end > start + 5)
@@ -72,6 +68,10 @@ namespace Prireria.JiveTalk
                         && Char.IsDigit(chars[start + 4])
                         && (';' == chars[start + 5])))
                     {
+                        if (start > lastEmit)
+                        { // append string
+                            temp.Append(chars, lastEmit, start - lastEmit);
+                        }
                         lastEmit = start + 1;
 
                         temp.Append(AMP_ENCODE);

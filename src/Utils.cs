@@ -110,7 +110,8 @@ namespace Prireria.JiveTalk
 
             byte[] bufInOut = new byte[Cipher.GetOutputSize(cipherBytes.Length)];
             int Length = Cipher.ProcessBytes(cipherBytes, 0, cipherBytes.Length, bufInOut, 0);
-            Cipher.DoFinal(bufInOut, Length);
+            Length += Cipher.DoFinal(bufInOut, Length);
+            Array.Resize(ref bufInOut, Length);
 
             return bufInOut;
         }
@@ -167,12 +168,12 @@ namespace Prireria.JiveTalk
                     {   // we wrote a normal char
                         // need to create a new writer since we're 
                         // re-using the existing buffer
-                        writer = new BinaryWriter(ms);
+                        writer = new BinaryWriter(ms, enc);
                         wroteUnencodedChar = false;
                     }
 
                     //encode it and write it out
-                    writer.Write((char)c);
+                    if (!char.IsSurrogatePair(s, i)) writer.Write(chars, i, 1);
                     if (c >= 0xD800 && c <= 0xDBFF)
                     {
                         // if high surrogate, encode surrogate pair now
@@ -181,7 +182,7 @@ namespace Prireria.JiveTalk
                             int d = chars[i + 1];
                             if (d >= 0xDC00 && d <= 0xDFFF)
                             {
-                                writer.Write((char)d);
+                                writer.Write(chars, i, 2);
                                 i++;
                             }
                         }
