@@ -135,7 +135,7 @@ namespace Prireria.JiveTalk {
         }
 
         internal static void Clear() {
-            _logContents.Remove(0, _logContents.Length);
+            lock (_logContents) _logContents.Remove(0, _logContents.Length);
 
             if (LogChanged != null)
                 LogChanged(null, new EventArgs());
@@ -162,16 +162,18 @@ namespace Prireria.JiveTalk {
             msg =
                 DateTime.Now.ToShortTimeString() + " [" + level + "] " + msg;
 
-            // Separators go between entries only, so the buffer never starts with a blank line.
-            if (_logContents.Length > 0)
-                msg = "\r\n" + msg;
+            lock (_logContents) {
+                // Separators go between entries only, so the buffer never starts with a blank line.
+                if (_logContents.Length > 0)
+                    msg = "\r\n" + msg;
 
-            _logContents.Append(msg);
+                _logContents.Append(msg);
 
-            // Trims from the front so the newest text survives; e.g. at 100,040 characters the
-            // first 40 are dropped, possibly mid-entry.
-            if (_logContents.Length > MAX_BUFFER_SIZE) {
-                _logContents.Remove(0, _logContents.Length - MAX_BUFFER_SIZE);
+                // Trims from the front so the newest text survives; e.g. at 100,040 characters the
+                // first 40 are dropped, possibly mid-entry.
+                if (_logContents.Length > MAX_BUFFER_SIZE) {
+                    _logContents.Remove(0, _logContents.Length - MAX_BUFFER_SIZE);
+                }
             }
 
             if (LogChanged != null) {
@@ -232,7 +234,7 @@ namespace Prireria.JiveTalk {
                     }
                 }
 
-                if (TextUtil.isNotEmpty(loadedLog)) {
+                if (TextUtil.isNotEmpty(loadedLog)) lock (_logContents) {
                     if (_logContents.Length > 0)
                         _logContents.Insert(0, "\r\n");
                     _logContents.Insert(0, loadedLog);
@@ -252,7 +254,7 @@ namespace Prireria.JiveTalk {
         internal static void Save() {
             try {
                 bool resent;
-                PersistUtils.INSTANCE.SetRecord(TYPE_LOG, KEY_DEFAULT_LOG, _logContents.ToString(), out resent);
+                lock (_logContents) PersistUtils.INSTANCE.SetRecord(TYPE_LOG, KEY_DEFAULT_LOG, _logContents.ToString(), out resent);
 
                 string levelAsString = null;
                 switch (Level) {
