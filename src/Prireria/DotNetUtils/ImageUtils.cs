@@ -20,10 +20,13 @@ namespace Prireria.DotNetUtils
         public static Font createFont(string name, float size, FontStyle style)
         {
             LogFont lf = new LogFont();
-            Graphics g = new Control().CreateGraphics();
+            Control c = new Control();
+            Graphics g = c.CreateGraphics();
             // Point size plus 4, converted to pixels: at 96 DPI, size 8 gives (12 * 96 / 72) = 16
             // px.
             lf.Height = (int)((size + 4) * g.DpiY / 72);    // needed for proper scaling on HVGA/QVGA devices
+            g.Dispose();
+            c.Dispose();
             lf.Escapement = 0;
             lf.Orientation = lf.Escapement;
             lf.Width = 0;

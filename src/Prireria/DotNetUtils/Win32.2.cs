@@ -134,7 +134,7 @@ namespace Prireria.DotNetUtils
 		[PreserveSig]
 		uint GetPhysicalDimension([Out] out Size size);
 		[PreserveSig]
-		uint GetImageInfo([Out, MarshalAs(UnmanagedType.LPStruct)] out ImageInfo info);	// Retrieves a structure that describes the bitmap's attributes.
+		uint GetImageInfo([Out] out ImageInfo info);	// Retrieves a structure that describes the bitmap's attributes.
 		[PreserveSig]
 		uint SetImageFlags(uint flags);
 		[PreserveSig]

@@ -308,9 +308,9 @@ namespace Prireria.DotNetUtils
             byte[] deviceIdOutput = new byte[20];
             uint cbDeviceIdOutput = 20;
 
-            GetDeviceUniqueID(appdata, cbApplicationData, 
+            Marshal.ThrowExceptionForHR(GetDeviceUniqueID(appdata, cbApplicationData, 
                               dwDeviceIDMethod, deviceIdOutput, 
-                              out cbDeviceIdOutput); 
+                              out cbDeviceIdOutput)); 
             return deviceIdOutput;
         }
 
@@ -376,13 +376,15 @@ namespace Prireria.DotNetUtils
                         if (microsoftKey != null) {
                             activeSyncKeyName = microsoftKey.OpenSubKey("ActiveSync");
                             if (activeSyncKeyName != null) {
-                                if (activeSyncKeyName.GetValueKind("DeviceManufacturer")
+                                if (activeSyncKeyName.GetValue("DeviceManufacturer") != null &&
+                                        activeSyncKeyName.GetValueKind("DeviceManufacturer")
                                         == RegistryValueKind.String) {
                                     manufacturer = 
                                         (String) activeSyncKeyName.
                                                      GetValue("DeviceManufacturer");
                                 }
-                                if (activeSyncKeyName.GetValueKind("DeviceModel")
+                                if (activeSyncKeyName.GetValue("DeviceModel") != null &&
+                                        activeSyncKeyName.GetValueKind("DeviceModel")
                                         == RegistryValueKind.String) {
                                     model = (String) activeSyncKeyName.
                                                       GetValue("DeviceModel");
@@ -427,7 +429,7 @@ namespace Prireria.DotNetUtils
         public struct PAINTSTRUCT {
             IntPtr  hdc;
             public bool   fErase;
-            public System.Drawing.Rectangle rcPaint;  
+            public GDIPlus.RECT rcPaint;  
             public bool   fRestore;  
             public bool   fIncUpdate;  
             /// <summary>
