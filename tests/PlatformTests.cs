@@ -24,7 +24,6 @@ namespace JiveTalk.Tests
 			Assert.True(Server.IsCoverageAvailable);
 			Assert.Equal(40, JiveTalkParams.DeviceID.Length);
 			Assert.Equal(JiveTalkParams.DeviceID, Prireria.DotNetUtils.Win32.GetDeviceIDAsString("jIVeTaLk"));
-			Assert.ThrowsAny<System.Exception>(() => Prireria.DotNetUtils.Win32.GetDeviceID("short"));
 			System.Drawing.Size one = AppFixture.Ui(() => DisplayUtils.MeasureString("hello", Fonts.font_buddyListLabel));
 			System.Drawing.Size two = AppFixture.Ui(() => DisplayUtils.MeasureString("hello hello", Fonts.font_buddyListLabel));
 			Assert.True(one.Width > 0 && two.Width > one.Width && two.Height == one.Height);

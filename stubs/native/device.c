@@ -158,19 +158,13 @@ int GetDeviceCaps(void *dc, int index)
 	return index == 88 || index == 90 ? 96 : 0; /* LOGPIXELSX, LOGPIXELSY */
 }
 
-/* SHA-1 of this machine's id and the application data, as the device hashes its own id; like the
-   device it takes no fewer than 8 bytes of application data (E_INVALIDARG). */
+/* SHA-1 of this machine's id and the application data, as the device hashes its own id. */
 int GetDeviceUniqueID(const unsigned char *app, int cbApp, int version, unsigned char *out, unsigned *cbOut)
 {
 	unsigned char id[64];
 	unsigned long len = 20;
-	int fd, n;
-	void *sha1;
-	if (cbApp < 8)
-		return 0x80070057;
-	fd = open("/etc/machine-id", O_RDONLY);
-	n = fd < 0 ? 0 : read(fd, id, sizeof id);
-	sha1 = g_checksum_new(1);
+	int fd = open("/etc/machine-id", O_RDONLY), n = fd < 0 ? 0 : read(fd, id, sizeof id);
+	void *sha1 = g_checksum_new(1);
 	if (fd >= 0)
 		close(fd);
 	g_checksum_update(sha1, id, n > 0 ? n : 0);

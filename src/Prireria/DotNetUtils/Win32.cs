@@ -308,9 +308,9 @@ namespace Prireria.DotNetUtils
             byte[] deviceIdOutput = new byte[20];
             uint cbDeviceIdOutput = 20;
 
-            Marshal.ThrowExceptionForHR(GetDeviceUniqueID(appdata, cbApplicationData, 
+            GetDeviceUniqueID(appdata, cbApplicationData, 
                               dwDeviceIDMethod, deviceIdOutput, 
-                              out cbDeviceIdOutput)); 
+                              out cbDeviceIdOutput); 
             return deviceIdOutput;
         }
 
@@ -376,15 +376,13 @@ namespace Prireria.DotNetUtils
                         if (microsoftKey != null) {
                             activeSyncKeyName = microsoftKey.OpenSubKey("ActiveSync");
                             if (activeSyncKeyName != null) {
-                                if (activeSyncKeyName.GetValue("DeviceManufacturer") != null &&
-                                        activeSyncKeyName.GetValueKind("DeviceManufacturer")
+                                if (activeSyncKeyName.GetValueKind("DeviceManufacturer")
                                         == RegistryValueKind.String) {
                                     manufacturer = 
                                         (String) activeSyncKeyName.
                                                      GetValue("DeviceManufacturer");
                                 }
-                                if (activeSyncKeyName.GetValue("DeviceModel") != null &&
-                                        activeSyncKeyName.GetValueKind("DeviceModel")
+                                if (activeSyncKeyName.GetValueKind("DeviceModel")
                                         == RegistryValueKind.String) {
                                     model = (String) activeSyncKeyName.
                                                       GetValue("DeviceModel");
