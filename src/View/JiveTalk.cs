@@ -860,7 +860,7 @@ namespace Prireria.JiveTalk.View
                             if (r == DialogResult.Yes)
                             {
                                 Log.info("upgrade selected");
-                                Prireria.DotNetUtils.ShellExec.ExecuteFile("http://downloads.example/wm6/ppc/beta/JiveTalk.CAB");
+                                Prireria.DotNetUtils.ShellExec.ExecuteFile("https://downloads.example/wm6/ppc/beta/JiveTalk.CAB");
                             }
                             else
                             {
