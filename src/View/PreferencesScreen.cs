@@ -301,8 +301,8 @@ namespace Prireria.JiveTalk.View
         }
 
         /// <summary>
-        /// Parses the typed minutes. Text that is not a number falls back to 10 and the box is
-        /// reset to show it. Zero or a negative number also saves 10, but the box keeps what was
+        /// Parses the typed minutes. Text that is not a number, or too large a number, falls back to
+        /// 10 and the box is reset to show it. Zero or a negative number also saves 10, but the box keeps what was
         /// typed.
         /// </summary>
         private void autosave_MinutesTillIdle(object sender, EventArgs e)
@@ -314,7 +314,7 @@ namespace Prireria.JiveTalk.View
                 if(entered > 0)
                     mins = entered;
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
                 inputMinutesTillIdle.Text = mins.ToString();
             }
