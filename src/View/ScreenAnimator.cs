@@ -37,8 +37,8 @@ namespace Prireria.JiveTalk.View
 		// When there is no consumer, stop the animation
 		public static void ClearAnimation()
 		{
-			// The delegate is cleared before the timer is stopped, so a tick already running finds
-			// null and does nothing.
+			// The delegate is cleared before the timer is stopped, so a tick that has not yet read
+			// it finds null and does nothing.
 			checkAndDoAnimation = null;
 			timer.Change(-1, -1);
 		}
@@ -99,9 +99,10 @@ namespace Prireria.JiveTalk.View
 		// animate_Tick Handles the Tick event of the timer control
 		private static void animate_Tick(System.Object state)
 		{
-			if (checkAndDoAnimation == null) return;
+			InvokeDelegate doAnimation = checkAndDoAnimation;
+			if (doAnimation == null) return;
 			
-			checkAndDoAnimation();
+			doAnimation();
 		}
 	}
 }
