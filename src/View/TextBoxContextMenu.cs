@@ -69,13 +69,13 @@ namespace Prireria.JiveTalk.View {
 			bool hasDataInClipboard = clipboardData != null && clipboardData.GetDataPresent(DataFormats.Text);
 			// Password boxes never allow copy, cut or paste.
 			bool isPlainText = tb.PasswordChar == '\0';
-			_menuItemClear.Enabled = hasSelection;
+			_menuItemClear.Enabled = hasSelection && tb.Enabled && !tb.ReadOnly;
 			// Select All is disabled once the whole text is selected, including when the box is
 			// empty.
 			_menuItemSelectAll.Enabled = tb.SelectionLength < tb.Text.Length;
 			_menuItemPaste.Enabled = hasDataInClipboard && tb.Enabled && !tb.ReadOnly && isPlainText;
 			_menuItemCopy.Enabled = hasSelection && isPlainText;
-			_menuItemCut.Enabled = hasSelection && isPlainText;
+			_menuItemCut.Enabled = hasSelection && tb.Enabled && !tb.ReadOnly && isPlainText;
 		}
 		
 		private void clear_Clicked(Object sender, EventArgs args) {
