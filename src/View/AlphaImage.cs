@@ -14,6 +14,7 @@ namespace Prireria.JiveTalk.View
     public class AlphaImage: IDisposable
     {
         private IImage _wrapped = null;
+        private IntPtr _wrappedUnknown = IntPtr.Zero;
         private int _height = 0;
         private int _width = 0;
         private Dictionary<int, Bitmap> _cacheImage;
@@ -22,7 +23,7 @@ namespace Prireria.JiveTalk.View
             _wrapped = wrapped;
             // Takes an extra COM reference so the wrapped image stays alive for this object's
             // lifetime; Dispose releases it.
-            Marshal.AddRef(Marshal.GetComInterfaceForObject(_wrapped, typeof(IImage)));
+            _wrappedUnknown = Marshal.GetComInterfaceForObject(_wrapped, typeof(IImage));
             ImageInfo info;
             wrapped.GetImageInfo(out info);
             _height = (int)info.Height;
@@ -108,6 +109,7 @@ namespace Prireria.JiveTalk.View
                Graphics g2 = Graphics.FromImage(image);
                g2.Clear(background);
                this.Draw(g2, 0, 0);
+               g2.Dispose();
                _cacheImage[argb] = image;
            }
            g.DrawImage(image, x, y, rect, GraphicsUnit.Pixel);
@@ -125,6 +127,7 @@ namespace Prireria.JiveTalk.View
                Graphics g2 = Graphics.FromImage(image);
                g2.Clear(background);
                this.Draw(g2, 0, 0);
+               g2.Dispose();
                _cacheImage[argb] = image;
            }
            g.DrawImage(image, x, y);
@@ -155,6 +158,8 @@ namespace Prireria.JiveTalk.View
        {
            // Releases every COM reference on the wrapped image, including the one added in the
            // constructor. The image must not be drawn after this call.
+           if (_wrappedUnknown != IntPtr.Zero) Marshal.Release(_wrappedUnknown);
+           _wrappedUnknown = IntPtr.Zero;
            if (Marshal.IsComObject(_wrapped)) Marshal.FinalReleaseComObject(_wrapped);
        }
        #endregion
