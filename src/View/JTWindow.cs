@@ -321,6 +321,8 @@ namespace Prireria.JiveTalk.View
 				{
 					components.Dispose();
 				}
+				if (sipPanel != null)
+					sipPanel.EnabledChanged -= new EventHandler(sipPanel_EnabledChanged);
 			}
 			base.Dispose( disposing );
 		}
