@@ -324,9 +324,8 @@ namespace Prireria.JiveTalk.View
             FormBackgroundPanel fbp = new FormBackgroundPanel();
             fbp.Anchor = (AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
             // The panel is stacked below everything already in the scroll panel. The offset is
-            // scaled again here, so the parameterless overload, which passes an already scaled 10,
-            // ends up scaled twice.
-            fbp.Location = new Point(scaleW(GetScrollWidth), _scrollPanel.ComponentHeight + scaleW(yoffset));
+            // scaled here.
+            fbp.Location = new Point(scaleW(GetScrollWidth), _scrollPanel.ComponentHeight + scaleH(yoffset));
             // The width leaves the scaled scroll width as a margin on both sides. The height of
             // 100 is only provisional until EndBackgroundPanel calls calculateHeight.
             fbp.Size = new Size(Screen.PrimaryScreen.WorkingArea.Width - scaleW(GetScrollWidth) * 2, 100); // cheat until height is set properly
@@ -340,7 +339,7 @@ namespace Prireria.JiveTalk.View
         /// </summary>
         protected void StartBackgroundPanel()
         {
-            StartBackgroundPanel(DisplayUtils.scaleh(10));
+            StartBackgroundPanel(10);
         }
 
         /// <summary>
@@ -697,8 +696,9 @@ namespace Prireria.JiveTalk.View
         /// <returns>the label</returns>
         protected Label CreatePanelValueLabel(string text, FormImage formImage)
         {
-            // The image's Right is already in pixels, yet it is passed through scaleW again.
-            return CreatePanelValueLabel(text, VL_TOP, formImage.Right + VL_IMG_PADDING, VL_RIGHT, true);
+            // The image's Right is in pixels, so it is taken back to the unscaled units that the
+            // overload scales.
+            return CreatePanelValueLabel(text, VL_TOP, (int)(formImage.Right / DisplayUtils.GetScale()) + VL_IMG_PADDING, VL_RIGHT, true);
         }
 
         /// <summary>
@@ -831,7 +831,7 @@ namespace Prireria.JiveTalk.View
         {
             // A top of 0 is ignored because sameHeight is true, so the combo box sits on the
             // image's row.
-            return CreatePanelComboBox(0, img.Right + CB_IMG_PADDING, CB_RIGHT, true);
+            return CreatePanelComboBox(0, (int)(img.Right / DisplayUtils.GetScale()) + CB_IMG_PADDING, CB_RIGHT, true);
         }
 
         /// <summary>
