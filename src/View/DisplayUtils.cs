@@ -219,7 +219,7 @@ namespace Prireria.JiveTalk.View
 		{
 			int displayableLength = GetCharsForWidth(text, width);
 			if (displayableLength == text.Length) return text;
-			return text.Substring(0, displayableLength - 3) + "...";
+			return text.Substring(0, Math.Max(0, displayableLength - 3)) + "...";
 		}
 		
 		public static Size MeasureStringEllipsis(String text, Font font, int width)
@@ -245,7 +245,7 @@ namespace Prireria.JiveTalk.View
 				width += StringWidth(""+text[chars], font, g);
 				chars ++;
 			}
-			while (width > availableWidth) {
+			while (width > availableWidth && chars > 0) {
 				chars --;
 				width -= StringWidth(""+text[chars], font, g);
 			}
@@ -293,8 +293,8 @@ namespace Prireria.JiveTalk.View
 			string message = "";
 			if (msg != null)
 				message += msg;
-			if (message.Length > 0 && ex != null)
-				message += "\n\n" + ex.GetType() + ": " + ex.Message;
+			if (ex != null)
+				message += (message.Length > 0 ? "\n\n" : "") + ex.GetType() + ": " + ex.Message;
 			
 			MessageBox.Show(
 				message,
