@@ -368,7 +368,7 @@ namespace Prireria.JiveTalk.View
 
             invalidateBuffer();
 
-            if (selectedIndex == -1)
+            if (selectedIndex == -1 && model.Size > 0)
                 SetSelectedIndex(0);
         }
 
@@ -928,7 +928,7 @@ namespace Prireria.JiveTalk.View
                     {
                         SetSelectedIndex(selectedIndex + 1);
                     }
-                    else if (selectedIndex == model.Size - 1 && selectedIndex != 0)
+                    else if (selectedIndex == model.Size - 1 && selectedIndex > 0)
                     {
                         SetSelectedIndex(0);
                     }
@@ -1004,9 +1004,9 @@ namespace Prireria.JiveTalk.View
         /// Frees the offscreen and mask bitmaps together with their Graphics, after the base
         /// control.
         /// </summary>
-        void IDisposable.Dispose()
+        protected override void Dispose(bool disposing)
         {
-            base.Dispose();
+            base.Dispose(disposing);
             if (offscreen_buffer != null)
             {
                 offscreen_buffer.Dispose();
@@ -1025,7 +1025,7 @@ namespace Prireria.JiveTalk.View
             if (row_mouse_down_mask_img != null)
             {
                 row_mouse_down_mask_img.Dispose();
-                row_mouse_down_mask = null;
+                row_mouse_down_mask_img = null;
             }
         }
 
