@@ -175,8 +175,8 @@ namespace Prireria.JiveTalk.View {
             contact.Name = this.EnteredNickname;
 
             // A blank group falls back to the service's default group. A non-blank group is sent
-            // as the untrimmed text box value.
-            string group = this.EnteredGroup == "" ? (contact.Account.Service == "yahoo" ? "Friends" : "Buddies") : this.buddyGroup.Text;
+            // trimmed.
+            string group = this.EnteredGroup == "" ? (contact.Account.Service == "yahoo" ? "Friends" : "Buddies") : this.EnteredGroup;
 
             try {
                 JiveTalkParams.Server.addContact(contact, group);

@@ -555,7 +555,7 @@ namespace Prireria.JiveTalk.View
                 if (_flickableControl != null)
                 {
                     doInvokeMove((int) v);
-                    _lastSlideTs = currentTick;
+                    if (v != 0) _lastSlideTs = currentTick;
                     queueSlide();
                 }
             }

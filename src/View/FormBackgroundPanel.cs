@@ -15,7 +15,7 @@ namespace Prireria.JiveTalk.View
 		{
 			// Draws a 1-pixel border, then each quarter of the corner image at its matching corner
 			// of the panel.
-			e.Graphics.DrawRectangle(new Pen(Color.DimGray), 0, 0, Width-1, Height-1);
+			using (Pen pen = new Pen(Color.DimGray)) e.Graphics.DrawRectangle(pen, 0, 0, Width-1, Height-1);
 			
 			AlphaImage formCorner = ImageSet.GetAlphaImage("formCorner10");
 			Rectangle sourceRect = new Rectangle(0, 0, formCorner.Width / 2, formCorner.Height / 2);

@@ -12,7 +12,7 @@ namespace Prireria.JiveTalk.View
 	{
 		protected override void OnPaint(PaintEventArgs e)
 		{
-			e.Graphics.DrawRectangle(new Pen(Color.DimGray), 0, 0, Width, 1);
+			using (Pen pen = new Pen(Color.DimGray)) e.Graphics.DrawRectangle(pen, 0, 0, Width, 1);
 		}
 	}
 

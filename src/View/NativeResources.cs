@@ -116,9 +116,6 @@ namespace Prireria.JiveTalk.View
             return scrapGraphicsPtr;
         }
 
-        /// <summary>
-        /// hBrushes is not released here.
-        /// </summary>
         void IDisposable.Dispose() {
             foreach (Brush value in brushes.Values) {
                 value.Dispose();
@@ -131,6 +128,12 @@ namespace Prireria.JiveTalk.View
             }
 
             fonts.Clear();
+
+            foreach (IntPtr value in hBrushes.Values) {
+                Prireria.DotNetUtils.GDIPlus.DeleteObject(value);
+            }
+
+            hBrushes.Clear();
 
             foreach (Pen value in pens.Values) {
                 value.Dispose();
