@@ -59,6 +59,20 @@ namespace JiveTalk.Tests
 		}
 
 		[Fact]
+		public void ListPlacedBeforeItHasRowsSelectsNoRow()
+		{
+			Assert.Equal(-1, AppFixture.Ui(() =>
+			{
+				BuddyList list = new BuddyList(List);
+				using (Panel parent = new Panel())
+				{
+					parent.Controls.Add(list.View);
+					return list.View.SelectedIndex;
+				}
+			}));
+		}
+
+		[Fact]
 		public void AddBuddyAsksForAHandleAndTheBuddyArrivesInItsGroup()
 		{
 			Account[] p = LogIn("aim:badda", "aim:baddb");
@@ -80,6 +94,8 @@ namespace JiveTalk.Tests
 			Click(add, "Add");
 			AppFixture.WaitFor(() => GroupOf(p[0], "baddb") == "Pals");
 			Assert.Null(Screen<AddBuddyScreen>());
+			// On a denser screen the account box still starts one padding right of its service image.
+			Assert.Equal(6, Gap<ComboBox>(() => new AddBuddyScreen(p[0])));
 			LogOut(p);
 		}
 
@@ -128,6 +144,8 @@ namespace JiveTalk.Tests
 			BuddyInfoScreen info = Open<BuddyInfoScreen>(List, "Buddy Info");
 			Assert.Equal(new[] { "binfob", "binfoa", "- none -", "Pals", "Away - out" },
 				AppFixture.Ui(() => All(info).OfType<Label>().Select(l => l.Text).Where(t => !t.EndsWith(":")).ToArray()));
+			// On a denser screen the account name still starts one padding right of its service image.
+			Assert.Equal(6, Gap<Label>(() => new BuddyInfoScreen(new Contact(p[0], "binfob"))));
 			Click(info, "Remove Buddy");
 			AppFixture.WaitFor(() => Shown(p[0], "binfob") == null);
 			Assert.Null(Screen<BuddyInfoScreen>());
@@ -313,6 +331,29 @@ namespace JiveTalk.Tests
 			walk = c => { foreach (Control x in c.Controls) { all.Add(x); walk(x); } };
 			walk(s.UIComponent);
 			return all;
+		}
+
+		/// <summary>Builds the screen at 192 dpi and returns the gap from the service image to the
+		/// control of that type on its row.</summary>
+		static int Gap<T>(Func<IScreen> make) where T : Control
+		{
+			return AppFixture.Ui(() =>
+			{
+				int dpi = DisplayUtils._dpi;
+				DisplayUtils._dpi = 192;
+				try
+				{
+					IScreen s = make();
+					FormImage image = All(s).OfType<FormImage>().Single();
+					int gap = All(s).OfType<T>().Single(c => c.Top == image.Top).Left - image.Right;
+					s.UIComponent.Dispose();
+					return gap;
+				}
+				finally
+				{
+					DisplayUtils._dpi = dpi;
+				}
+			});
 		}
 
 		static TextBox[] Boxes(IScreen s)

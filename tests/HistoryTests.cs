@@ -73,6 +73,15 @@ namespace JiveTalk.Tests
 			AppFixture.WaitFor(() => Log.Level == LogLevel.DEBUG && Menu(screen).Where(m => m.Checked).Select(m => m.Text).SingleOrDefault() == "Debug");
 			Click(screen, "Dump Info");
 			AppFixture.WaitFor(() => AppFixture.Ui(() => screen.Controls[0].Text).Contains("[DUMPINFO] bootUrl: " + JiveTalkParams.Server.BootstrapUrl));
+			// The log text is read-only: its menu copies a selection but neither cuts nor clears it.
+			TextBox log = AppFixture.Ui(() => (TextBox)screen.Controls[0]);
+			AppFixture.Ui(() =>
+			{
+				log.Select(0, 5);
+				typeof(ContextMenu).GetField("src_control", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(log.ContextMenu, log);
+				typeof(ContextMenu).GetMethod("OnPopup", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(log.ContextMenu, new object[] { EventArgs.Empty });
+			});
+			Assert.Equal(new[] { "Copy", "Select All" }, AppFixture.Ui(() => log.ContextMenu.MenuItems.Cast<MenuItem>().Where(m => m.Enabled && m.Text != "-").Select(m => m.Text).ToArray()));
 			Click(screen, "Move To End");
 			Assert.Equal(AppFixture.Ui(() => screen.Controls[0].Text.Length), AppFixture.Ui(() => ((TextBox)screen.Controls[0]).SelectionStart));
 			Click(screen, "Clear");
@@ -81,8 +90,12 @@ namespace JiveTalk.Tests
 			// Once closed, the screen no longer follows the level.
 			int changes = 0;
 			screen.MenuChanged += (s, e) => changes++;
+			JTWindow window = AppFixture.Ui(() => JTWindowManager.GetWindow(screen));
 			Click(screen, "Close");
 			AppFixture.WaitFor(() => AppFixture.Ui(() => JTWindowManager.GetWindow(screen)) == null);
+			// Nor is its closed window still held by the keyboard panel.
+			object sip = typeof(JTWindow).GetField("sipPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+			Assert.Null(sip.GetType().GetField("EnabledChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sip));
 			AppFixture.Ui(() => Log.Level = LogLevel.INFO);
 			AppFixture.Ui(() => { });
 			Assert.Equal(0, changes);
@@ -111,7 +124,7 @@ namespace JiveTalk.Tests
 			AppFixture.Ui(() => box.CheckState = sort ? CheckState.Checked : CheckState.Unchecked);
 
 			TextBox minutes = AppFixture.Ui(() => All(prefs).OfType<TextBox>().First());
-			foreach (string typed in new[] { "7", "abc", "0" })
+			foreach (string typed in new[] { "7", "abc", "99999999999", "0" })
 			{
 				AppFixture.Ui(() =>
 				{

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Prireria.DotNetUtils;
 using Prireria.JiveTalk;
@@ -27,6 +28,14 @@ namespace JiveTalk.Tests
 			System.Drawing.Size one = AppFixture.Ui(() => DisplayUtils.MeasureString("hello", Fonts.font_buddyListLabel));
 			System.Drawing.Size two = AppFixture.Ui(() => DisplayUtils.MeasureString("hello hello", Fonts.font_buddyListLabel));
 			Assert.True(one.Width > 0 && two.Width > one.Width && two.Height == one.Height);
+			// Too narrow for a letter, text shortens to the ellipsis alone.
+			Assert.Equal("...", AppFixture.Ui(() => DisplayUtils.GetElipsisText("hello", 1)));
+			Assert.Equal("...", AppFixture.Ui(() =>
+			{
+				using (System.Drawing.Bitmap b = new System.Drawing.Bitmap(1, 1))
+				using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(b))
+					return DisplayUtils.GetViewableString(2, Fonts.font_buddyListLabel, "hello", g);
+			}));
 		}
 
 		[Fact]
@@ -65,6 +74,10 @@ namespace JiveTalk.Tests
 			byte[] png = File.ReadAllBytes(Path.Combine(AppFixture.Dir, "../../../../src/img/barbkg.png"));
 			Assert.Equal(40, ImageUtils.ToAlphaImage(png).Height);
 			Assert.Null(ImageUtils.ToAlphaImage(png.Take(29).ToArray()));
+			// Disposed, an image holds no reference left on the image it wraps.
+			IImage wrapped = ImageUtils.LoadImageFromBytes(png);
+			new AlphaImage(wrapped).Dispose();
+			Assert.Equal(0, Marshal.Release(Marshal.GetComInterfaceForObject(wrapped, typeof(IImage))));
 		}
 
 		[Fact]
