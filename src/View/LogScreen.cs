@@ -173,6 +173,7 @@ namespace Prireria.JiveTalk.View
                     string newText;
                     // Keeps only the newest MaxLength characters, e.g. a 40000-character log shows
                     // its last 32567.
+                    lock (logContent)
                     if (logContent.Length > txtBoxLogContent.MaxLength)
                     {
                         newText = logContent.ToString(logContent.Length - txtBoxLogContent.MaxLength, txtBoxLogContent.MaxLength);
