@@ -141,8 +141,8 @@ namespace Prireria.JiveTalk.Network
         }
 
         /// <summary>
-        /// The connected span is added to the total, but the start tick is moved to now rather than
-        /// cleared, so the state stays connected and TotalConnectedTicks keeps growing.
+        /// The connected span is added to the total and the start tick is cleared, so the state is
+        /// disconnected and the next LogConnected starts a new span.
         /// </summary>
         public static void LogDisconnected()
         {
@@ -157,7 +157,7 @@ namespace Prireria.JiveTalk.Network
                 // TickCount wraps after about 24.9 days; int subtraction still gives the right
                 // span across one wrap, e.g. int.MinValue+10 minus int.MaxValue-5 is 16.
                 _totalConnectedTicks += (now - _lastConnectedTick);
-                _lastConnectedTick = now;
+                _lastConnectedTick = 0;
             }
         }
 
