@@ -139,7 +139,7 @@ namespace Prireria.JiveTalk.Network {
       bool available = false;
       try {
         int endTicks = Environment.TickCount + timeout;
-        while (Environment.TickCount < endTicks) {
+        while (endTicks - Environment.TickCount > 0) {
           // NOTE: 5000 is just a retry interval, not really a wait
           selectR = socket.Poll(5000, SelectMode.SelectRead);
           if (selectR) {
@@ -247,17 +247,24 @@ namespace Prireria.JiveTalk.Network {
       private static void socket_AsyncCallback(IAsyncResult result) {
         AsyncReceiver ar = (AsyncReceiver) result.AsyncState;
         Socket s = ar.socket;
-        int r = s.EndReceive(result);
-        if (r == 0) {
-          ar.error = new System.IO.IOException("closed");
-          ar.notifier.Set();
-          return;
-        }
+        try {
+          int r = s.EndReceive(result);
+          // a zero-byte read of an empty buffer is complete, not a closed connection
+          if (r == 0 && ar.buffer.Length > 0) {
+            ar.error = new System.IO.IOException("closed");
+            ar.notifier.Set();
+            return;
+          }
 
-        ar.read += r;
-        if (ar.read < ar.buffer.Length) {
-          ar.beginReceive();
-        } else {
+          ar.read += r;
+          if (ar.read < ar.buffer.Length) {
+            ar.beginReceive();
+          } else {
+            ar.notifier.Set();
+          }
+        } catch (Exception e) {
+          // a socket error is handed to the waiting reader
+          ar.error = e;
           ar.notifier.Set();
         }
       }
@@ -301,16 +308,22 @@ namespace Prireria.JiveTalk.Network {
       private static void socket_AsyncCallback(IAsyncResult result) {
         AsyncSender ar = (AsyncSender) result.AsyncState;
         Socket s = ar.socket;
-        int r = s.EndSend(result);
-        if (r == 0) {
-          ar.error = new System.IO.IOException("closed");
-          ar.notifier.Set();
-          return;
-        }
-        ar.sent += r;
-        if (ar.sent < ar.buffer.Length) {
-          ar.beginSend();
-        } else {
+        try {
+          int r = s.EndSend(result);
+          if (r == 0) {
+            ar.error = new System.IO.IOException("closed");
+            ar.notifier.Set();
+            return;
+          }
+          ar.sent += r;
+          if (ar.sent < ar.buffer.Length) {
+            ar.beginSend();
+          } else {
+            ar.notifier.Set();
+          }
+        } catch (Exception e) {
+          // a socket error is handed to the waiting writer
+          ar.error = e;
           ar.notifier.Set();
         }
       }
