@@ -89,7 +89,6 @@ namespace JiveTalk.Tests
 					while (true)
 					{
 						Packet p = Packet.readPacketBlocking(peer);
-						Thread.Sleep(100); // the client registers for the reply after writing the call
 						if (p.RawXml.Contains("call=ping"))
 							Packet.writePacket(peer, p.ID, new Dictionary<string, string> { { "code", "200" } }, new Dictionary<string, string>(), "reply");
 					}
@@ -106,6 +105,62 @@ namespace JiveTalk.Tests
 				conn.stop();
 				listener.Stop();
 			}
+		}
+
+		[Fact]
+		public void SocketCallGetsAReplySentWhileItsRequestIsStillBeingWritten()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Server.ReceiveBufferSize = 4096;
+			listener.Start();
+			SocketConnection conn = new SocketConnection(JiveTalkParams.Server, (IPEndPoint)listener.LocalEndpoint, "token", 0);
+			((Socket)typeof(SocketConnection).GetField("_socket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(conn)).SendBufferSize = 4096;
+			Socket peer = listener.AcceptSocket();
+			new Thread(() =>
+			{
+				try
+				{
+					Packet.readPacketBlocking(peer); // the listen
+					byte[] start = Packet.readBlocking(peer, 4);
+					string header = System.Text.Encoding.UTF8.GetString(Packet.readBlocking(peer, (start[2] << 8) | start[3]));
+					// answers from the header, while the long body still fills the socket
+					Packet.writePacket(peer, int.Parse(header.Split('=')[1]), new Dictionary<string, string> { { "code", "200" } }, new Dictionary<string, string>(), "reply");
+					Thread.Sleep(300);
+					byte[] length = Packet.readBlocking(peer, 4);
+					Packet.readBlocking(peer, IPAddress.NetworkToHostOrder(System.BitConverter.ToInt32(length, 0)));
+				}
+				catch (IOException) { }
+			}) { IsBackground = true }.Start();
+			try
+			{
+				Dictionary<string, string> parameters = new Dictionary<string, string> { { "body", new string('a', 1000000) } };
+				Assert.Equal(200, conn.call("ping", parameters).ResponseCode);
+			}
+			finally
+			{
+				conn.stop();
+				listener.Stop();
+			}
+		}
+
+		[Fact]
+		public void NonBlockingReadAndWriteFailWhenThePeerResets()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			System.Func<Socket> reset = () =>
+			{
+				Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				client.Connect(listener.LocalEndpoint);
+				Socket peer = listener.AcceptSocket();
+				client.Blocking = false;
+				peer.LingerState = new LingerOption(true, 0);
+				peer.Close();
+				return client;
+			};
+			Assert.ThrowsAny<SocketException>(() => Packet.readBlocking(reset(), 4));
+			Assert.ThrowsAny<SocketException>(() => Packet.writeBlocking(reset(), new byte[4]));
+			listener.Stop();
 		}
 	}
 }

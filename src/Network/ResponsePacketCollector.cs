@@ -42,10 +42,11 @@ namespace Prireria.JiveTalk.Network
                 {
                     Monitor.Wait(this, timeout);
                 }
-                // A consumed collector is removed by the listening loop that consumed it.
-                if (_packet == null)
-                    _conn.removePacketCollector(this);
             }
+            // A consumed collector is removed by the listening loop that consumed it. The removal
+            // is made outside this lock, as the loop holds the list's lock while it offers packets.
+            if (_packet == null)
+                _conn.removePacketCollector(this);
             return _packet;
         }
     }

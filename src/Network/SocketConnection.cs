@@ -68,10 +68,10 @@ namespace Prireria.JiveTalk.Network
         }
 
         /// <summary>
-        /// Request ids increase per connection and are shared by calls and the listen callback. The
-        /// ++ on this volatile field is not atomic across threads.
+        /// Request ids increase per connection and are shared by calls and the listen callback. They
+        /// are taken with Interlocked, so threads never get the same id.
         /// </summary>
-        private volatile int _nextReqId = 1;
+        private int _nextReqId = 1;
 
         public SocketConnection(Server server, IPEndPoint url, string token, int startStanzaId) 
         {
@@ -292,19 +292,23 @@ namespace Prireria.JiveTalk.Network
                         int i = 0;
                         // Collectors are checked in order, and the first one that accepts the
                         // packet is removed. A collector may also remove itself while being
-                        // offered the packet, through its timeout Run.
-                        while (i < _packetCollectors.Count)
+                        // offered the packet, through its timeout Run. The list is locked, as
+                        // callers and timers add and remove collectors from other threads.
+                        lock (_packetCollectors)
                         {
-                            IPacketCollector collector = _packetCollectors[i];
-                            if (collector.consumePacket(packet))
+                            while (i < _packetCollectors.Count)
                             {
-                                consumed = true;
-                                _packetCollectors.RemoveAt(i);
-                                if (Log.IsDebugEnabled) Log.debug("packet consumed, reqid=" + packet.ID);
-                                break;
-                            }
+                                IPacketCollector collector = _packetCollectors[i];
+                                if (collector.consumePacket(packet))
+                                {
+                                    consumed = true;
+                                    _packetCollectors.RemoveAt(i);
+                                    if (Log.IsDebugEnabled) Log.debug("packet consumed, reqid=" + packet.ID);
+                                    break;
+                                }
 
-                            i++;
+                                i++;
+                            }
                         }
 
                         _server.ClearIOErrors();
@@ -474,27 +478,34 @@ namespace Prireria.JiveTalk.Network
             // verify socket
             checkConnection();
 
+            // The reply's collector is registered before the request is written, so a reply that
+            // comes at once is not dropped as unconsumed.
+            int reqId = Interlocked.Increment(ref _nextReqId) - 1;
+            IPacketCollector collector = null;
+            if (onPacketCallback == null) collector = new ResponsePacketCollector(reqId, this);
+            else if (onPacketCallback.TimeoutMilliseconds > 0) collector = new TimeoutEnabledPacketCollector(reqId, onPacketCallback, 60000, this);
+
             try
             {
-                // Any write failure increments the I/O error count and closes the socket before
-                // rethrowing, so the next call or the listener reconnects.
-                int reqId = Packet.writePacket(_socket, _nextReqId++, null, parameters, callName);
+                // Any write failure drops the collector, increments the I/O error count and closes
+                // the socket before rethrowing, so the next call or the listener reconnects.
+                Packet.writePacket(_socket, reqId, null, parameters, callName);
 
                 if (onPacketCallback == null)
                 {
                     // synchronous, block until response is read
-                    return waitForPacket(reqId, 60000);
+                    return waitForPacket((ResponsePacketCollector)collector, 60000);
                 }
                 else
                 {
                     // async
-                    if (onPacketCallback.TimeoutMilliseconds > 0) new TimeoutEnabledPacketCollector(reqId, onPacketCallback, 60000, this);
                     return null;
                 }
             }
             catch (IOException ex)
             {
                 Log.error("IOException while writing out a packet", ex);
+                removePacketCollector(collector);
                 _server.IncrementIOErrors();
                 close();
                 throw ex;
@@ -502,6 +513,7 @@ namespace Prireria.JiveTalk.Network
             catch (SocketException ex)
             {
                 Log.error("SocketException while writing out a packet", ex);
+                removePacketCollector(collector);
                 _server.IncrementIOErrors();
                 close();
                 throw ex;
@@ -509,6 +521,7 @@ namespace Prireria.JiveTalk.Network
             catch (ObjectDisposedException ex)
             {
                 Log.error("DisposedException while writing out a packet", ex);
+                removePacketCollector(collector);
                 _server.IncrementIOErrors();
                 close();
                 throw ex;
@@ -516,6 +529,7 @@ namespace Prireria.JiveTalk.Network
             catch (ConnectionException ex)
             {
                 Log.error("ConnectionException while writing out a packet", ex);
+                removePacketCollector(collector);
                 _server.IncrementIOErrors();
                 close();
                 throw ex;
@@ -526,10 +540,8 @@ namespace Prireria.JiveTalk.Network
         /// A null result after the timeout is turned into a ConnectionException. A received packet
         /// is validated before it is returned.
         /// </summary>
-        private Packet waitForPacket(int reqId, int timeout)
+        private Packet waitForPacket(ResponsePacketCollector collector, int timeout)
         {
-            ResponsePacketCollector collector = new ResponsePacketCollector(reqId, this);
-
             // wait for synchronous stanza
             Packet packet = collector.waitForPacket(timeout);
             if (packet == null)
@@ -549,17 +561,17 @@ namespace Prireria.JiveTalk.Network
 
         internal void addPacketCollector(IPacketCollector c)
         {
-            _packetCollectors.Add(c);
+            lock (_packetCollectors) _packetCollectors.Add(c);
         }
 
         internal bool Contains(IPacketCollector c)
         {
-            return _packetCollectors.Contains(c);
+            lock (_packetCollectors) return _packetCollectors.Contains(c);
         }
 
         internal void removePacketCollector(IPacketCollector c)
         {
-            _packetCollectors.Remove(c);
+            lock (_packetCollectors) _packetCollectors.Remove(c);
         }
 
         /// <summary>
@@ -597,7 +609,7 @@ namespace Prireria.JiveTalk.Network
             parameters["call"] = "listen";
 
             if (Log.IsDebugEnabled) Log.debug("calling callback");
-            _pendingCallbackPacketId = Packet.writePacket(_socket, _nextReqId++, null, parameters, "listen");
+            _pendingCallbackPacketId = Packet.writePacket(_socket, Interlocked.Increment(ref _nextReqId) - 1, null, parameters, "listen");
 
             if (Log.IsDebugEnabled) Log.debug("send callback, hold=" + _holdContactUpdatesSent);
         }
