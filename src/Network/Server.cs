@@ -175,7 +175,7 @@ namespace Prireria.JiveTalk.Network
             _shutdown = true;
             // Pending requests are dropped. Setting the event wakes the loop so it sees _shutdown
             // without waiting out the 10 seconds.
-            _queue.Clear();
+            lock (_queue) _queue.Clear();
             _queueNotifier.Set();
 
             closeConnection();
@@ -191,7 +191,7 @@ namespace Prireria.JiveTalk.Network
         /// </summary>
         public void queueExeucution(InvokeDelegate method)
         {
-            _queue.Enqueue(method);
+            lock (_queue) _queue.Enqueue(method);
             _queueNotifier.Set();
         }
 
@@ -339,9 +339,10 @@ namespace Prireria.JiveTalk.Network
                     _queueNotifier.WaitOne(10000, false);
                 }
 
-                if (_queue.Count > 0)
+                lock (_queue)
                 {
-                    exec = _queue.Dequeue();
+                    if (_queue.Count > 0)
+                        exec = _queue.Dequeue();
                 }
 
                 if (exec != null)
