@@ -20,8 +20,8 @@ namespace Prireria.JiveTalk.Network
             _reqId = reqid;
             _onPacket = onPacket;
             // The deadline comes from the handler's own timeout, while the timer uses the timeout
-            // argument. The two can differ. TickCount wraps after about 24.9 days, which can make
-            // this comparison misfire.
+            // argument. The two can differ. TickCount wraps after about 24.9 days, so the deadline
+            // is compared by difference.
             _timeoutAt = Environment.TickCount + onPacket.TimeoutMilliseconds;
             _conn = conn;
             // The collector registers itself before the timer starts, so a fast reply can be
@@ -83,7 +83,7 @@ namespace Prireria.JiveTalk.Network
                 disposeTimer();
                 return true;
             } else {
-                if (Environment.TickCount > _timeoutAt) {
+                if (Environment.TickCount - _timeoutAt > 0) {
                     // timed out
                     Run(null);
                 }
