@@ -214,14 +214,12 @@ namespace Prireria.JiveTalk {
 		private String readPacket() {
 			try {
 
-				byte[] magicBytes = new byte[2];
-				socketStream.Read(magicBytes, 0, 2);
+				byte[] magicBytes = this.readBytes(2);
 				string magic = encoding.GetString(magicBytes, 0, 2);
 				if(!magic.Equals("JT")) 
 					throw new ConnectionException("Invalid Header");
 
-				byte[] headerLengthBytes = new byte[2];
-				socketStream.Read(headerLengthBytes, 0, 2);
+				byte[] headerLengthBytes = this.readBytes(2);
 				short headerLength = (short) IPAddress.NetworkToHostOrder(BitConverter.ToInt16(headerLengthBytes, 0));
 
 #if DEBUG
@@ -233,8 +231,7 @@ namespace Prireria.JiveTalk {
 				Debug.WriteLine("header: " + header);
 #endif
 				
-				byte[] bodyLengthBytes = new byte[4];
-				socketStream.Read(bodyLengthBytes, 0, 4);
+				byte[] bodyLengthBytes = this.readBytes(4);
 				int bodyLength = (int) IPAddress.NetworkToHostOrder(BitConverter.ToInt32(bodyLengthBytes, 0));
 
 #if DEBUG
@@ -247,7 +244,7 @@ namespace Prireria.JiveTalk {
 				Debug.WriteLine("body: " + body);
 #endif
 				return body;
-			} catch (SocketException ex) {
+			} catch (IOException ex) {
 #if DEBUG
 				Debug.WriteLine("read failed");
 				Debug.WriteLine(ex.StackTrace);
@@ -305,7 +302,7 @@ namespace Prireria.JiveTalk {
 
 				socketStream.Flush();
 				
-			} catch (SocketException ex) {
+			} catch (IOException ex) {
 #if DEBUG
 				Debug.WriteLine("Unable to write packet");
 				Debug.WriteLine(ex.StackTrace);
