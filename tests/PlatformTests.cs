@@ -144,6 +144,28 @@ namespace JiveTalk.Tests
 		}
 
 		[Fact]
+		public void ConnectionPingReadsAReplyInPiecesAndDisconnectsOnAReset()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			Connection conn = new Connection();
+			System.Reflection.BindingFlags own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+			typeof(Connection).GetField("serverAddress", own).SetValue(conn, IPAddress.Loopback);
+			typeof(Connection).GetField("serverPort", own).SetValue(conn, ((IPEndPoint)listener.LocalEndpoint).Port);
+			conn.connect();
+			Socket peer = listener.AcceptSocket();
+			listener.Stop();
+			System.Action readRequest = () => Packet.readBlocking(peer, IPAddress.NetworkToHostOrder(System.BitConverter.ToInt32(Packet.readBlocking(peer, 8), 4)));
+			peer.Send(new byte[] { (byte)'J' });
+			new Thread(() => { Thread.Sleep(300); peer.Send(new byte[] { (byte)'T', 0, 0, 0, 0, 0, 0 }); }) { IsBackground = true }.Start();
+			conn.ping();
+			readRequest();
+			new Thread(() => { readRequest(); peer.LingerState = new LingerOption(true, 0); peer.Close(); }) { IsBackground = true }.Start();
+			Assert.Throws<ConnectionException>(() => conn.ping());
+			Assert.False(conn.isConnected());
+		}
+
+		[Fact]
 		public void NonBlockingReadAndWriteFailWhenThePeerResets()
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
