@@ -102,7 +102,6 @@ namespace JiveTalk.Tests
 					while (true)
 					{
 						Packet p = Packet.readPacketBlocking(peer);
-						Thread.Sleep(100); // the client registers for the reply after writing the call
 						if (p.RawXml.Contains("call=ping"))
 							Packet.writePacket(peer, p.ID, new Dictionary<string, string> { { "code", "200" } }, new Dictionary<string, string>(), "reply");
 					}
@@ -119,6 +118,84 @@ namespace JiveTalk.Tests
 				conn.stop();
 				listener.Stop();
 			}
+		}
+
+		[Fact]
+		public void SocketCallGetsAReplySentWhileItsRequestIsStillBeingWritten()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Server.ReceiveBufferSize = 4096;
+			listener.Start();
+			SocketConnection conn = new SocketConnection(JiveTalkParams.Server, (IPEndPoint)listener.LocalEndpoint, "token", 0);
+			((Socket)typeof(SocketConnection).GetField("_socket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(conn)).SendBufferSize = 4096;
+			Socket peer = listener.AcceptSocket();
+			new Thread(() =>
+			{
+				try
+				{
+					Packet.readPacketBlocking(peer); // the listen
+					byte[] start = Packet.readBlocking(peer, 4);
+					string header = System.Text.Encoding.UTF8.GetString(Packet.readBlocking(peer, (start[2] << 8) | start[3]));
+					// answers from the header, while the long body still fills the socket
+					Packet.writePacket(peer, int.Parse(header.Split('=')[1]), new Dictionary<string, string> { { "code", "200" } }, new Dictionary<string, string>(), "reply");
+					Thread.Sleep(300);
+					byte[] length = Packet.readBlocking(peer, 4);
+					Packet.readBlocking(peer, IPAddress.NetworkToHostOrder(System.BitConverter.ToInt32(length, 0)));
+				}
+				catch (IOException) { }
+			}) { IsBackground = true }.Start();
+			try
+			{
+				Dictionary<string, string> parameters = new Dictionary<string, string> { { "body", new string('a', 1000000) } };
+				Assert.Equal(200, conn.call("ping", parameters).ResponseCode);
+			}
+			finally
+			{
+				conn.stop();
+				listener.Stop();
+			}
+		}
+
+		[Fact]
+		public void ConnectionPingReadsAReplyInPiecesAndDisconnectsOnAReset()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			Connection conn = new Connection();
+			System.Reflection.BindingFlags own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+			typeof(Connection).GetField("serverAddress", own).SetValue(conn, IPAddress.Loopback);
+			typeof(Connection).GetField("serverPort", own).SetValue(conn, ((IPEndPoint)listener.LocalEndpoint).Port);
+			conn.connect();
+			Socket peer = listener.AcceptSocket();
+			listener.Stop();
+			System.Action readRequest = () => Packet.readBlocking(peer, IPAddress.NetworkToHostOrder(System.BitConverter.ToInt32(Packet.readBlocking(peer, 8), 4)));
+			peer.Send(new byte[] { (byte)'J' });
+			new Thread(() => { Thread.Sleep(300); peer.Send(new byte[] { (byte)'T', 0, 0, 0, 0, 0, 0 }); }) { IsBackground = true }.Start();
+			conn.ping();
+			readRequest();
+			new Thread(() => { readRequest(); peer.LingerState = new LingerOption(true, 0); peer.Close(); }) { IsBackground = true }.Start();
+			Assert.Throws<ConnectionException>(() => conn.ping());
+			Assert.False(conn.isConnected());
+		}
+
+		[Fact]
+		public void NonBlockingReadAndWriteFailWhenThePeerResets()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			System.Func<Socket> reset = () =>
+			{
+				Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				client.Connect(listener.LocalEndpoint);
+				Socket peer = listener.AcceptSocket();
+				client.Blocking = false;
+				peer.LingerState = new LingerOption(true, 0);
+				peer.Close();
+				return client;
+			};
+			Assert.ThrowsAny<SocketException>(() => Packet.readBlocking(reset(), 4));
+			Assert.ThrowsAny<SocketException>(() => Packet.writeBlocking(reset(), new byte[4]));
+			listener.Stop();
 		}
 	}
 }

@@ -27,5 +27,16 @@ namespace JiveTalk.Tests
 		{
 			Assert.Equal("ab&#123;&lt;", TextUtil.EscapeForXML("ab&#123;<"));
 		}
+
+		[Fact]
+		public void ConnectedTimeStopsAtDisconnect()
+		{
+			Prireria.JiveTalk.Network.DataCounter.LogConnected();
+			Prireria.JiveTalk.Network.DataCounter.LogDisconnected();
+			int total = Prireria.JiveTalk.Network.DataCounter.TotalConnectedTicks;
+			int start = System.Environment.TickCount;
+			JiveTalk.Tests.AppFixture.WaitFor(() => System.Environment.TickCount - start > 300);
+			Assert.Equal(total, Prireria.JiveTalk.Network.DataCounter.TotalConnectedTicks);
+		}
 	}
 }
