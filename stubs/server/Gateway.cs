@@ -201,9 +201,7 @@ namespace Prireria.JiveTalk.Stubs
 					return;
 				}
 			}
-			// The client registers its reply collector only after writing the request. The events
-			// a call makes follow its reply.
-			Thread.Sleep(100);
+			// The events a call makes follow its reply.
 			lock (L)
 			{
 				Console.WriteLine(call + " " + Get(p, "account"));
