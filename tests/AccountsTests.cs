@@ -248,6 +248,18 @@ namespace JiveTalk.Tests
 		}
 
 		[Fact]
+		public void RefusedLoginAccountWithoutTextIsRead()
+		{
+			System.Xml.XmlTextReader r = new System.Xml.XmlTextReader(new System.IO.StringReader("<account error=\"true\" msg=\"Refused\"/>"));
+			r.Read();
+			string key, msg;
+			bool error, rateLimit;
+			Parser.readLoginAccount(r, out key, out error, out msg, out rateLimit);
+			Assert.True(error);
+			Assert.Equal("Refused", msg);
+		}
+
+		[Fact]
 		public void PasswordNotSavedIsAskedForAtTheNextLogin()
 		{
 			LoginScreen s = Open("Add Account", "Add Account");

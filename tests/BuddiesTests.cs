@@ -84,6 +84,16 @@ namespace JiveTalk.Tests
 		}
 
 		[Fact]
+		public void ContactSkipsUnknownChildrenAndKeepsItsGroup()
+		{
+			System.Xml.XmlTextReader r = new System.Xml.XmlTextReader(new StringReader("<body><c a=\"aim:bparse\" u=\"bud\"><x/><y><z/></y><g>Pals</g></c></body>"));
+			r.Read();
+			r.Read();
+			Contact c = Parser.readContact(r, XmlConstantsUtils.CheckContactTag("c"));
+			Assert.Equal(new[] { "Pals" }, c.getGroupsForDisplay());
+		}
+
+		[Fact]
 		public void EditBuddyRenamesAndMovesTheBuddy()
 		{
 			Account[] p = LogIn("aim:bedita", "aim:beditb");

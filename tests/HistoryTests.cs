@@ -30,6 +30,8 @@ namespace JiveTalk.Tests
 		{
 			Account a = new Account("aim:histlog");
 			Contact buddy = new Contact(a, "histlogbud");
+			Assert.EndsWith("buddy=", new ChatSession(a, null, DateTime.Now).ToString());
+			new ChatLog(a, "histroom", buddy, DateTime.Now).SaveChatMessage(buddy, "in the room", ChatLog.FLAG_NORMAL, DateTime.Now);
 			foreach (int hours in new[] { 2, 1 })
 			{
 				ChatLog log = new ChatLog(a, null, buddy, DateTime.Now.AddHours(-hours));

@@ -46,6 +46,18 @@ namespace JiveTalk.Tests
 		}
 
 		[Fact]
+		public void UpdatesQueuedFromTwoThreadsEachRunOnce()
+		{
+			int runs = 0;
+			ThreadStart queue = () => { for (int i = 0; i < 5000; i++) PersistUtils.QueueUpdate(() => Interlocked.Increment(ref runs), "count"); };
+			Thread other = new Thread(queue);
+			other.Start();
+			queue();
+			other.Join();
+			AppFixture.WaitFor(() => runs == 10000);
+		}
+
+		[Fact]
 		public void BuddyIconIsSavedAndReadBackFromTheDatabase()
 		{
 			Contact buddy = new Contact(new Account("aim", "platformowner"), "platformbuddy");

@@ -199,8 +199,7 @@ namespace Prireria.JiveTalk.Domain
             sb.Append("<rec>").Append("<acct");
             if (acct.IsAutoLogin) sb.Append(" auto=\"true\"");
             if (acct.IsLoginInvisible) sb.Append(" loginInvisible=\"true\"");
-            // Host is written unescaped, unlike resource and key.
-            if (TextUtil.isNotEmpty(acct.ServerHost)) sb.Append(" host=\"" + acct.ServerHost + "\"");
+            if (TextUtil.isNotEmpty(acct.ServerHost)) sb.Append(" host=\"" + TextUtil.EscapeForXML(acct.ServerHost) + "\"");
             if (acct.ServerPort != 0) sb.Append(" port=\"" + acct.ServerPort + "\"");
             if (acct.IsLegacySSL) sb.Append(" ssl=\"true\"");
             // Priority is always written when set, but read back as a short, so values outside

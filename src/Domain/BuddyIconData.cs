@@ -92,6 +92,7 @@ namespace Prireria.JiveTalk.Domain {
     public AlphaImage GetThumbnailAlphaImage(int sizeLimit) {
       if (_thumbnailAlphaImage == null || sizeLimit != _thumbnailSize) {
         try {
+          if (_thumbnailAlphaImage != null && _thumbnailAlphaImage != _rawAlphaImage) _thumbnailAlphaImage.Dispose();
           AlphaImage alpha = GetAlphaImage();
           if (alpha == null) {
             _thumbnailAlphaImage = null;

@@ -230,8 +230,10 @@ namespace Prireria.JiveTalk.Domain {
 			msg = reader.GetAttribute("msg");
 			aimRateLimit = readBooleanAttribute(reader, "aimRL");
 			accountKey = readTextToEndElement(reader, "account");
-			// readTextToEndElement already checks this end tag; this repeats the check.
-			requireElement(reader, XmlNodeType.EndElement, "account");
+			// readTextToEndElement already checks this end tag; this repeats the check. A
+			// self-closing account has no end tag and leaves the reader on its start tag.
+			if (!reader.IsEmptyElement)
+				requireElement(reader, XmlNodeType.EndElement, "account");
 		}
 		
 		/// <summary>
@@ -262,13 +264,16 @@ namespace Prireria.JiveTalk.Domain {
 		
 		public static void handleUnexpectedTag(XmlTextReader reader, String name) {
 			Log.error("UNEXPECTED TAG INSIDE CALLBACK: " + name);
-			// Depth counter: each start tag lowers it and each end tag raises it, so it reaches 1
-			// on the end tag that closes the element being skipped. For example, <a><b/></a>
-			// counts 0, -1, 0 (the empty b yields no end node), then 1 at </a>.
+			// Depth counter: each non-empty start tag lowers it and each end tag raises it, so it
+			// reaches 1 on the end tag that closes the element being skipped. For example,
+			// <a><b/></a> counts 0, 0 (the empty b yields no end node), then 1 at </a>. A
+			// self-closing element has nothing to skip and leaves the reader on it.
+			if (reader.IsEmptyElement)
+				return;
 			int state = 0;
 			while (state != 1) {
 				reader.Read();
-				if (reader.NodeType == XmlNodeType.Element) {
+				if (reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement) {
 					--state;
 				} else if (reader.NodeType == XmlNodeType.EndElement) {
 					++state;

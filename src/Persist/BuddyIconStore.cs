@@ -155,8 +155,8 @@ namespace Prireria.JiveTalk.Persist {
         }
 
         /// <summary>
-        /// Drops the cached entry immediately; the row is deleted later on the update queue, and
-        /// only if it was ever saved.
+        /// Drops the cached entry immediately; the row is deleted later on the update queue, after
+        /// any save queued before it, and only if it was saved by then.
         /// </summary>
         public static void RemoveIcon(IBuddyIconOwner owner) {
             BuddyIconData data = null;
@@ -166,10 +166,7 @@ namespace Prireria.JiveTalk.Persist {
             if (data == null)
                 return;
 
-            if (!data.IsSaved)
-                return;
-
-            PersistUtils.QueueUpdate(delegate { DeleteIcon(data); }, "delete icon: " + owner.Key);
+            PersistUtils.QueueUpdate(delegate { if (data.IsSaved) DeleteIcon(data); }, "delete icon: " + owner.Key);
         }
 
         private static void DeleteIcon(BuddyIconData data) {

@@ -173,8 +173,8 @@ namespace Prireria.JiveTalk.Persist {
 		private int CreateChatSessionRecord(SqlCeConnection conn) {
 			SqlCeCommand cmd = new SqlCeCommand("INSERT INTO " + TABLE_CHAT_SESSION + " (" + FIELD_ACCOUNT_USERNAME + ", " + FIELD_CHAT_SESSION_ROOM_NAME + ", " + FIELD_CHAT_SESSION_START_TS + ", " + FIELD_CHAT_SESSION_END_TS + ") VALUES (@acctUserName, @roomName, @startTs, @endTs)", conn);
 			cmd.Parameters.Add("@acctUserName", System.Data.SqlDbType.NVarChar, FIELD_ACCOUNT_USERNAME_LEN).Value = _chatSession.Account.Key;
-			// The room name is always stored as NULL, even for group chats.
-			cmd.Parameters.Add("@roomName", System.Data.SqlDbType.NVarChar, FIELD_CHAT_SESSION_ROOM_NAME_LEN).Value = DBNull.Value;
+			// A one-to-one chat has no room name and stores NULL.
+			cmd.Parameters.Add("@roomName", System.Data.SqlDbType.NVarChar, FIELD_CHAT_SESSION_ROOM_NAME_LEN).Value = (object)_chatSession.RoomName ?? DBNull.Value;
 			cmd.Parameters.Add("@startTs", System.Data.SqlDbType.DateTime).Value = _chatSession.StartTime;
 			// DateTime.MinValue stands for "not ended" and is written as NULL.
 			if (_chatSession.EndTime == DateTime.MinValue)

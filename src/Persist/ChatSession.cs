@@ -34,11 +34,10 @@ namespace Prireria.JiveTalk.Persist {
 		internal void SetEndTime(DateTime end) { _endTime = end; }
 		public bool HasEnded { get { return _endTime != DateTime.MinValue; } }
 		/// <summary>
-		/// Assumes a one-to-one session holds at least one participant; with an empty list this
-		/// throws rather than returning null.
+		/// Null for a group chat, and for a one-to-one session before any participant is saved.
 		/// </summary>
 		public ChatParticipant Buddy { get {
-			if (IsGroupChat) return null;
+			if (IsGroupChat || _participants.Count == 0) return null;
 			return _participants[0];
 		} }
 		public List<ChatParticipant> Participants { get { return _participants; } }

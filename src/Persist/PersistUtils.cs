@@ -188,7 +188,7 @@ namespace Prireria.JiveTalk.Persist
 		}
 
 		/// <summary>
-		/// Returns null instead of throwing when the open fails.
+		/// Throws the cause when the open fails, after closing the connection.
 		/// </summary>
 		public SqlCeConnection OpenConnection()
 		{
@@ -203,7 +203,7 @@ namespace Prireria.JiveTalk.Persist
 			{
 				if(conn != null)
 					conn.Close();
-				return null;
+				throw;
 			}
 		}
 
@@ -432,7 +432,8 @@ namespace Prireria.JiveTalk.Persist
 				// not it threw. A failure is logged and the loop goes on.
 				while(_dbUpdateDelegates.Count > 0)
 				{
-					UpdateDelegateStruct us = _dbUpdateDelegates[0];
+					UpdateDelegateStruct us;
+					lock(_dbUpdateDelegates) us = _dbUpdateDelegates[0];
 					try
 					{
 						us.del();
@@ -443,7 +444,7 @@ namespace Prireria.JiveTalk.Persist
 					}
 					finally
 					{
-						_dbUpdateDelegates.RemoveAt(0);
+						lock(_dbUpdateDelegates) _dbUpdateDelegates.RemoveAt(0);
 					}
 				}
 
@@ -462,7 +463,7 @@ namespace Prireria.JiveTalk.Persist
 			UpdateDelegateStruct us;
 			us.del = del;
 			us.desc = desc;
-			_dbUpdateDelegates.Add(us);
+			lock(_dbUpdateDelegates) _dbUpdateDelegates.Add(us);
 			_dbUpdateNotifier.Set();
 		}
 	}
