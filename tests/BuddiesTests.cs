@@ -91,6 +91,10 @@ namespace JiveTalk.Tests
 			r.Read();
 			Contact c = Parser.readContact(r, XmlConstantsUtils.CheckContactTag("c"));
 			Assert.Equal(new[] { "Pals" }, c.getGroupsForDisplay());
+			r = new System.Xml.XmlTextReader(new StringReader("<body><c a=\"aim:bparse\" u=\"bud2\"/></body>"));
+			r.Read();
+			r.Read();
+			Assert.Equal("bud2", Parser.readContact(r, XmlConstantsUtils.CheckContactTag("c")).UserName);
 		}
 
 		[Fact]

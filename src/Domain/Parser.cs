@@ -100,6 +100,9 @@ namespace Prireria.JiveTalk.Domain {
 			// Returns from the attribute nodes to the element so the child loop below starts from
 			// the start tag.
 			reader.MoveToElement();
+			// A self-closing contact has no children and no end tag; the reader stays on it.
+			if (reader.IsEmptyElement)
+				return contact;
 			
 			reader.Read();
 			
