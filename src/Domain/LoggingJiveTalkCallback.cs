@@ -68,7 +68,7 @@ namespace Prireria.JiveTalk.Domain {
 
         public virtual void 
 		DisconnectedOnError(Account[] accts, System.Exception error) {
-            Log.info("Disconnected On Error: " + string.Join<Account>(", ", accts));
+            Log.info("Disconnected On Error: " + (accts == null ? null : string.Join<Account>(", ", accts)));
             Log.error("error=" + error);
         }
 
