@@ -245,11 +245,8 @@ namespace JiveTalk.Tests
 			Assert.Equal("PrireriaIM - Online", AppFixture.Ui(() => JTWindowManager.GetWindow(Blc).Text));
 			LogOut(a, pal);
 			Remove(a, pal);
-		}
 
-		[Fact]
-		public void RefusedLoginAccountWithoutTextIsRead()
-		{
+			// A refused account may come back self-closing, without its key.
 			System.Xml.XmlTextReader r = new System.Xml.XmlTextReader(new System.IO.StringReader("<account error=\"true\" msg=\"Refused\"/>"));
 			r.Read();
 			string key, msg;
