@@ -245,6 +245,15 @@ namespace JiveTalk.Tests
 			Assert.Equal("PrireriaIM - Online", AppFixture.Ui(() => JTWindowManager.GetWindow(Blc).Text));
 			LogOut(a, pal);
 			Remove(a, pal);
+
+			// A refused account may come back self-closing, without its key.
+			System.Xml.XmlTextReader r = new System.Xml.XmlTextReader(new System.IO.StringReader("<account error=\"true\" msg=\"Refused\"/>"));
+			r.Read();
+			string key, msg;
+			bool error, rateLimit;
+			Parser.readLoginAccount(r, out key, out error, out msg, out rateLimit);
+			Assert.True(error);
+			Assert.Equal("Refused", msg);
 		}
 
 		[Fact]
