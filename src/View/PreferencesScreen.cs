@@ -301,9 +301,9 @@ namespace Prireria.JiveTalk.View
         }
 
         /// <summary>
-        /// Parses the typed minutes. Text that is not a number, or too large a number, falls back to
-        /// 10 and the box is reset to show it. Zero or a negative number also saves 10, but the box keeps what was
-        /// typed.
+        /// Parses the typed minutes. Text that is not a number, or too large a number, falls back
+        /// to 10 and the box is reset to show it. Zero or a negative number also saves 10, but the
+        /// box keeps what was typed.
         /// </summary>
         private void autosave_MinutesTillIdle(object sender, EventArgs e)
         {
