@@ -69,12 +69,10 @@ namespace Prireria.JiveTalk.Domain {
 			
 			// The system message's text is read last in the argument list, after all attributes,
 			// because reading it moves the reader off the start tag.
-			Message msg = new Message(reader.GetAttribute(xmlConstants.ATTR_SYSTEM_MESSAGE_ID), Accounts.JTAccount, 
+			return new Message(reader.GetAttribute(xmlConstants.ATTR_SYSTEM_MESSAGE_ID), Accounts.JTAccount, 
 				reader.GetAttribute(xmlConstants.ATTR_FROM), JiveTalk.Domain.Accounts.JTAccount.UserName, 
 				long.Parse(reader.GetAttribute(xmlConstants.ATTR_SYSTEM_MESSAGE_TIMESTAMP)),
 				readTextToEndElement(reader, xmlConstants.TAG_SYSTEM_MESSAGE));
-			
-			return msg;
 		}
 		
 		
@@ -174,8 +172,7 @@ namespace Prireria.JiveTalk.Domain {
 			String name = reader.GetAttribute(xmlConstants.ATTR_NAME);
 			int size = int.Parse(reader.GetAttribute(xmlConstants.ATTR_SIZE));
 			String message = readTextToEndElement(reader, xmlConstants.TAG_FILE_TRANFER);
-			FileTransferRequest ftr = new FileTransferRequest(Accounts.GetAccount(acct), from, name, token, size, message);
-			return ftr;
+			return new FileTransferRequest(Accounts.GetAccount(acct), from, name, token, size, message);
 		}
 
 		public static BuddyIconEvent readBuddyIconEvent(XmlTextReader reader, IXmlConstants xmlContants) {
@@ -198,8 +195,7 @@ namespace Prireria.JiveTalk.Domain {
 			if(!reader.IsEmptyElement) {
 				message = readTextToEndElement(reader, xmlConstants.TAG_CONTACT_EVENT);
 			}
-			ContactEvent ce = new ContactEvent(Accounts.GetAccount(acct), from, type, message);
-			return ce;
+			return new ContactEvent(Accounts.GetAccount(acct), from, type, message);
 		}
 		
 		public static String readSessionToken(XmlTextReader reader, out String socketUrl, out String directHttpUrl, out int startingStanzaId) {
