@@ -175,13 +175,13 @@ namespace Prireria.JiveTalk.Domain {
 			return new FileTransferRequest(Accounts.GetAccount(acct), from, name, token, size, message);
 		}
 
-		public static BuddyIconEvent readBuddyIconEvent(XmlTextReader reader, IXmlConstants xmlContants) {
-			requireElement(reader, XmlNodeType.Element, xmlContants.TAG_BUDDY_ICON_EVENT);
-			String acct = reader.GetAttribute(xmlContants.ATTR_ACCT);
-			String from = reader.GetAttribute(xmlContants.ATTR_CONTACT);
-			String hash = reader.GetAttribute(xmlContants.ATTR_BUDDYICON_HASH);
-			String data = reader.GetAttribute(xmlContants.ATTR_BUDDYICON_DATA);
-			readTextToEndElement(reader, xmlContants.TAG_BUDDY_ICON_EVENT);
+		public static BuddyIconEvent readBuddyIconEvent(XmlTextReader reader, IXmlConstants xmlConstants) {
+			requireElement(reader, XmlNodeType.Element, xmlConstants.TAG_BUDDY_ICON_EVENT);
+			String acct = reader.GetAttribute(xmlConstants.ATTR_ACCT);
+			String from = reader.GetAttribute(xmlConstants.ATTR_CONTACT);
+			String hash = reader.GetAttribute(xmlConstants.ATTR_BUDDYICON_HASH);
+			String data = reader.GetAttribute(xmlConstants.ATTR_BUDDYICON_DATA);
+			readTextToEndElement(reader, xmlConstants.TAG_BUDDY_ICON_EVENT);
 			return new BuddyIconEvent(Accounts.GetAccount(acct), from, hash, data);
 		}
 
