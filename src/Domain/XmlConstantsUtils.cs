@@ -24,11 +24,7 @@ namespace Prireria.JiveTalk.Domain
 			return null;
 		}
 		
-		/// <summary>
-		/// The short "Chck" spelling of this and the next method is part of their public names, so
-		/// a rename must update every caller.
-		/// </summary>
-		public static IXmlConstants ChckBuddyTag(string tagName)
+		public static IXmlConstants CheckBuddyTag(string tagName)
 		{
 			if (XmlConstantsTrimmed.INSTANCE.TAG_BUDDY.Equals(tagName))
 				return XmlConstantsTrimmed.INSTANCE;	
@@ -38,7 +34,7 @@ namespace Prireria.JiveTalk.Domain
 			return null;
 		}
 		
-		public static IXmlConstants ChckBuddyIconEventTag(string tagName)
+		public static IXmlConstants CheckBuddyIconEventTag(string tagName)
 		{
 			if (XmlConstantsTrimmed.INSTANCE.TAG_BUDDY_ICON_EVENT.Equals(tagName))
 				return XmlConstantsTrimmed.INSTANCE;	

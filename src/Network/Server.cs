@@ -1556,7 +1556,7 @@ namespace Prireria.JiveTalk.Network
                                     Log.debug("Got icon hash but device not capable");
                             }
                         }
-                        else if ((mapping = XmlConstantsUtils.ChckBuddyIconEventTag(elName)) != null)
+                        else if ((mapping = XmlConstantsUtils.CheckBuddyIconEventTag(elName)) != null)
                         {
                             BuddyIconEvent bie = Parser.readBuddyIconEvent(parser, mapping);
 
