@@ -54,11 +54,7 @@ namespace Prireria.JiveTalk.Domain
         string TAG_CHAT_ROOM_EVENT { get; }
         string TAG_CHAT_ROOM_INVITE { get; }
         string TAG_END_STREAM { get; }
-        /// <summary>
-        /// The member name is spelled TAG_FILE_TRANFER; implementations and callers must use that
-        /// exact spelling.
-        /// </summary>
-        string TAG_FILE_TRANFER { get; }
+        string TAG_FILE_TRANSFER { get; }
         string TAG_GROUP { get; }
         string TAG_INFO { get; }
         string TAG_MESSAGE { get; }

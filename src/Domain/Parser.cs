@@ -165,13 +165,13 @@ namespace Prireria.JiveTalk.Domain {
 		}
 		
 		public static FileTransferRequest readFileTransferRequest(XmlTextReader reader, IXmlConstants xmlConstants) {
-			requireElement(reader, XmlNodeType.Element, xmlConstants.TAG_FILE_TRANFER);
+			requireElement(reader, XmlNodeType.Element, xmlConstants.TAG_FILE_TRANSFER);
 			String acct = reader.GetAttribute(xmlConstants.ATTR_ACCT);
 			String from = reader.GetAttribute(xmlConstants.ATTR_FROM);
 			String token = reader.GetAttribute(xmlConstants.ATTR_TOKEN_FILE_TRANSFER); 
 			String name = reader.GetAttribute(xmlConstants.ATTR_NAME);
 			int size = int.Parse(reader.GetAttribute(xmlConstants.ATTR_SIZE));
-			String message = readTextToEndElement(reader, xmlConstants.TAG_FILE_TRANFER);
+			String message = readTextToEndElement(reader, xmlConstants.TAG_FILE_TRANSFER);
 			return new FileTransferRequest(Accounts.GetAccount(acct), from, name, token, size, message);
 		}
 

@@ -59,7 +59,7 @@ namespace Prireria.JiveTalk.Domain {
 		public string TAG_CHAT_ROOM_EVENT { get { return "chatRoomEvent"; } }
 		public string TAG_CHAT_ROOM_INVITE { get { return "chatRoomInvite"; } }
 		public string TAG_END_STREAM { get { return "end"; } }
-		public string TAG_FILE_TRANFER { get { return "file"; } }
+		public string TAG_FILE_TRANSFER { get { return "file"; } }
 		public string TAG_GROUP { get { return "group"; } }
 		public string TAG_INFO { get { return "info"; } }
 		public string TAG_MESSAGE { get { return "message"; } }

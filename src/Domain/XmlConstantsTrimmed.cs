@@ -242,7 +242,7 @@ namespace Prireria.JiveTalk.Domain
 			get { return "e"; }
 		}
 
-		public string TAG_FILE_TRANFER
+		public string TAG_FILE_TRANSFER
 		{
 			get { return "ft"; }
 		}

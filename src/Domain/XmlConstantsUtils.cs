@@ -88,9 +88,9 @@ namespace Prireria.JiveTalk.Domain
 		
 		public static IXmlConstants CheckFileTransferTag(string tagName)
 		{
-			if (XmlConstantsTrimmed.INSTANCE.TAG_FILE_TRANFER.Equals(tagName))
+			if (XmlConstantsTrimmed.INSTANCE.TAG_FILE_TRANSFER.Equals(tagName))
 				return XmlConstantsTrimmed.INSTANCE;	
-			else if (XmlConstantsLegacy.INSTANCE.TAG_FILE_TRANFER.Equals(tagName))
+			else if (XmlConstantsLegacy.INSTANCE.TAG_FILE_TRANSFER.Equals(tagName))
 				return XmlConstantsLegacy.INSTANCE;
 			
 			return null;
