@@ -228,7 +228,7 @@ namespace Prireria.JiveTalk.Domain
             }
         }
 
-        public Mode DefaultInitiaMode
+        public Mode DefaultInitialMode
         {
             get { return IsLoginInvisible ? Mode.INVISIBLE : Mode.AVAILABLE; }
         }
