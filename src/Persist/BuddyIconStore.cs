@@ -70,15 +70,15 @@ namespace Prireria.JiveTalk.Persist {
                     String hash = rs.GetString(3);
                     Byte[] imgData = rs.GetSqlBinary(4).Value;
 
-                    Account a = Domain.Accounts.GetAccount(account);
-                    Contact b = null;
+                    Account acct = Domain.Accounts.GetAccount(account);
+                    Contact buddy = null;
                     if (buddyUsername != null)
-                        b = new Domain.Contact(a, buddyUsername);
+                        buddy = new Domain.Contact(acct, buddyUsername);
 
                     // A row with no buddy name is owned by the account itself, otherwise by a
                     // contact built from the name.
                     BuddyIconData data =
-                        new BuddyIconData(buddyIconID, b == null ? (IBuddyIconOwner) a : (IBuddyIconOwner) b, hash, imgData);
+                        new BuddyIconData(buddyIconID, buddy == null ? (IBuddyIconOwner) acct : (IBuddyIconOwner) buddy, hash, imgData);
                     // Later rows with the same owner key replace earlier ones.
                     _buddyIcons[data.Owner.Key] = data;
 
