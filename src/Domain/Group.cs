@@ -185,16 +185,16 @@ namespace Prireria.JiveTalk.Domain
             Contact[] updates = new Contact[newContacts.Count];
             for (int i = 0; i < newContacts.Count; i++ )
             {
-                int oldc = _contacts.IndexOf(newContacts[i]);
-                if (oldc == -1)
+                int oldIndex = _contacts.IndexOf(newContacts[i]);
+                if (oldIndex == -1)
                 {
                     updates[i] = null;
                     _contacts.Add(newContacts[i]);
                 }
                 else
                 {
-                    updates[i] = _contacts[oldc];
-                    _contacts[oldc] = newContacts[i];
+                    updates[i] = _contacts[oldIndex];
+                    _contacts[oldIndex] = newContacts[i];
                 }
             }
             Invalidate(); // flush out cache to reorder any changed contants
