@@ -189,7 +189,7 @@ namespace Prireria.JiveTalk.Network
         /// Typically all application executions do not happen concurrently, they
         /// can be tolerated in most instances and queued here.
         /// </summary>
-        public void queueExeucution(InvokeDelegate method)
+        public void queueExecution(InvokeDelegate method)
         {
             lock (_queue) _queue.Enqueue(method);
             _queueNotifier.Set();
@@ -221,7 +221,7 @@ namespace Prireria.JiveTalk.Network
             validateNetwork();
 
             //use delegate because the _conn.calls are serialized in the working queue
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoSetStatus(accts, mode, customMessage, false/*not auto*/);
             });
@@ -320,7 +320,7 @@ namespace Prireria.JiveTalk.Network
 
             //queue sends instead of overlapping them because command requests can come in between, putting
             //them in order will cause less complications
-            queueExeucution(runnable);
+            queueExecution(runnable);
         }
 
         /// <summary>
@@ -433,7 +433,7 @@ namespace Prireria.JiveTalk.Network
 
         public void CheckVersion()
         {
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 CallVersionCheck();
             });
@@ -565,7 +565,7 @@ namespace Prireria.JiveTalk.Network
                 throw new ConnectionException("Not Logged In");
             }
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 doLogout(account);
             });
@@ -667,7 +667,7 @@ namespace Prireria.JiveTalk.Network
 
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
                 {
                     doLoginAccounts(accts, passwords, false);
                 });                
@@ -868,7 +868,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoAddContact(contact, group);
             });
@@ -881,7 +881,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoUpdateContact(contact);
             });
@@ -894,7 +894,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoMoveContact(contact, newGroup, oldGroup);
             });
@@ -907,7 +907,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoRemoveContact(contact);
             });
@@ -920,7 +920,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoBlockBuddy(contact);
             });
@@ -933,7 +933,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoUnBlockBuddy(contact);
             });
@@ -957,7 +957,7 @@ namespace Prireria.JiveTalk.Network
                 return;
             }
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoRequestBuddyIcon(acct, buddyUsername);
             });
