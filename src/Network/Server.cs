@@ -16,7 +16,7 @@ namespace Prireria.JiveTalk.Network
     public class Server
     {
         public event IOStateChangedEventHandler IOStateChangedEvent;
-        public event CoverageStateChangedEventHandler CoverageStageChangedEvent;
+        public event CoverageStateChangedEventHandler CoverageStateChangedEvent;
 
         private static readonly Guid DEFAULT_DEST_INTERNET = new Guid("436ef144-b4fb-4863-a041-8f905a62c572");
 

@@ -17,7 +17,7 @@ namespace Prireria.JiveTalk.View
         {
             // The server's events hold these handlers, which keeps any created instance reachable
             // for as long as the server is.
-            JiveTalkParams.Server.CoverageStageChangedEvent += new CoverageStateChangedEventHandler(Server_CoverageStageChangedEvent);
+            JiveTalkParams.Server.CoverageStateChangedEvent += new CoverageStateChangedEventHandler(Server_CoverageStateChangedEvent);
             JiveTalkParams.Server.IOStateChangedEvent += new IOStateChangedEventHandler(Server_IOStateChangedEvent);
         }
 
@@ -26,7 +26,7 @@ namespace Prireria.JiveTalk.View
             throw new Exception("The method or operation is not implemented.");
         }
 
-        private void Server_CoverageStageChangedEvent(object sender, EventArgs args)
+        private void Server_CoverageStateChangedEvent(object sender, EventArgs args)
         {
             throw new Exception("The method or operation is not implemented.");
         }
