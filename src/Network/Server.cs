@@ -601,15 +601,15 @@ namespace Prireria.JiveTalk.Network
 
                 parser.Read();
 
-                IXmlConstants mapping_C;
+                IXmlConstants mapping;
 
                 while (parser.NodeType != XmlNodeType.EndElement)
                 {
                     if (parser.NodeType == XmlNodeType.Element)
                     {
-                        if ((mapping_C = XmlConstantsUtils.CheckConnectionEventTag(parser.Name)) != null)
+                        if ((mapping = XmlConstantsUtils.CheckConnectionEventTag(parser.Name)) != null)
                         {
-                            ConnectionEvent evt = Parser.readConnectionEvent(parser, mapping_C);
+                            ConnectionEvent evt = Parser.readConnectionEvent(parser, mapping);
                             if (!evt.IsConnected)
                                 removeLoggedInAccount(evt.Account);
 
