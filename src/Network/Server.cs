@@ -301,7 +301,7 @@ namespace Prireria.JiveTalk.Network
 
                     // The response handler gets the message details so a send failure reported
                     // later can still be tied to this message.
-                    Packet resp = _conn.call(SEND_MESSAGE_CALLNAME, _params, new SendMessageResponseHandler(this, acct, to, room, msg));                    
+                    _conn.call(SEND_MESSAGE_CALLNAME, _params, new SendMessageResponseHandler(this, acct, to, room, msg));                    
 
                     // The confirmation runs on the UI thread once the call has been made. It does
                     // not wait for delivery.
@@ -794,7 +794,6 @@ namespace Prireria.JiveTalk.Network
                 {
                     if (parser.NodeType == XmlNodeType.Element)
                     {
-                        String tag = parser.Name;
                         if ("sessionToken".Equals(parser.Name))
                         {
                             session_Tok = Parser.readSessionToken(parser, out session_URL, out session_IP, out session_port);
@@ -1517,8 +1516,7 @@ namespace Prireria.JiveTalk.Network
                             {
                                 foreach (BuddyIconEvent bie in buddy_icons)
                                 {
-                                    BuddyIconEvent b_evt = bie;
-                                    handleBuddyIconEvent(b_evt);
+                                    handleBuddyIconEvent(bie);
                                 }
 
                                 buddy_icons.Clear();
@@ -1656,8 +1654,7 @@ namespace Prireria.JiveTalk.Network
                 {
                     foreach (BuddyIconEvent bie in buddy_icons)
                     {
-                        BuddyIconEvent b_evt = bie;
-                        handleBuddyIconEvent(b_evt);
+                        handleBuddyIconEvent(bie);
                     }
 
                     buddy_icons.Clear();
