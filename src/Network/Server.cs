@@ -1225,7 +1225,6 @@ namespace Prireria.JiveTalk.Network
         internal void IncrementIOErrors()
         {
             bool notify;
-            InvokeDelegate _n = null;
 
             // A notification fires only on the move from a valid to an error state. The start tick
             // is set only then, so later errors in the same run keep the first tick, and the retry
@@ -1241,11 +1240,11 @@ namespace Prireria.JiveTalk.Network
 
             if (notify && IOStateChangedEvent != null)
             {
-                if (_n == null) _n = delegate
+                InvokeDelegate notifyListeners = delegate
                 {
                     IOStateChangedEvent(this, new System.EventArgs());
                 };
-                JiveTalkParams.BeginInvoke(_n);
+                JiveTalkParams.BeginInvoke(notifyListeners);
             }            
         }
 
@@ -1272,7 +1271,6 @@ namespace Prireria.JiveTalk.Network
         internal void ClearIOErrors()
         {
             bool notify;
-            InvokeDelegate _n = null;
 
             // This mirrors IncrementIOErrors: listeners hear only the move from an error state
             // back to valid. Zeroing the start tick also stops HandleKeepAliveException from
@@ -1284,11 +1282,11 @@ namespace Prireria.JiveTalk.Network
 
             if (notify && IOStateChangedEvent != null)
             {
-                if (_n == null) _n = delegate
+                InvokeDelegate notifyListeners = delegate
                 {
                     IOStateChangedEvent(this, new System.EventArgs());
                 };
-                JiveTalkParams.BeginInvoke(_n);
+                JiveTalkParams.BeginInvoke(notifyListeners);
             }            
         }
 
@@ -1713,17 +1711,16 @@ namespace Prireria.JiveTalk.Network
         /// </summary>
         private void addEvent(IJiveTalkCallbackEvent evt)
         {
-            InvokeDelegate _d = null;
             // Once the main form is registered, events are marshalled to the UI thread and run
             // later. Before that they run synchronously on the caller's thread, which may be the
             // queue thread or the socket thread.
             if (JiveTalkParams.IsMainFormRegistered)
             {
-                if (_d == null) _d = delegate
+                InvokeDelegate fireEvent = delegate
                 {
                     evt.FireEvent(_callback);
                 };
-                JiveTalkParams.BeginInvoke(_d);
+                JiveTalkParams.BeginInvoke(fireEvent);
             }
             else
             {
