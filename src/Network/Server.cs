@@ -1366,7 +1366,7 @@ namespace Prireria.JiveTalk.Network
                 // retried at once.
                 if (ex is OutOfCoverageException)
                 {
-                    _outOfCoverageWait();
+                    outOfCoverageWait();
                 }
                 else if(_ioErrorCount > 1)
                 {
@@ -1379,19 +1379,19 @@ namespace Prireria.JiveTalk.Network
         /// waits till data coverage returns but only
         /// for 30 seconds
         /// </summary>
-        private void _outOfCoverageWait()
+        private void outOfCoverageWait()
         {
             int startTick = Environment.TickCount;
 
             Log.info("Out of coverage wait start");
-            bool retVal = false;
+            bool coverageBack = false;
 
             //go into a loop for 30 seconds, test the connection
             while (IsConnected && !_shutdown && (Environment.TickCount - startTick < 30 * 1000))
             {
                 if (IsCoverageAvailable)
                 {
-                    retVal = true;
+                    coverageBack = true;
 
                     if (PingServer())
                         ClearIOErrors();
@@ -1401,7 +1401,7 @@ namespace Prireria.JiveTalk.Network
                 Thread.Sleep(500);
             }
 
-            Log.info("Out of coverage ended, coverageBack=" + retVal + ", errCount=" + IOErrorCount);
+            Log.info("Out of coverage ended, coverageBack=" + coverageBack + ", errCount=" + IOErrorCount);
         }
 
         /// <summary>
