@@ -1746,14 +1746,14 @@ namespace Prireria.JiveTalk.Network
         {
             // The response must be exactly an empty body holding only a successful result. Any
             // extra element fails the check and throws.
-            XmlTextReader response
+            XmlTextReader parser
                 = packet.openReader();
 
-            response.Read();
-            Parser.requireElement(response, XmlNodeType.Element, "body");
-            Parser.CheckCallResultIsSuccessful(response);
-            response.Read();
-            Parser.requireElement(response, XmlNodeType.EndElement, "body");
+            parser.Read();
+            Parser.requireElement(parser, XmlNodeType.Element, "body");
+            Parser.CheckCallResultIsSuccessful(parser);
+            parser.Read();
+            Parser.requireElement(parser, XmlNodeType.EndElement, "body");
         }
 
         /// <summary>
