@@ -237,7 +237,7 @@ namespace Prireria.JiveTalk.Network
                     // (re-)send callback call if necessary
                     if (_pendingCallbackPacketId == 0)
                     {
-                        sendCallbackcall();
+                        sendCallbackCall();
                     }
 
                     // read response
@@ -577,7 +577,7 @@ namespace Prireria.JiveTalk.Network
         /// <summary>
         /// socket-level send callback req
         /// </summary>
-        private void sendCallbackcall()
+        private void sendCallbackCall()
         {
             // prepare call params
             Dictionary<string, string> parameters = new Dictionary<string,string>(3);
