@@ -78,9 +78,9 @@ namespace Prireria.JiveTalk.Network
             _socketCalls++;
             _socketCallsBytes += bytes;            
 
-            if ("listen".Equals(callName))
+            if (Server.CALLBACK_CALLNAME.Equals(callName))
                 _socketCallbacks++;
-            else if ("sendmessage".Equals(callName))
+            else if (Server.SEND_MESSAGE_CALLNAME.Equals(callName))
                 _messagesSent++;
         }
 

@@ -606,10 +606,10 @@ namespace Prireria.JiveTalk.Network
             }
 
             // target
-            parameters["call"] = "listen";
+            parameters["call"] = Server.CALLBACK_CALLNAME;
 
             if (Log.IsDebugEnabled) Log.debug("calling callback");
-            _pendingCallbackPacketId = Packet.writePacket(_socket, Interlocked.Increment(ref _nextReqId) - 1, null, parameters, "listen");
+            _pendingCallbackPacketId = Packet.writePacket(_socket, Interlocked.Increment(ref _nextReqId) - 1, null, parameters, Server.CALLBACK_CALLNAME);
 
             if (Log.IsDebugEnabled) Log.debug("send callback, hold=" + _holdContactUpdatesSent);
         }
