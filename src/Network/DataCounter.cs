@@ -95,7 +95,7 @@ namespace Prireria.JiveTalk.Network
             get { return _socketCalls; }
         }
 
-        public static int SocketReceivedBytes
+        public static int SocketCallsBytes
         {
             get { return _socketCallsBytes; }
         }
