@@ -306,25 +306,25 @@ namespace Prireria.JiveTalk.Network {
       }
 
       private static void socket_AsyncCallback(IAsyncResult result) {
-        AsyncSender ar = (AsyncSender) result.AsyncState;
-        Socket s = ar.socket;
+        AsyncSender sender = (AsyncSender) result.AsyncState;
+        Socket s = sender.socket;
         try {
           int r = s.EndSend(result);
           if (r == 0) {
-            ar.error = new System.IO.IOException("closed");
-            ar.notifier.Set();
+            sender.error = new System.IO.IOException("closed");
+            sender.notifier.Set();
             return;
           }
-          ar.sent += r;
-          if (ar.sent < ar.buffer.Length) {
-            ar.beginSend();
+          sender.sent += r;
+          if (sender.sent < sender.buffer.Length) {
+            sender.beginSend();
           } else {
-            ar.notifier.Set();
+            sender.notifier.Set();
           }
         } catch (Exception e) {
           // a socket error is handed to the waiting writer
-          ar.error = e;
-          ar.notifier.Set();
+          sender.error = e;
+          sender.notifier.Set();
         }
       }
     }
@@ -479,12 +479,12 @@ namespace Prireria.JiveTalk.Network {
         // save ourselves some effort and construct the async sender
         // but have it run synchronously
         AutoResetEvent are = new AutoResetEvent(false);
-        AsyncSender app = new AsyncSender(socket, bytes, are);
+        AsyncSender sender = new AsyncSender(socket, bytes, are);
         are.WaitOne();
 
-        if (app.IsError) {
-          throw app.Error;
-        } else if (app.IsComplete) {
+        if (sender.IsError) {
+          throw sender.Error;
+        } else if (sender.IsComplete) {
           return;
         } else {
           throw new IOException("Unexpected result on send");
