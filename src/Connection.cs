@@ -289,9 +289,9 @@ namespace Prireria.JiveTalk {
 				byte[] magicBytes = encoding.GetBytes("JT");
 				socketStream.Write(magicBytes, 0, magicBytes.Length);
 
-				short versionValue = 0;
-				byte[] versionBytes = BitConverter.GetBytes((short) IPAddress.HostToNetworkOrder(versionValue));
-				socketStream.Write(versionBytes, 0, versionBytes.Length);
+				short headerLength = 0;
+				byte[] headerLengthBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(headerLength));
+				socketStream.Write(headerLengthBytes, 0, headerLengthBytes.Length);
 				
 				byte[] bodyBytes = this.stringToBytes(packet);
 
