@@ -220,7 +220,7 @@ namespace Prireria.JiveTalk {
 					throw new ConnectionException("Invalid Header");
 
 				byte[] headerLengthBytes = this.readBytes(2);
-				short headerLength = (short) IPAddress.NetworkToHostOrder(BitConverter.ToInt16(headerLengthBytes, 0));
+				short headerLength = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(headerLengthBytes, 0));
 
 #if DEBUG
 				Debug.WriteLine("headerLength: " + headerLength);
@@ -232,7 +232,7 @@ namespace Prireria.JiveTalk {
 #endif
 				
 				byte[] bodyLengthBytes = this.readBytes(4);
-				int bodyLength = (int) IPAddress.NetworkToHostOrder(BitConverter.ToInt32(bodyLengthBytes, 0));
+				int bodyLength = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(bodyLengthBytes, 0));
 
 #if DEBUG
 				Debug.WriteLine("bodyLength: " + bodyLength);
@@ -296,7 +296,7 @@ namespace Prireria.JiveTalk {
 				byte[] bodyBytes = this.stringToBytes(packet);
 
 				// body
-				byte[] bodyLengthBytes = BitConverter.GetBytes((int) IPAddress.HostToNetworkOrder(bodyBytes.Length));
+				byte[] bodyLengthBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(bodyBytes.Length));
 				socketStream.Write(bodyLengthBytes, 0, bodyLengthBytes.Length);
 				socketStream.Write(bodyBytes, 0, bodyBytes.Length);
 
