@@ -131,8 +131,8 @@ namespace Prireria.JiveTalk {
 
 		private string requestHttp(string call, Dictionary<string, string> parameters) {
 			Uri endpoint = new Uri(this.httpUrl + "/c");
-			WebRequest httpClient = WebRequest.Create(endpoint);
-			httpClient.Method = "POST";
+			WebRequest request = WebRequest.Create(endpoint);
+			request.Method = "POST";
 
 			if(parameters == null) {
 				parameters = new Dictionary<string, string>();
@@ -143,11 +143,11 @@ namespace Prireria.JiveTalk {
 			String packet = this.paramsToString(parameters);
 			byte[] bytesPacket = stringToBytes(packet);;
 			if(bytesPacket.Length > 0) {
-				httpClient.ContentType = "application/x-www-form-urlencoded";
+				request.ContentType = "application/x-www-form-urlencoded";
 				// Set the ContentLength property of the WebRequest.
-				httpClient.ContentLength = bytesPacket.Length;
+				request.ContentLength = bytesPacket.Length;
 				// Get the request stream.
-				Stream stream = httpClient.GetRequestStream();
+				Stream stream = request.GetRequestStream();
 				// Write the data to the request stream.
 				stream.Write(bytesPacket, 0, bytesPacket.Length);
 				stream.Flush();
@@ -155,20 +155,20 @@ namespace Prireria.JiveTalk {
 				stream.Close();
 			}
 
-			WebResponse provResponse = null;
+			WebResponse response = null;
 			try
 			{
-				provResponse = httpClient.GetResponse();
-				Stream responseStream = provResponse.GetResponseStream();
-				MemoryStream re = new MemoryStream();
+				response = request.GetResponse();
+				Stream responseStream = response.GetResponseStream();
+				MemoryStream responseBuffer = new MemoryStream();
 				byte[] received = new byte[4096];
-				int rs = responseStream.Read(received, 0, received.Length);
-				while(rs > 0)
+				int read = responseStream.Read(received, 0, received.Length);
+				while(read > 0)
 				{
-					re.Write(received, 0, rs);
-					rs = responseStream.Read(received, 0, received.Length);
+					responseBuffer.Write(received, 0, read);
+					read = responseStream.Read(received, 0, received.Length);
 				}
-				byte[] resBytes = re.ToArray();
+				byte[] resBytes = responseBuffer.ToArray();
 				return this.bytesToString(resBytes);
 			}
 			catch(Exception ex)
@@ -181,8 +181,8 @@ namespace Prireria.JiveTalk {
 			}
 			finally
 			{
-				if(provResponse != null)
-					provResponse.Close();
+				if(response != null)
+					response.Close();
 				
 			}
 		}
