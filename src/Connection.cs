@@ -141,7 +141,7 @@ namespace Prireria.JiveTalk {
 			parameters.Add("call", call);
 
 			String packet = this.paramsToString(parameters);
-			byte[] bytesPacket = stringToBytes(packet);;
+			byte[] bytesPacket = stringToBytes(packet);
 			if(bytesPacket.Length > 0) {
 				request.ContentType = "application/x-www-form-urlencoded";
 				// Set the ContentLength property of the WebRequest.
@@ -168,8 +168,7 @@ namespace Prireria.JiveTalk {
 					responseBuffer.Write(received, 0, read);
 					read = responseStream.Read(received, 0, received.Length);
 				}
-				byte[] resBytes = responseBuffer.ToArray();
-				return this.bytesToString(resBytes);
+				return this.bytesToString(responseBuffer.ToArray());
 			}
 			catch(Exception ex)
 			{
