@@ -1,4 +1,4 @@
-// Stands in for the client's IM gateway and licence server (shared/PROTOCOL.md): HTTP sign-on,
+// Stands in for the client's IM gateway and licence server: HTTP sign-on,
 // licence and ping calls, the session socket and the version file, on 127.0.0.1 only. It keeps
 // accounts, buddy lists, presence and messages in memory and refuses every licence request.
 // mono server.exe --http PORT --socket PORT [--icons DIR] [--version X.Y.Z.W]
