@@ -131,8 +131,8 @@ namespace Prireria.JiveTalk {
 
 		private string requestHttp(string call, Dictionary<string, string> parameters) {
 			Uri endpoint = new Uri(this.httpUrl + "/c");
-			WebRequest httpClient = WebRequest.Create(endpoint);
-			httpClient.Method = "POST";
+			WebRequest request = WebRequest.Create(endpoint);
+			request.Method = "POST";
 
 			if(parameters == null) {
 				parameters = new Dictionary<string, string>();
@@ -141,13 +141,13 @@ namespace Prireria.JiveTalk {
 			parameters.Add("call", call);
 
 			String packet = this.paramsToString(parameters);
-			byte[] bytesPacket = stringToBytes(packet);;
+			byte[] bytesPacket = stringToBytes(packet);
 			if(bytesPacket.Length > 0) {
-				httpClient.ContentType = "application/x-www-form-urlencoded";
+				request.ContentType = "application/x-www-form-urlencoded";
 				// Set the ContentLength property of the WebRequest.
-				httpClient.ContentLength = bytesPacket.Length;
+				request.ContentLength = bytesPacket.Length;
 				// Get the request stream.
-				Stream stream = httpClient.GetRequestStream();
+				Stream stream = request.GetRequestStream();
 				// Write the data to the request stream.
 				stream.Write(bytesPacket, 0, bytesPacket.Length);
 				stream.Flush();
@@ -155,21 +155,20 @@ namespace Prireria.JiveTalk {
 				stream.Close();
 			}
 
-			WebResponse provResponse = null;
+			WebResponse response = null;
 			try
 			{
-				provResponse = httpClient.GetResponse();
-				Stream responseStream = provResponse.GetResponseStream();
-				MemoryStream re = new MemoryStream();
+				response = request.GetResponse();
+				Stream responseStream = response.GetResponseStream();
+				MemoryStream responseBuffer = new MemoryStream();
 				byte[] received = new byte[4096];
-				int rs = responseStream.Read(received, 0, received.Length);
-				while(rs > 0)
+				int read = responseStream.Read(received, 0, received.Length);
+				while(read > 0)
 				{
-					re.Write(received, 0, rs);
-					rs = responseStream.Read(received, 0, received.Length);
+					responseBuffer.Write(received, 0, read);
+					read = responseStream.Read(received, 0, received.Length);
 				}
-				byte[] resBytes = re.ToArray();
-				return this.bytesToString(resBytes);
+				return this.bytesToString(responseBuffer.ToArray());
 			}
 			catch(Exception ex)
 			{
@@ -181,8 +180,8 @@ namespace Prireria.JiveTalk {
 			}
 			finally
 			{
-				if(provResponse != null)
-					provResponse.Close();
+				if(response != null)
+					response.Close();
 				
 			}
 		}
@@ -220,7 +219,7 @@ namespace Prireria.JiveTalk {
 					throw new ConnectionException("Invalid Header");
 
 				byte[] headerLengthBytes = this.readBytes(2);
-				short headerLength = (short) IPAddress.NetworkToHostOrder(BitConverter.ToInt16(headerLengthBytes, 0));
+				short headerLength = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(headerLengthBytes, 0));
 
 #if DEBUG
 				Debug.WriteLine("headerLength: " + headerLength);
@@ -232,7 +231,7 @@ namespace Prireria.JiveTalk {
 #endif
 				
 				byte[] bodyLengthBytes = this.readBytes(4);
-				int bodyLength = (int) IPAddress.NetworkToHostOrder(BitConverter.ToInt32(bodyLengthBytes, 0));
+				int bodyLength = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(bodyLengthBytes, 0));
 
 #if DEBUG
 				Debug.WriteLine("bodyLength: " + bodyLength);
@@ -289,14 +288,14 @@ namespace Prireria.JiveTalk {
 				byte[] magicBytes = encoding.GetBytes("JT");
 				socketStream.Write(magicBytes, 0, magicBytes.Length);
 
-				short versionValue = 0;
-				byte[] versionBytes = BitConverter.GetBytes((short) IPAddress.HostToNetworkOrder(versionValue));
-				socketStream.Write(versionBytes, 0, versionBytes.Length);
+				short headerLength = 0;
+				byte[] headerLengthBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(headerLength));
+				socketStream.Write(headerLengthBytes, 0, headerLengthBytes.Length);
 				
 				byte[] bodyBytes = this.stringToBytes(packet);
 
 				// body
-				byte[] bodyLengthBytes = BitConverter.GetBytes((int) IPAddress.HostToNetworkOrder(bodyBytes.Length));
+				byte[] bodyLengthBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(bodyBytes.Length));
 				socketStream.Write(bodyLengthBytes, 0, bodyLengthBytes.Length);
 				socketStream.Write(bodyBytes, 0, bodyBytes.Length);
 

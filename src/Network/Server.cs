@@ -16,7 +16,7 @@ namespace Prireria.JiveTalk.Network
     public class Server
     {
         public event IOStateChangedEventHandler IOStateChangedEvent;
-        public event CoverageStateChangedEventHandler CoverageStageChangedEvent;
+        public event CoverageStateChangedEventHandler CoverageStateChangedEvent;
 
         private static readonly Guid DEFAULT_DEST_INTERNET = new Guid("436ef144-b4fb-4863-a041-8f905a62c572");
 
@@ -189,7 +189,7 @@ namespace Prireria.JiveTalk.Network
         /// Typically all application executions do not happen concurrently, they
         /// can be tolerated in most instances and queued here.
         /// </summary>
-        public void queueExeucution(InvokeDelegate method)
+        public void queueExecution(InvokeDelegate method)
         {
             lock (_queue) _queue.Enqueue(method);
             _queueNotifier.Set();
@@ -221,7 +221,7 @@ namespace Prireria.JiveTalk.Network
             validateNetwork();
 
             //use delegate because the _conn.calls are serialized in the working queue
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoSetStatus(accts, mode, customMessage, false/*not auto*/);
             });
@@ -301,7 +301,7 @@ namespace Prireria.JiveTalk.Network
 
                     // The response handler gets the message details so a send failure reported
                     // later can still be tied to this message.
-                    Packet resp = _conn.call(SEND_MESSAGE_CALLNAME, _params, new SendMessageResponseHandler(this, acct, to, room, msg));                    
+                    _conn.call(SEND_MESSAGE_CALLNAME, _params, new SendMessageResponseHandler(this, acct, to, room, msg));                    
 
                     // The confirmation runs on the UI thread once the call has been made. It does
                     // not wait for delivery.
@@ -320,7 +320,7 @@ namespace Prireria.JiveTalk.Network
 
             //queue sends instead of overlapping them because command requests can come in between, putting
             //them in order will cause less complications
-            queueExeucution(runnable);
+            queueExecution(runnable);
         }
 
         /// <summary>
@@ -433,7 +433,7 @@ namespace Prireria.JiveTalk.Network
 
         public void CheckVersion()
         {
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 CallVersionCheck();
             });
@@ -565,7 +565,7 @@ namespace Prireria.JiveTalk.Network
                 throw new ConnectionException("Not Logged In");
             }
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 doLogout(account);
             });
@@ -601,15 +601,15 @@ namespace Prireria.JiveTalk.Network
 
                 parser.Read();
 
-                IXmlConstants mapping_C;
+                IXmlConstants mapping;
 
                 while (parser.NodeType != XmlNodeType.EndElement)
                 {
                     if (parser.NodeType == XmlNodeType.Element)
                     {
-                        if ((mapping_C = XmlConstantsUtils.CheckConnectionEventTag(parser.Name)) != null)
+                        if ((mapping = XmlConstantsUtils.CheckConnectionEventTag(parser.Name)) != null)
                         {
-                            ConnectionEvent evt = Parser.readConnectionEvent(parser, mapping_C);
+                            ConnectionEvent evt = Parser.readConnectionEvent(parser, mapping);
                             if (!evt.IsConnected)
                                 removeLoggedInAccount(evt.Account);
 
@@ -667,7 +667,7 @@ namespace Prireria.JiveTalk.Network
 
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
                 {
                     doLoginAccounts(accts, passwords, false);
                 });                
@@ -794,7 +794,6 @@ namespace Prireria.JiveTalk.Network
                 {
                     if (parser.NodeType == XmlNodeType.Element)
                     {
-                        String tag = parser.Name;
                         if ("sessionToken".Equals(parser.Name))
                         {
                             session_Tok = Parser.readSessionToken(parser, out session_URL, out session_IP, out session_port);
@@ -868,7 +867,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoAddContact(contact, group);
             });
@@ -881,7 +880,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoUpdateContact(contact);
             });
@@ -894,7 +893,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoMoveContact(contact, newGroup, oldGroup);
             });
@@ -907,7 +906,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoRemoveContact(contact);
             });
@@ -920,7 +919,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoBlockBuddy(contact);
             });
@@ -933,7 +932,7 @@ namespace Prireria.JiveTalk.Network
         {
             validateNetwork();
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoUnBlockBuddy(contact);
             });
@@ -957,7 +956,7 @@ namespace Prireria.JiveTalk.Network
                 return;
             }
 
-            queueExeucution(delegate
+            queueExecution(delegate
             {
                 DoRequestBuddyIcon(acct, buddyUsername);
             });
@@ -1226,7 +1225,6 @@ namespace Prireria.JiveTalk.Network
         internal void IncrementIOErrors()
         {
             bool notify;
-            InvokeDelegate _n = null;
 
             // A notification fires only on the move from a valid to an error state. The start tick
             // is set only then, so later errors in the same run keep the first tick, and the retry
@@ -1242,11 +1240,11 @@ namespace Prireria.JiveTalk.Network
 
             if (notify && IOStateChangedEvent != null)
             {
-                if (_n == null) _n = delegate
+                InvokeDelegate notifyListeners = delegate
                 {
                     IOStateChangedEvent(this, new System.EventArgs());
                 };
-                JiveTalkParams.BeginInvoke(_n);
+                JiveTalkParams.BeginInvoke(notifyListeners);
             }            
         }
 
@@ -1273,7 +1271,6 @@ namespace Prireria.JiveTalk.Network
         internal void ClearIOErrors()
         {
             bool notify;
-            InvokeDelegate _n = null;
 
             // This mirrors IncrementIOErrors: listeners hear only the move from an error state
             // back to valid. Zeroing the start tick also stops HandleKeepAliveException from
@@ -1285,11 +1282,11 @@ namespace Prireria.JiveTalk.Network
 
             if (notify && IOStateChangedEvent != null)
             {
-                if (_n == null) _n = delegate
+                InvokeDelegate notifyListeners = delegate
                 {
                     IOStateChangedEvent(this, new System.EventArgs());
                 };
-                JiveTalkParams.BeginInvoke(_n);
+                JiveTalkParams.BeginInvoke(notifyListeners);
             }            
         }
 
@@ -1369,7 +1366,7 @@ namespace Prireria.JiveTalk.Network
                 // retried at once.
                 if (ex is OutOfCoverageException)
                 {
-                    _outOfCoverageWait();
+                    outOfCoverageWait();
                 }
                 else if(_ioErrorCount > 1)
                 {
@@ -1382,19 +1379,19 @@ namespace Prireria.JiveTalk.Network
         /// waits till data coverage returns but only
         /// for 30 seconds
         /// </summary>
-        private void _outOfCoverageWait()
+        private void outOfCoverageWait()
         {
             int startTick = Environment.TickCount;
 
             Log.info("Out of coverage wait start");
-            bool retVal = false;
+            bool coverageBack = false;
 
             //go into a loop for 30 seconds, test the connection
             while (IsConnected && !_shutdown && (Environment.TickCount - startTick < 30 * 1000))
             {
                 if (IsCoverageAvailable)
                 {
-                    retVal = true;
+                    coverageBack = true;
 
                     if (PingServer())
                         ClearIOErrors();
@@ -1404,7 +1401,7 @@ namespace Prireria.JiveTalk.Network
                 Thread.Sleep(500);
             }
 
-            Log.info("Out of coverage ended, coverageBack=" + retVal + ", errCount=" + IOErrorCount);
+            Log.info("Out of coverage ended, coverageBack=" + coverageBack + ", errCount=" + IOErrorCount);
         }
 
         /// <summary>
@@ -1517,8 +1514,7 @@ namespace Prireria.JiveTalk.Network
                             {
                                 foreach (BuddyIconEvent bie in buddy_icons)
                                 {
-                                    BuddyIconEvent b_evt = bie;
-                                    handleBuddyIconEvent(b_evt);
+                                    handleBuddyIconEvent(bie);
                                 }
 
                                 buddy_icons.Clear();
@@ -1656,8 +1652,7 @@ namespace Prireria.JiveTalk.Network
                 {
                     foreach (BuddyIconEvent bie in buddy_icons)
                     {
-                        BuddyIconEvent b_evt = bie;
-                        handleBuddyIconEvent(b_evt);
+                        handleBuddyIconEvent(bie);
                     }
 
                     buddy_icons.Clear();
@@ -1716,17 +1711,16 @@ namespace Prireria.JiveTalk.Network
         /// </summary>
         private void addEvent(IJiveTalkCallbackEvent evt)
         {
-            InvokeDelegate _d = null;
             // Once the main form is registered, events are marshalled to the UI thread and run
             // later. Before that they run synchronously on the caller's thread, which may be the
             // queue thread or the socket thread.
             if (JiveTalkParams.IsMainFormRegistered)
             {
-                if (_d == null) _d = delegate
+                InvokeDelegate fireEvent = delegate
                 {
                     evt.FireEvent(_callback);
                 };
-                JiveTalkParams.BeginInvoke(_d);
+                JiveTalkParams.BeginInvoke(fireEvent);
             }
             else
             {
@@ -1752,14 +1746,14 @@ namespace Prireria.JiveTalk.Network
         {
             // The response must be exactly an empty body holding only a successful result. Any
             // extra element fails the check and throws.
-            XmlTextReader response
+            XmlTextReader parser
                 = packet.openReader();
 
-            response.Read();
-            Parser.requireElement(response, XmlNodeType.Element, "body");
-            Parser.CheckCallResultIsSuccessful(response);
-            response.Read();
-            Parser.requireElement(response, XmlNodeType.EndElement, "body");
+            parser.Read();
+            Parser.requireElement(parser, XmlNodeType.Element, "body");
+            Parser.CheckCallResultIsSuccessful(parser);
+            parser.Read();
+            Parser.requireElement(parser, XmlNodeType.EndElement, "body");
         }
 
         /// <summary>

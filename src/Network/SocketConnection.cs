@@ -237,7 +237,7 @@ namespace Prireria.JiveTalk.Network
                     // (re-)send callback call if necessary
                     if (_pendingCallbackPacketId == 0)
                     {
-                        sendCallbackcall();
+                        sendCallbackCall();
                     }
 
                     // read response
@@ -577,7 +577,7 @@ namespace Prireria.JiveTalk.Network
         /// <summary>
         /// socket-level send callback req
         /// </summary>
-        private void sendCallbackcall()
+        private void sendCallbackCall()
         {
             // prepare call params
             Dictionary<string, string> parameters = new Dictionary<string,string>(3);
@@ -606,10 +606,10 @@ namespace Prireria.JiveTalk.Network
             }
 
             // target
-            parameters["call"] = "listen";
+            parameters["call"] = Server.CALLBACK_CALLNAME;
 
             if (Log.IsDebugEnabled) Log.debug("calling callback");
-            _pendingCallbackPacketId = Packet.writePacket(_socket, Interlocked.Increment(ref _nextReqId) - 1, null, parameters, "listen");
+            _pendingCallbackPacketId = Packet.writePacket(_socket, Interlocked.Increment(ref _nextReqId) - 1, null, parameters, Server.CALLBACK_CALLNAME);
 
             if (Log.IsDebugEnabled) Log.debug("send callback, hold=" + _holdContactUpdatesSent);
         }
