@@ -106,7 +106,7 @@ namespace Prireria.JiveTalk.View
               if (Log.IsDebugEnabled)
                 Log.debug("clicked on link: " + link.Link);
  
-              if (link.Type == 3)
+              if (link.Type == ChatMessageLink.TYPE_PHONE)
                 Prireria.DotNetUtils.Win32.MakePhoneCall(link.Link);
               else
                 Prireria.DotNetUtils.ShellExec.ExecuteFile(link.Link);

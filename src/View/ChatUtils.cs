@@ -52,18 +52,18 @@ namespace Prireria.JiveTalk.View
                 if (index == emailMatch) // Email matched
                 {
                     link.Item = text.Substring(index, email.Length);
-                    link.Type = 2;
+                    link.Type = ChatMessageLink.TYPE_EMAIL;
                 }
                 else if (index == urlMatch)
                 {
                     link.Item = text.Substring(index, url.Length);
-                    link.Type = 1;
+                    link.Type = ChatMessageLink.TYPE_URL;
                 }
                 else
                 {
                     // Phone number matched
                     link.Item = text.Substring(index, phone.Length);
-                    link.Type = 3;
+                    link.Type = ChatMessageLink.TYPE_PHONE;
                 }
 
                 link.Size = DisplayUtils.MeasureString((string)link.Item, Fonts.font_chatLink);
