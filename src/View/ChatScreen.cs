@@ -388,8 +388,8 @@ namespace Prireria.JiveTalk.View
       
       if (Preferences.INSTANCE.IsChatLoggingEnabled)
       {
-        int flags = 0;
-        if (msg.IsErrorMessage) flags = 1;
+        int flags = ChatLog.FLAG_NORMAL;
+        if (msg.IsErrorMessage) flags = ChatLog.FLAG_ERROR;
         // Outgoing log entries have a null contact and flag 1 only for errors.
         MyChatLog.SaveChatMessage(null, msg.Message, flags, msg.Timestamp);
       }
@@ -451,12 +451,12 @@ namespace Prireria.JiveTalk.View
       _chatCanvas.AddMessage(msg, true);
 
       if (Preferences.INSTANCE.IsChatLoggingEnabled) {
-        int flags = 0;
+        int flags = ChatLog.FLAG_NORMAL;
         // Log flags: 1 error, 2 offline, 4 auto-reply; they can combine, e.g. offline auto-reply
         // gives 6.
-        if (msg.IsErrorMessage) flags |= 1;
-        if (autoReply) flags |= 4;
-        if (offline) flags |= 2;
+        if (msg.IsErrorMessage) flags |= ChatLog.FLAG_ERROR;
+        if (autoReply) flags |= ChatLog.FLAG_AUTO_REPLY;
+        if (offline) flags |= ChatLog.FLAG_OFFLINE;
         MyChatLog.SaveChatMessage(_controller.Contact, msg.Message, flags, timestamp);
       }
 
