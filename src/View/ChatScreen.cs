@@ -174,20 +174,19 @@ namespace Prireria.JiveTalk.View
 
           if (cursorAtEnd)
           {
-            // Despite the name, true means the trimmed text is non-empty, so the message is sent.
-            bool wasEmpty = txtBoxMessage.Text.Trim().Length > 0;
-            if (wasEmpty)
+            bool hasText = txtBoxMessage.Text.Trim().Length > 0;
+            if (hasText)
             {
               send_Clicked(null, null);
             }
             else {
               // if user pressed, enter on an empty message field within 500ms of last pressing of enter, move to next window
-              int _previousReturnTick = _lastReturnTypedTick;
+              int previousReturnTick = _lastReturnTypedTick;
               _lastReturnTypedTick = Environment.TickCount;
 
               // TickCount wraps, but the subtraction, taken unsigned, still gives the right gap
               // across the wrap and against the 0 that Deactivated resets the last tick to.
-              if ((uint)(_lastReturnTypedTick - _previousReturnTick) < DOUBLE_ENTER_TICK_INTERVAL) {
+              if ((uint)(_lastReturnTypedTick - previousReturnTick) < DOUBLE_ENTER_TICK_INTERVAL) {
                 SwitchToNextChat();
               }
             }
