@@ -78,7 +78,7 @@ namespace Prireria.JiveTalk.View
             // Side strips are copied in chunks of at most 11 px; the last chunk is clipped so
             // nothing is drawn over the bottom strip.
             for (int y = bubbleTop + 11; y < bubbleBottom; ) {
-                int h = (int)Math.Min(bubbleBottom - y, 11);
+                int h = Math.Min(bubbleBottom - y, 11);
                 graphics.DrawImage(left_img, bubbleLeft, y, new Rectangle(0, 0, 14, h), GraphicsUnit.Pixel);
                 graphics.DrawImage(right_img, bubbleRight, y, new Rectangle(0, 0, 14, h), GraphicsUnit.Pixel);
                 y += h;

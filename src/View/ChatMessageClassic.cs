@@ -64,7 +64,7 @@ namespace Prireria.JiveTalk.View
                 right.Alignment = StringAlignment.Far;
 
             int columnWidth = (canvasWidth - 4);
-            int y = bottomY - (int)overallSize.Height + 2;
+            int y = bottomY - overallSize.Height + 2;
             Color color;
             if (isActiveChat)
                 color = GetChatMessage.IsOutgoing ? text_outgoing : text_incoming;

@@ -273,7 +273,7 @@ namespace Prireria.JiveTalk.View
       if (txt.Length < txtBoxMessage.Text.Length)
       {
         // ugly workaround for TextBox not supporting limited line invalid text
-        int selStart = Math.Min(txtBoxMessage.SelectionStart, (int)txt.Length);
+        int selStart = Math.Min(txtBoxMessage.SelectionStart, txt.Length);
         txtBoxMessage.Text = txt;
         txtBoxMessage.SelectionStart = selStart;
       }
