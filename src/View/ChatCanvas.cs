@@ -508,11 +508,11 @@ namespace Prireria.JiveTalk.View
       doubleBuffer.Clip = new Region(e.ClipRectangle);
 
       Rectangle r = e.ClipRectangle;
-      int buttomY = Math.Max(0, _bottomYInBuffer - _offscreen_buffer_img.Height);
+      int bufferTopY = Math.Max(0, _bottomYInBuffer - _offscreen_buffer_img.Height);
 
-      int filler_bottom = Math.Max(r.Y, Height - (_bottomY - buttomY));
+      int filler_bottom = Math.Max(r.Y, Height - (_bottomY - bufferTopY));
       int filler_top = r.Y + r.Height - filler_bottom;
-      int src_offset_y = _bottomY - buttomY - (Height - filler_bottom);
+      int src_offset_y = _bottomY - bufferTopY - (Height - filler_bottom);
 
       if (filler_bottom > r.Y) {
           doubleBuffer.FillRectangle(NativeResources.SolidBrush(ChatMessageRenderer.background),
