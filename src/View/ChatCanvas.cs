@@ -262,7 +262,7 @@ namespace Prireria.JiveTalk.View
         }
 
         if (IsActiveChat) {
-          _chatSwitchPanel.Bounds = new Rectangle(0, 0, Width, 30);
+          _chatSwitchPanel.Bounds = new Rectangle(0, 0, Width, ChatSwitchPanel.CELL_HEIGHT);
         }
         initBuffer();
 

@@ -237,10 +237,10 @@ namespace Prireria.JiveTalk.View {
                 if (switchButtonSelected && selectedConvIndex == i)
                 {
                     AlphaImage selImg = ImageSet.GetAlphaImage("highlight_yellow");
-                    selImg.Draw(g, x - 18 ,6);
+                    selImg.Draw(g, x - 18 ,CELL_Y_OFFSET);
                 }
 
-                img.Draw(g, x - CELL_WIDTH + CELL_X_OFFSET, 6);
+                img.Draw(g, x - CELL_WIDTH + CELL_X_OFFSET, CELL_Y_OFFSET);
                 x -= CELL_WIDTH;
             }
         }
