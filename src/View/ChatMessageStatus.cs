@@ -35,11 +35,11 @@ namespace Prireria.JiveTalk.View {
 					break;
 			}
 
-			int offsetTimestampX = 16;
-			int offsetTimestampY = bottomY - overallSize.Height + 5;
+			int x = 16;
+			int y = bottomY - overallSize.Height + MESSAGE_INSET_TOP;
 			// The text box is placed 5 pixels below the top of the overall block and 16 pixels in,
 			// sized to the measured text.
-			graphics.DrawString(GetChatMessage.Message, Fonts.font_statusChanged, NativeResources.SolidBrush(color), new RectangleF(offsetTimestampX, offsetTimestampY, textSize.Width, textSize.Height));
+			graphics.DrawString(GetChatMessage.Message, Fonts.font_statusChanged, NativeResources.SolidBrush(color), new RectangleF(x, y, textSize.Width, textSize.Height));
 
 		}		
 	}
