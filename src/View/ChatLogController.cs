@@ -105,12 +105,12 @@ namespace Prireria.JiveTalk.View
             lblBuddyCaption.Font = new Font(lblBuddyCaption.Font.Name, lblBuddyCaption.Font.Size, FontStyle.Bold);
             _screenPanel.Controls.Add(lblBuddyCaption);
 
-            Label lbl1 = new Label();
-            lbl1.Location = new Point(lblBuddyCaption.Right, 5);
-            lbl1.Width = _screenPanel.Width - lbl1.Left - 5;
-            lbl1.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            lbl1.Text = _contact.UIDisplayName;
-            _screenPanel.Controls.Add(lbl1);
+            Label lblBuddy = new Label();
+            lblBuddy.Location = new Point(lblBuddyCaption.Right, 5);
+            lblBuddy.Width = _screenPanel.Width - lblBuddy.Left - 5;
+            lblBuddy.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            lblBuddy.Text = _contact.UIDisplayName;
+            _screenPanel.Controls.Add(lblBuddy);
             int currY = lblBuddyCaption.Bottom;
 
             Label lblAccountCaption = new Label();
@@ -130,17 +130,17 @@ namespace Prireria.JiveTalk.View
             fimg.BackColor = _screenPanel.BackColor;
             _screenPanel.Controls.Add(fimg);
 
-            Label lbl2 = new Label();
-            lbl2.Location = new Point(fimg.Right + 5, currY);
-            lbl2.Width = _screenPanel.Width - lbl2.Left - 5;
-            lbl2.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            lbl2.Text = _contact.Account.UIDisplayName;
-            _screenPanel.Controls.Add(lbl2);
+            Label lblAccount = new Label();
+            lblAccount.Location = new Point(fimg.Right + 5, currY);
+            lblAccount.Width = _screenPanel.Width - lblAccount.Left - 5;
+            lblAccount.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            lblAccount.Text = _contact.Account.UIDisplayName;
+            _screenPanel.Controls.Add(lblAccount);
 
             if (_chatCanvas != null)
             {
                 ChatSession cs = _chatCanvas.ChatSession;
-                currY = lbl2.Bottom;
+                currY = lblAccount.Bottom;
 
                 Label lblTimeCaption = new Label();
                 lblTimeCaption.Location = new Point(5, currY);
@@ -150,12 +150,12 @@ namespace Prireria.JiveTalk.View
                 lblTimeCaption.Font = new Font(lblTimeCaption.Font.Name, lblTimeCaption.Font.Size, FontStyle.Bold);
                 _screenPanel.Controls.Add(lblTimeCaption);
 
-                Label lbl3 = new Label();
-                lbl3.Location = new Point(lblTimeCaption.Right, currY);
-                lbl3.Width = _screenPanel.Width - lbl3.Left - 5;
-                lbl3.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-                lbl3.Text = FormatStartTime(cs.StartTime);
-                _screenPanel.Controls.Add(lbl3);
+                Label lblTime = new Label();
+                lblTime.Location = new Point(lblTimeCaption.Right, currY);
+                lblTime.Width = _screenPanel.Width - lblTime.Left - 5;
+                lblTime.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+                lblTime.Text = FormatStartTime(cs.StartTime);
+                _screenPanel.Controls.Add(lblTime);
 
                 _viewAreaTopY = lblTimeCaption.Bottom + 1;
 
@@ -165,7 +165,7 @@ namespace Prireria.JiveTalk.View
             }
             else
             {
-                _viewAreaTopY = lbl2.Bottom + 1;
+                _viewAreaTopY = lblAccount.Bottom + 1;
                 _screenPanel.Controls.Add(_listView);
                 if (_screenPanel.Parent != null)
                     _listView.Focus();
