@@ -78,7 +78,7 @@ namespace Prireria.JiveTalk.View
             _screenPanel.BackColor = Color.Gainsboro;
             _screenPanel.Paint += new PaintEventHandler(_screenPanel_Paint);
 
-            _screenPanel.Resize += delegate(Object a, EventArgs b) { ResizeDetailView(); };
+            _screenPanel.Resize += delegate(Object sender, EventArgs e) { ResizeDetailView(); };
 
             Relayout();
         }

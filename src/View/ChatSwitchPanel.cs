@@ -51,7 +51,7 @@ namespace Prireria.JiveTalk.View {
 
             // These are shared statics, so they are released once at application shutdown and not
             // per instance. The null checks keep a second shutdown call harmless.
-            Startup.ShutdownEvent += delegate(object a, EventArgs b)
+            Startup.ShutdownEvent += delegate(object sender, EventArgs e)
             {
                 if (maskCellGraphics != null)
                 {
