@@ -333,17 +333,16 @@ namespace Prireria.JiveTalk.View
         
         private void updateEmoticonIndex(int tabAmount)
         {
-            // This variable holds the candidate new index, despite its name.
-            int previousEmoteIndex = emoteIndex + tabAmount;
+            int newEmoteIndex = emoteIndex + tabAmount;
 
             int maxIndex = entries.Count - 1;
-            if (previousEmoteIndex < 0)
+            if (newEmoteIndex < 0)
             {
                 // edge case, wrap on top 
                 if (tabAmount == -1)
                 {
                     // first element, select last on the list
-                    previousEmoteIndex = maxIndex;
+                    newEmoteIndex = maxIndex;
                 }
                 else
                 {
@@ -355,27 +354,27 @@ namespace Prireria.JiveTalk.View
                     // 1 gives 12-(2-1)=11.
                     int tempOffset = maxIndex % columns;
                     if (tempIndex <= tempOffset)
-                        previousEmoteIndex = maxIndex - (tempOffset - tempIndex);
+                        newEmoteIndex = maxIndex - (tempOffset - tempIndex);
                     else
-                        previousEmoteIndex = maxIndex - (columns - (tempIndex - tempOffset));
+                        newEmoteIndex = maxIndex - (columns - (tempIndex - tempOffset));
                 }
             }
-            else if (previousEmoteIndex > maxIndex) 
+            else if (newEmoteIndex > maxIndex) 
             {
                 // edge case, wrap on bottom
                 if (tabAmount == 1)
                 {
                     // last element in the list, select first
-                    previousEmoteIndex = 0;
+                    newEmoteIndex = 0;
                 }
                 else
                 {
                     // right from the very last element in the list
-                    previousEmoteIndex = emoteIndex % columns; 
+                    newEmoteIndex = emoteIndex % columns; 
                 }
             }
 
-            emoteIndex = previousEmoteIndex;
+            emoteIndex = newEmoteIndex;
             
             scrollOnHighlight();
             this.Invalidate();
