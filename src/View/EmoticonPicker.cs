@@ -347,16 +347,16 @@ namespace Prireria.JiveTalk.View
                 else
                 {
                     // left from very first element in the list
-                    int tempIndex = emoteIndex % columns;
+                    int column = emoteIndex % columns;
                     // Wrapping up from the top row picks the same column in the last row that has
                     // it. Worked example: with 5 columns and 13 entries (maxIndex 12, last row
                     // holds columns 0–2), going up from 3 gives 12-(5-(3-2))=8, and going up from
                     // 1 gives 12-(2-1)=11.
-                    int tempOffset = maxIndex % columns;
-                    if (tempIndex <= tempOffset)
-                        newEmoteIndex = maxIndex - (tempOffset - tempIndex);
+                    int lastColumn = maxIndex % columns;
+                    if (column <= lastColumn)
+                        newEmoteIndex = maxIndex - (lastColumn - column);
                     else
-                        newEmoteIndex = maxIndex - (columns - (tempIndex - tempOffset));
+                        newEmoteIndex = maxIndex - (columns - (column - lastColumn));
                 }
             }
             else if (newEmoteIndex > maxIndex) 
