@@ -418,10 +418,10 @@ namespace Prireria.JiveTalk.View
 
             // Asert the client Y top is within the proper range, given the 
             // amount visible in the window
-            int visibleClientHeight = TotalClientHeight;
+            int totalClientHeight = TotalClientHeight;
             // Clamps the offset to [0, TotalClientHeight - Height]. Max is applied last, so
             // content shorter than the control is pinned at 0.
-            newClientYTop = Math.Min(visibleClientHeight - this.Height, newClientYTop);
+            newClientYTop = Math.Min(totalClientHeight - this.Height, newClientYTop);
             newClientYTop = Math.Max(0, newClientYTop);
 
             // Determine the change in the offset
