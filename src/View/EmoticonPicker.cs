@@ -528,33 +528,33 @@ namespace Prireria.JiveTalk.View
             
         }
 
-        private TitleChangedEventHandler bt;
+        private TitleChangedEventHandler _titleChangedHandlers;
         public event TitleChangedEventHandler TitleChanged
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                bt = (TitleChangedEventHandler)System.Delegate.Combine(bt, value);
+                _titleChangedHandlers = (TitleChangedEventHandler)System.Delegate.Combine(_titleChangedHandlers, value);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                bt = (TitleChangedEventHandler)System.Delegate.Remove(bt, value);
+                _titleChangedHandlers = (TitleChangedEventHandler)System.Delegate.Remove(_titleChangedHandlers, value);
             }
         }
 
-        private MenuChangedEventHandler bu;
+        private MenuChangedEventHandler _menuChangedHandlers;
         public event MenuChangedEventHandler MenuChanged
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                bu = (MenuChangedEventHandler)System.Delegate.Combine(bu, value);
+                _menuChangedHandlers = (MenuChangedEventHandler)System.Delegate.Combine(_menuChangedHandlers, value);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                bu = (MenuChangedEventHandler)System.Delegate.Remove(bu, value);
+                _menuChangedHandlers = (MenuChangedEventHandler)System.Delegate.Remove(_menuChangedHandlers, value);
             }
         }
 
