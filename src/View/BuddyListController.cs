@@ -214,8 +214,8 @@ namespace Prireria.JiveTalk.View
         private void BuildGroupsToDisplay(ICollection<Group> grps)
         {
             _groupsBeingDisplayed.Clear();
-            bool isHideEmpty = Preferences.INSTANCE.IsDisplayEmptyGroups;
-            bool isHideOffline = Preferences.INSTANCE.IsDisplayOfflineBuddies;
+            bool isDisplayEmpty = Preferences.INSTANCE.IsDisplayEmptyGroups;
+            bool isDisplayOffline = Preferences.INSTANCE.IsDisplayOfflineBuddies;
             bool display;
             if (grps != null)
             {
@@ -229,8 +229,8 @@ namespace Prireria.JiveTalk.View
                     // with 5 members and 0 online gives display = false.
                     display =
                        !(
-                         !isHideEmpty && (grp.IsEmpty || !isHideOffline) && 
-                           (grp.OnlineCount <= 0 || isHideOffline)
+                         !isDisplayEmpty && (grp.IsEmpty || !isDisplayOffline) && 
+                           (grp.OnlineCount <= 0 || isDisplayOffline)
                        ) ||
                        grp.IsAllBuddiesGroup;
                     if (display) _groupsBeingDisplayed.Add(grp);
