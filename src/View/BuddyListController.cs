@@ -285,23 +285,23 @@ namespace Prireria.JiveTalk.View
             int c1Index = ActiveConversations.IndexOf(c1);
             int c2Index = ActiveConversations.IndexOf(c2);
             
-            bool c1Val = c1Index != -1;
-            bool c2Val = c2Index != -1;
+            bool c1HasConversation = c1Index != -1;
+            bool c2HasConversation = c2Index != -1;
             
             if (hasChatPriority)
             {
-                if (c1Val && c2Val)
+                if (c1HasConversation && c2HasConversation)
                 {
                     return c1Index - c2Index;
                 }
-                else if (c1Val != c2Val) return c1Val ? -1 : 1;
+                else if (c1HasConversation != c2HasConversation) return c1HasConversation ? -1 : 1;
             }
             
             // When both contacts are offline, one with a conversation still sorts ahead, even
             // without chat priority.
             if (!c1.IsOnline && !c2.IsOnline)
             {
-                if (c1Val != c2Val) return c1Val ? -1 : 1;
+                if (c1HasConversation != c2HasConversation) return c1HasConversation ? -1 : 1;
             }
 
             int cmp;
