@@ -106,7 +106,7 @@ namespace Prireria.JiveTalk.View
               if (Log.IsDebugEnabled)
                 Log.debug("clicked on link: " + link.Link);
  
-              if (link.Type == 3)
+              if (link.Type == ChatMessageLink.TYPE_PHONE)
                 Prireria.DotNetUtils.Win32.MakePhoneCall(link.Link);
               else
                 Prireria.DotNetUtils.ShellExec.ExecuteFile(link.Link);
@@ -262,7 +262,7 @@ namespace Prireria.JiveTalk.View
         }
 
         if (IsActiveChat) {
-          _chatSwitchPanel.Bounds = new Rectangle(0, 0, Width, 30);
+          _chatSwitchPanel.Bounds = new Rectangle(0, 0, Width, ChatSwitchPanel.CELL_HEIGHT);
         }
         initBuffer();
 
@@ -508,11 +508,11 @@ namespace Prireria.JiveTalk.View
       doubleBuffer.Clip = new Region(e.ClipRectangle);
 
       Rectangle r = e.ClipRectangle;
-      int buttomY = Math.Max(0, _bottomYInBuffer - _offscreen_buffer_img.Height);
+      int bufferTopY = Math.Max(0, _bottomYInBuffer - _offscreen_buffer_img.Height);
 
-      int filler_bottom = Math.Max(r.Y, Height - (_bottomY - buttomY));
+      int filler_bottom = Math.Max(r.Y, Height - (_bottomY - bufferTopY));
       int filler_top = r.Y + r.Height - filler_bottom;
-      int src_offset_y = _bottomY - buttomY - (Height - filler_bottom);
+      int src_offset_y = _bottomY - bufferTopY - (Height - filler_bottom);
 
       if (filler_bottom > r.Y) {
           doubleBuffer.FillRectangle(NativeResources.SolidBrush(ChatMessageRenderer.background),

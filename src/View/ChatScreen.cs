@@ -174,20 +174,19 @@ namespace Prireria.JiveTalk.View
 
           if (cursorAtEnd)
           {
-            // Despite the name, true means the trimmed text is non-empty, so the message is sent.
-            bool wasEmpty = txtBoxMessage.Text.Trim().Length > 0;
-            if (wasEmpty)
+            bool hasText = txtBoxMessage.Text.Trim().Length > 0;
+            if (hasText)
             {
               send_Clicked(null, null);
             }
             else {
               // if user pressed, enter on an empty message field within 500ms of last pressing of enter, move to next window
-              int _previousReturnTick = _lastReturnTypedTick;
+              int previousReturnTick = _lastReturnTypedTick;
               _lastReturnTypedTick = Environment.TickCount;
 
               // TickCount wraps, but the subtraction, taken unsigned, still gives the right gap
               // across the wrap and against the 0 that Deactivated resets the last tick to.
-              if ((uint)(_lastReturnTypedTick - _previousReturnTick) < DOUBLE_ENTER_TICK_INTERVAL) {
+              if ((uint)(_lastReturnTypedTick - previousReturnTick) < DOUBLE_ENTER_TICK_INTERVAL) {
                 SwitchToNextChat();
               }
             }
@@ -274,7 +273,7 @@ namespace Prireria.JiveTalk.View
       if (txt.Length < txtBoxMessage.Text.Length)
       {
         // ugly workaround for TextBox not supporting limited line invalid text
-        int selStart = Math.Min(txtBoxMessage.SelectionStart, (int)txt.Length);
+        int selStart = Math.Min(txtBoxMessage.SelectionStart, txt.Length);
         txtBoxMessage.Text = txt;
         txtBoxMessage.SelectionStart = selStart;
       }
@@ -388,8 +387,8 @@ namespace Prireria.JiveTalk.View
       
       if (Preferences.INSTANCE.IsChatLoggingEnabled)
       {
-        int flags = 0;
-        if (msg.IsErrorMessage) flags = 1;
+        int flags = ChatLog.FLAG_NORMAL;
+        if (msg.IsErrorMessage) flags = ChatLog.FLAG_ERROR;
         // Outgoing log entries have a null contact and flag 1 only for errors.
         MyChatLog.SaveChatMessage(null, msg.Message, flags, msg.Timestamp);
       }
@@ -451,12 +450,12 @@ namespace Prireria.JiveTalk.View
       _chatCanvas.AddMessage(msg, true);
 
       if (Preferences.INSTANCE.IsChatLoggingEnabled) {
-        int flags = 0;
+        int flags = ChatLog.FLAG_NORMAL;
         // Log flags: 1 error, 2 offline, 4 auto-reply; they can combine, e.g. offline auto-reply
         // gives 6.
-        if (msg.IsErrorMessage) flags |= 1;
-        if (autoReply) flags |= 4;
-        if (offline) flags |= 2;
+        if (msg.IsErrorMessage) flags |= ChatLog.FLAG_ERROR;
+        if (autoReply) flags |= ChatLog.FLAG_AUTO_REPLY;
+        if (offline) flags |= ChatLog.FLAG_OFFLINE;
         MyChatLog.SaveChatMessage(_controller.Contact, msg.Message, flags, timestamp);
       }
 

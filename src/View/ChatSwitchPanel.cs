@@ -51,7 +51,7 @@ namespace Prireria.JiveTalk.View {
 
             // These are shared statics, so they are released once at application shutdown and not
             // per instance. The null checks keep a second shutdown call harmless.
-            Startup.ShutdownEvent += delegate(object a, EventArgs b)
+            Startup.ShutdownEvent += delegate(object sender, EventArgs e)
             {
                 if (maskCellGraphics != null)
                 {
@@ -237,10 +237,10 @@ namespace Prireria.JiveTalk.View {
                 if (switchButtonSelected && selectedConvIndex == i)
                 {
                     AlphaImage selImg = ImageSet.GetAlphaImage("highlight_yellow");
-                    selImg.Draw(g, x - 18 ,6);
+                    selImg.Draw(g, x - 18 ,CELL_Y_OFFSET);
                 }
 
-                img.Draw(g, x - CELL_WIDTH + CELL_X_OFFSET, 6);
+                img.Draw(g, x - CELL_WIDTH + CELL_X_OFFSET, CELL_Y_OFFSET);
                 x -= CELL_WIDTH;
             }
         }

@@ -333,49 +333,48 @@ namespace Prireria.JiveTalk.View
         
         private void updateEmoticonIndex(int tabAmount)
         {
-            // This variable holds the candidate new index, despite its name.
-            int previousEmoteIndex = emoteIndex + tabAmount;
+            int newEmoteIndex = emoteIndex + tabAmount;
 
             int maxIndex = entries.Count - 1;
-            if (previousEmoteIndex < 0)
+            if (newEmoteIndex < 0)
             {
                 // edge case, wrap on top 
                 if (tabAmount == -1)
                 {
                     // first element, select last on the list
-                    previousEmoteIndex = maxIndex;
+                    newEmoteIndex = maxIndex;
                 }
                 else
                 {
                     // left from very first element in the list
-                    int tempIndex = emoteIndex % columns;
+                    int column = emoteIndex % columns;
                     // Wrapping up from the top row picks the same column in the last row that has
                     // it. Worked example: with 5 columns and 13 entries (maxIndex 12, last row
                     // holds columns 0–2), going up from 3 gives 12-(5-(3-2))=8, and going up from
                     // 1 gives 12-(2-1)=11.
-                    int tempOffset = maxIndex % columns;
-                    if (tempIndex <= tempOffset)
-                        previousEmoteIndex = maxIndex - (tempOffset - tempIndex);
+                    int lastColumn = maxIndex % columns;
+                    if (column <= lastColumn)
+                        newEmoteIndex = maxIndex - (lastColumn - column);
                     else
-                        previousEmoteIndex = maxIndex - (columns - (tempIndex - tempOffset));
+                        newEmoteIndex = maxIndex - (columns - (column - lastColumn));
                 }
             }
-            else if (previousEmoteIndex > maxIndex) 
+            else if (newEmoteIndex > maxIndex) 
             {
                 // edge case, wrap on bottom
                 if (tabAmount == 1)
                 {
                     // last element in the list, select first
-                    previousEmoteIndex = 0;
+                    newEmoteIndex = 0;
                 }
                 else
                 {
                     // right from the very last element in the list
-                    previousEmoteIndex = emoteIndex % columns; 
+                    newEmoteIndex = emoteIndex % columns; 
                 }
             }
 
-            emoteIndex = previousEmoteIndex;
+            emoteIndex = newEmoteIndex;
             
             scrollOnHighlight();
             this.Invalidate();
@@ -419,10 +418,10 @@ namespace Prireria.JiveTalk.View
 
             // Asert the client Y top is within the proper range, given the 
             // amount visible in the window
-            int visibleClientHeight = TotalClientHeight;
+            int totalClientHeight = TotalClientHeight;
             // Clamps the offset to [0, TotalClientHeight - Height]. Max is applied last, so
             // content shorter than the control is pinned at 0.
-            newClientYTop = Math.Min(visibleClientHeight - this.Height, newClientYTop);
+            newClientYTop = Math.Min(totalClientHeight - this.Height, newClientYTop);
             newClientYTop = Math.Max(0, newClientYTop);
 
             // Determine the change in the offset
@@ -529,33 +528,33 @@ namespace Prireria.JiveTalk.View
             
         }
 
-        private TitleChangedEventHandler bt;
+        private TitleChangedEventHandler _titleChangedHandlers;
         public event TitleChangedEventHandler TitleChanged
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                bt = (TitleChangedEventHandler)System.Delegate.Combine(bt, value);
+                _titleChangedHandlers = (TitleChangedEventHandler)System.Delegate.Combine(_titleChangedHandlers, value);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                bt = (TitleChangedEventHandler)System.Delegate.Remove(bt, value);
+                _titleChangedHandlers = (TitleChangedEventHandler)System.Delegate.Remove(_titleChangedHandlers, value);
             }
         }
 
-        private MenuChangedEventHandler bu;
+        private MenuChangedEventHandler _menuChangedHandlers;
         public event MenuChangedEventHandler MenuChanged
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                bu = (MenuChangedEventHandler)System.Delegate.Combine(bu, value);
+                _menuChangedHandlers = (MenuChangedEventHandler)System.Delegate.Combine(_menuChangedHandlers, value);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                bu = (MenuChangedEventHandler)System.Delegate.Remove(bu, value);
+                _menuChangedHandlers = (MenuChangedEventHandler)System.Delegate.Remove(_menuChangedHandlers, value);
             }
         }
 
