@@ -232,40 +232,40 @@ namespace Prireria.JiveTalk.View
 
         int getMouseDownTick()
         {
-            return _mouseTimestamps.Count == 0 ? 0 : (int)_mouseTimestamps[0];
+            return _mouseTimestamps.Count == 0 ? 0 : _mouseTimestamps[0];
         }
 
         Point getMouseDownPosition()
         {
-            return _mousePositions.Count == 0 ? new Point() : (Point)_mousePositions[0];
+            return _mousePositions.Count == 0 ? new Point() : _mousePositions[0];
         }
 
         int getLastYMovement()
         {
             if(_mousePositions.Count < 2)
                 return 0;
-            return  ((Point)_mousePositions[_mousePositions.Count - 1]).Y - ((Point)_mousePositions[_mousePositions.Count - 2]).Y;
+            return  _mousePositions[_mousePositions.Count - 1].Y - _mousePositions[_mousePositions.Count - 2].Y;
         }
 
         int getTotalYMovement()
         {
             if(_mousePositions.Count < 2)
                 return 0;
-            return ((Point)_mousePositions[_mousePositions.Count - 1]).Y - ((Point)_mousePositions[0]).Y;
+            return _mousePositions[_mousePositions.Count - 1].Y - _mousePositions[0].Y;
         }
 
         int getLastXMovement()
         {
             if(_mousePositions.Count < 2)
                 return 0;
-            return  ((Point)_mousePositions[_mousePositions.Count - 1]).X - ((Point)_mousePositions[_mousePositions.Count - 2]).X;
+            return  _mousePositions[_mousePositions.Count - 1].X - _mousePositions[_mousePositions.Count - 2].X;
         }
 
         int getTotalXMovement()
         {
             if(_mousePositions.Count < 2)
                 return 0;
-            return ((Point)_mousePositions[_mousePositions.Count - 1]).X - ((Point)_mousePositions[0]).X;
+            return _mousePositions[_mousePositions.Count - 1].X - _mousePositions[0].X;
         }
 
         int getLastMovementInterval()
@@ -285,7 +285,7 @@ namespace Prireria.JiveTalk.View
         {
             // The point (-1, -1) is used when nothing has been recorded, so the region test
             // normally fails.
-            Point p = _mousePositions.Count > 0 ? (Point)_mousePositions[0] : new Point(-1, -1);
+            Point p = _mousePositions.Count > 0 ? _mousePositions[0] : new Point(-1, -1);
             return _flickableControl != null && _flickableControl.ActiveNonFlickRegion.Contains(p);
         }
         public void OnMouseMove(object sender, MouseEventArgs e)
