@@ -634,7 +634,7 @@ namespace Prireria.JiveTalk.View
             }
             // cap it
             scrollScaleHeight = Math.Min(scrollScaleHeight, height - 4);
-            scrollScaleHeight = Math.Max(scrollScaleHeight, 12); // round up to avoid weird sliver
+            scrollScaleHeight = Math.Max(scrollScaleHeight, ScreenDoubleBuffer.MIN_SCROLL_SCALE_HEIGHT); // round up to avoid weird sliver
 
             // When everything fits, the thumb sits at the 2 px margin, which avoids dividing by
             // zero.

@@ -55,7 +55,7 @@ namespace Prireria.JiveTalk.View
 
 		public static int GetScrollWidth(bool wide)
 		{
-			return wide ? DisplayUtils.scalew(15) : DisplayUtils.scalew(6);
+			return wide ? DisplayUtils.scalew(15) : DisplayUtils.scalew(SCROLL_WIDTH);
 		}
 
 		/// <summary>
