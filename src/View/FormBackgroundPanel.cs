@@ -35,7 +35,7 @@ namespace Prireria.JiveTalk.View
 		{
 			// The height is the lowest child bottom plus 10. Children ending at 120 give 130, and
 			// an empty panel gets 10.
-			Height = ComponentHeight + 10;		
+			Height = ComponentHeight + BOTTOM_MARGIN;		
 		}
 
 		public int ComponentHeight
