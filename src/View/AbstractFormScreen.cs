@@ -236,7 +236,7 @@ namespace Prireria.JiveTalk.View
             // We expect 240x320 - should we be calculating this?
             AutoScaleMode = AutoScaleMode.Dpi;
             // With Dpi scaling and a 96 DPI base, sizes given here are scaled for the device DPI.
-            AutoScaleDimensions = new SizeF(96F, 96F);
+            AutoScaleDimensions = new SizeF(DisplayUtils.DEFAULT_DPI, DisplayUtils.DEFAULT_DPI);
 
             // Create the scroll panel
             CreateScrollPanel();
