@@ -688,10 +688,10 @@ namespace Prireria.JiveTalk.View
             int currentTick = Environment.TickCount;
             bool bHasShowScroll = currentTick < _showScrollTillTime;
             bool bIsNavigatorScreen = !JTWindowManager.IsScreen(_flickableControl.UIComponent);
-            bool bIsCrazyTall = _flickableControl.TotalClientHeight > _flickableControl.VisibleClientHeight;
+            bool bIsTallerThanView = _flickableControl.TotalClientHeight > _flickableControl.VisibleClientHeight;
             // Navigator screens show a forced bar even when nothing overflows. Other screens show
             // it only on overflow.
-            bool forceShowScroll = bHasShowScroll && (bIsNavigatorScreen ? true : bIsCrazyTall);
+            bool forceShowScroll = bHasShowScroll && (bIsNavigatorScreen ? true : bIsTallerThanView);
             bool bStaySolid = (IsMoving || bQuickScrollMode) ||
                 forceShowScroll;
             bool bFadeAway = !bStaySolid && (currentTick - lastPaintScrollBarTs < scrollBarFadePeriod);
@@ -725,8 +725,8 @@ namespace Prireria.JiveTalk.View
             if (!bStaySolid)
             {
                 int lastPaint = currentTick - lastPaintScrollBarTs;
-                int landmark = (scrollBarFadePeriod - lastPaint) * alpha / scrollBarFadePeriod;
-                alpha = (byte)Math.Max((byte)17, (byte)landmark);
+                int fadedAlpha = (scrollBarFadePeriod - lastPaint) * alpha / scrollBarFadePeriod;
+                alpha = (byte)Math.Max((byte)17, (byte)fadedAlpha);
                 alpha = (byte)Math.Min((byte)129, alpha);
             }
 
@@ -753,18 +753,18 @@ namespace Prireria.JiveTalk.View
 
             // A repaint is scheduled for every 40 ms frame while fading, or when the forced
             // display expires, whichever is later.
-            int compareDelta = 0;
+            int repaintDelay = 0;
             if (!bStaySolid)
             {
-                compareDelta = 40;
+                repaintDelay = 40;
             }
             else if (bHasShowScroll)
             {
-                compareDelta = Math.Max(40, _showScrollTillTime - Environment.TickCount);
+                repaintDelay = Math.Max(40, _showScrollTillTime - Environment.TickCount);
             }
-            if (compareDelta > 0)
+            if (repaintDelay > 0)
             {
-                ScreenAnimator.Animate(null, _flickableControl.UIComponent, compareDelta);
+                ScreenAnimator.Animate(null, _flickableControl.UIComponent, repaintDelay);
             }
             return true;
         }
