@@ -78,11 +78,11 @@ namespace Prireria.JiveTalk.View
         {
             return new StatusRow(true, false, mode, null);
         }
-        internal StatusRow(bool n, bool custom, Mode m, string messageText)
+        internal StatusRow(bool isNew, bool custom, Mode mode, string messageText)
         {
-            _mode = m;
+            _mode = mode;
             _custom = custom;
-            _new = n;
+            _new = isNew;
             _message = messageText;
         }
 
@@ -97,12 +97,12 @@ namespace Prireria.JiveTalk.View
         /// </summary>
         internal static StringBuilder ToXml(StatusRow row)
         {
-            StringBuilder  b = new StringBuilder();
-            b.Append("<status ");
-            b.Append("mode=\"").Append(Resource.ConvertToStringMode(row.Mode)).Append("\" ");
-            b.Append("msg=\"").Append(TextUtil.EscapeForXML(row.DisplayText)).Append("\"/>");
+            StringBuilder  xml = new StringBuilder();
+            xml.Append("<status ");
+            xml.Append("mode=\"").Append(Resource.ConvertToStringMode(row.Mode)).Append("\" ");
+            xml.Append("msg=\"").Append(TextUtil.EscapeForXML(row.DisplayText)).Append("\"/>");
             
-            return b;
+            return xml;
         }
         /// <summary>
         /// Reads back one status element as a custom row; every loaded row is custom, never
@@ -558,10 +558,10 @@ namespace Prireria.JiveTalk.View
             // some rows are still shared.
             if (firstOverlappedRow != -1 && firstRowInBufferCurrent != firstRowInBufferTarget)
             {
-                int firstOly = cumulativeHeight(firstOverlappedRow, lastOverlappedRow);
+                int overlappedHeight = cumulativeHeight(firstOverlappedRow, lastOverlappedRow);
                 offscreen_buffer.DrawImage(offscreen_buffer_img,
-                    new Rectangle(0, cumulativeHeight(firstRowInBufferTarget, firstOverlappedRow - 1), this.Width, firstOly),
-                    new Rectangle(0, cumulativeHeight(firstRowInBufferCurrent, firstOverlappedRow - 1), this.Width, firstOly),
+                    new Rectangle(0, cumulativeHeight(firstRowInBufferTarget, firstOverlappedRow - 1), this.Width, overlappedHeight),
+                    new Rectangle(0, cumulativeHeight(firstRowInBufferCurrent, firstOverlappedRow - 1), this.Width, overlappedHeight),
                     GraphicsUnit.Pixel);
             }
 
@@ -715,13 +715,13 @@ namespace Prireria.JiveTalk.View
 
                     if (mouseTrackingSelect)
                     {
-                        int my = cumulativeHeight(firstRowInBufferTarget, mouseDownRow - 1) - _topOffset;
-                        int mrh = model.GetRenderer(mouseDownRow).GetRowHeight(mouseDownRow);
+                        int pressedRowY = cumulativeHeight(firstRowInBufferTarget, mouseDownRow - 1) - _topOffset;
+                        int pressedRowHeight = model.GetRenderer(mouseDownRow).GetRowHeight(mouseDownRow);
 
-                        g.Clip = new Region(new Rectangle(0, my, this.Width, mrh));
+                        g.Clip = new Region(new Rectangle(0, pressedRowY, this.Width, pressedRowHeight));
                         // Blends the black mask over the pressed row at partial alpha to darken
                         // it.
-                        ImageUtils.AlphaMask(g, (byte)68, row_mouse_down_mask, 0, my, this.Width, mrh);
+                        ImageUtils.AlphaMask(g, (byte)68, row_mouse_down_mask, 0, pressedRowY, this.Width, pressedRowHeight);
                     }
 
                 g.Clip = new Region(new Rectangle(0, 0, this.Width, this.Height));
