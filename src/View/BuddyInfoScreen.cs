@@ -118,10 +118,10 @@ namespace Prireria.JiveTalk.View
     public List<MenuItem> RightSoftKeyMenuItems {
       get { 
         return new List<MenuItem>() { 
-          (MenuItem) _menuItemBack,
+          _menuItemBack,
           DisplayUtils.CreateMenuSeparator(),
-          (MenuItem)_menuItemEdit,
-          (MenuItem)_menuItemRemove        
+          _menuItemEdit,
+          _menuItemRemove        
         }; 
       }
     }

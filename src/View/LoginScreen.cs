@@ -531,7 +531,7 @@ namespace Prireria.JiveTalk.View
 			List<MenuItem> menu = new List<MenuItem>();
 			// Whichever of Save or Login is not on the left soft key goes first in the right menu.
 			// This keeps both actions reachable.
-			menu.Add((MenuItem) (_defaultLogin ? _menuItemSave : _menuItemLogin));
+			menu.Add(_defaultLogin ? _menuItemSave : _menuItemLogin);
             menu.Add(_menuItemCancel);
 			// only allow delete for edit
 			if ( !_isNew )
