@@ -98,10 +98,10 @@ namespace Prireria.JiveTalk.View
 				}
 				else
 				{
-					int total;
-					int missed;
+					int unread;
+					int read;
 					int inactive;
-					ActiveConversations.GetConversationStatsForGroup(group, out missed, out total, out inactive);
+					ActiveConversations.GetConversationStatsForGroup(group, out read, out unread, out inactive);
 					return this.group.OnlineCount + inactive; 
 				}
 			}
