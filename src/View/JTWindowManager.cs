@@ -43,17 +43,17 @@ namespace Prireria.JiveTalk.View
 
         internal static void deactivated()
         {
-            bool changed = IsInForeground;
+            bool wasInForeground = IsInForeground;
             // The decrement is queued, so during a window switch the next window's activation, if
             // handled first, increments before this runs and the count does not pass through zero.
-            // changed is captured now, so the event fires only if the app was in the foreground at
-            // call time.
+            // wasInForeground is captured now, so the event fires only if the app was in the
+            // foreground at call time.
             JiveTalkParams.BeginInvoke(new InvokeDelegate(delegate()
             {
                 activationCount--;
                 if (Log.IsDebugEnabled)
                     Log.debug("deactivated, count=" + activationCount);
-                if (changed && JTWindowManager.IsInBackground && appBackgroundHandler != null)
+                if (wasInForeground && JTWindowManager.IsInBackground && appBackgroundHandler != null)
                 {
                     if (Log.IsDebugEnabled)
                         Log.debug("App moved to background");
