@@ -217,7 +217,7 @@ namespace Prireria.JiveTalk.View
         protected abstract void BuildScreen();
 
         #region Properties
-        private int GetScrollWidth
+        private int ScrollWidth
         {
             get
             {
@@ -261,7 +261,7 @@ namespace Prireria.JiveTalk.View
             BackColor = Color.Gainsboro;
             // The scroll panel is narrower than the screen by the scaled scroll width, leaving a
             // strip on the right; its height is the stacked content plus a scaled margin of 10.
-            _scrollPanel.Size = new Size(Screen.PrimaryScreen.WorkingArea.Width - scaleW(GetScrollWidth), scrollHeight + scaleH(10));
+            _scrollPanel.Size = new Size(Screen.PrimaryScreen.WorkingArea.Width - scaleW(ScrollWidth), scrollHeight + scaleH(10));
             Controls.Add(_scrollPanel);
             // The control is sized to the scroll panel plus another scaled 10, so its height
             // follows the content and not the screen.
@@ -325,10 +325,10 @@ namespace Prireria.JiveTalk.View
             fbp.Anchor = (AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
             // The panel is stacked below everything already in the scroll panel. The offset is
             // scaled here.
-            fbp.Location = new Point(scaleW(GetScrollWidth), _scrollPanel.ComponentHeight + scaleH(yoffset));
+            fbp.Location = new Point(scaleW(ScrollWidth), _scrollPanel.ComponentHeight + scaleH(yoffset));
             // The width leaves the scaled scroll width as a margin on both sides. The height of
             // 100 is only provisional until EndBackgroundPanel calls calculateHeight.
-            fbp.Size = new Size(Screen.PrimaryScreen.WorkingArea.Width - scaleW(GetScrollWidth) * 2, 100); // cheat until height is set properly
+            fbp.Size = new Size(Screen.PrimaryScreen.WorkingArea.Width - scaleW(ScrollWidth) * 2, 100); // cheat until height is set properly
             fbp.TabStop = false;
             AddToScrollPanel(fbp);
             _formBackgroundPanels.Add(fbp);
