@@ -106,10 +106,10 @@ namespace Prireria.JiveTalk.View
                // Format32bppRgb has no alpha channel, so the blend with the background is fixed
                // when the bitmap is first cached.
                image = new Bitmap(Width, Height, PixelFormat.Format32bppRgb);
-               Graphics g2 = Graphics.FromImage(image);
-               g2.Clear(background);
-               this.Draw(g2, 0, 0);
-               g2.Dispose();
+               Graphics imageGraphics = Graphics.FromImage(image);
+               imageGraphics.Clear(background);
+               this.Draw(imageGraphics, 0, 0);
+               imageGraphics.Dispose();
                _cacheImage[argb] = image;
            }
            g.DrawImage(image, x, y, rect, GraphicsUnit.Pixel);
@@ -124,10 +124,10 @@ namespace Prireria.JiveTalk.View
            if (!_cacheImage.TryGetValue(argb, out image))
            {
                image = new Bitmap(Width, Height, PixelFormat.Format32bppRgb);
-               Graphics g2 = Graphics.FromImage(image);
-               g2.Clear(background);
-               this.Draw(g2, 0, 0);
-               g2.Dispose();
+               Graphics imageGraphics = Graphics.FromImage(image);
+               imageGraphics.Clear(background);
+               this.Draw(imageGraphics, 0, 0);
+               imageGraphics.Dispose();
                _cacheImage[argb] = image;
            }
            g.DrawImage(image, x, y);
