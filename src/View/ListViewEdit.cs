@@ -112,9 +112,8 @@ namespace Prireria.JiveTalk.View
 
 		void _textBox_KeyPress(object sender, KeyPressEventArgs e)
 		{
-			int intValue = e.KeyChar;
 			// Enter at the end of the text finishes the edit; elsewhere it inserts a newline
-			if (intValue == 13 && _textBox.SelectionStart == _textBox.Text.Length)
+			if (e.KeyChar == 13 && _textBox.SelectionStart == _textBox.Text.Length)
 			{
 				e.Handled = true;
 				FireEdited();
