@@ -33,14 +33,14 @@ namespace Prireria.JiveTalk.View
 		{
 			get 
 			{
-				List<object> l = new List<object>(this.accounts.Count);
+				List<object> children = new List<object>(this.accounts.Count);
 				
-				foreach (Account a in accounts)
+				foreach (Account account in accounts)
 				{
-					l.Add(a);
+					children.Add(account);
 				}
 				
-				return l;
+				return children;
 			}
 		}
 

@@ -218,12 +218,12 @@ namespace Prireria.JiveTalk.View {
         /// </summary>
         public static List<ConversationController> DisconnectedConverations {
             get {
-                List<ConversationController> l = new List<ConversationController>();
+                List<ConversationController> disconnected = new List<ConversationController>();
                 foreach (ConversationController controller in _conversationsList) {
                     if (!controller.Contact.Account.IsLoggedIn)
-                        l.Add(controller);
+                        disconnected.Add(controller);
                 }
-                return l;
+                return disconnected;
             }
         }
     }

@@ -131,8 +131,8 @@ namespace Prireria.JiveTalk.View
 			if (newlineIndex != -1)
 			{
 				line = line.Split('\n')[0];
-				string c = line + '\n';
-				remainingText = text.Remove(0, c.Length);
+				string lineAndNewline = line + '\n';
+				remainingText = text.Remove(0, lineAndNewline.Length);
 				if (line.Length == 0)
 				{
 					line = " "; // must use a space, doesn't seem to May be a bug with paintStringEllipsis

@@ -27,13 +27,13 @@ namespace Prireria.JiveTalk.View
 		{
 			// Built through GetChild, so conversation groups give conversations, not contacts.
 			get {
-				List<object> l = new List<object>();
+				List<object> children = new List<object>();
 				int count = this.ChildrenCount;
 				for (int i = 0;i < count; ++i)
 				{
-					l.Add(this.GetChild(i));
+					children.Add(this.GetChild(i));
 				}
-				return l;
+				return children;
 			}
 		}
 		

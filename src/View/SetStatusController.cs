@@ -297,7 +297,7 @@ namespace Prireria.JiveTalk.View
 
             edit.Edited += delegate(object sender, EventArgs args)
             {
-                StatusRow nr = null;
+                StatusRow savedRow = null;
                 try
                 {
                     string statusTxt = edit.EditedText;
@@ -309,13 +309,13 @@ namespace Prireria.JiveTalk.View
                     // row is changed in place.
                     if (r.IsNew)
                     {
-                        nr = StatusRow.NewCustomStatus(r.Mode, statusTxt);
-                        _entries.Add(nr);
+                        savedRow = StatusRow.NewCustomStatus(r.Mode, statusTxt);
+                        _entries.Add(savedRow);
                     }
                     else
                     {
                         r.CustomMessage = statusTxt;
-                        nr = r;
+                        savedRow = r;
                     }
 
                     // Saved before rebuilding, since the rebuild reloads custom rows from storage;
@@ -325,7 +325,7 @@ namespace Prireria.JiveTalk.View
 
                     // The rebuild produced new row objects, so this finds the row only through
                     // StatusRow's equality.
-                    int nextIdx = _entries.IndexOf(nr);
+                    int nextIdx = _entries.IndexOf(savedRow);
                     _view.SetSelectedIndex(nextIdx);
                 }
                 finally

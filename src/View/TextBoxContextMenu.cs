@@ -50,8 +50,8 @@ namespace Prireria.JiveTalk.View {
 			if (c is TextBox) {
 				c.ContextMenu = INSTANCE;
 			} else {
-				foreach (Control cc in c.Controls) {
-					InitScreen(cc);
+				foreach (Control child in c.Controls) {
+					InitScreen(child);
 				}
 			}
 		}
