@@ -232,40 +232,40 @@ namespace Prireria.JiveTalk.View
 
         int getMouseDownTick()
         {
-            return _mouseTimestamps.Count == 0 ? 0 : (int)_mouseTimestamps[0];
+            return _mouseTimestamps.Count == 0 ? 0 : _mouseTimestamps[0];
         }
 
         Point getMouseDownPosition()
         {
-            return _mousePositions.Count == 0 ? new Point() : (Point)_mousePositions[0];
+            return _mousePositions.Count == 0 ? new Point() : _mousePositions[0];
         }
 
         int getLastYMovement()
         {
             if(_mousePositions.Count < 2)
                 return 0;
-            return  ((Point)_mousePositions[_mousePositions.Count - 1]).Y - ((Point)_mousePositions[_mousePositions.Count - 2]).Y;
+            return  _mousePositions[_mousePositions.Count - 1].Y - _mousePositions[_mousePositions.Count - 2].Y;
         }
 
         int getTotalYMovement()
         {
             if(_mousePositions.Count < 2)
                 return 0;
-            return ((Point)_mousePositions[_mousePositions.Count - 1]).Y - ((Point)_mousePositions[0]).Y;
+            return _mousePositions[_mousePositions.Count - 1].Y - _mousePositions[0].Y;
         }
 
         int getLastXMovement()
         {
             if(_mousePositions.Count < 2)
                 return 0;
-            return  ((Point)_mousePositions[_mousePositions.Count - 1]).X - ((Point)_mousePositions[_mousePositions.Count - 2]).X;
+            return  _mousePositions[_mousePositions.Count - 1].X - _mousePositions[_mousePositions.Count - 2].X;
         }
 
         int getTotalXMovement()
         {
             if(_mousePositions.Count < 2)
                 return 0;
-            return ((Point)_mousePositions[_mousePositions.Count - 1]).X - ((Point)_mousePositions[0]).X;
+            return _mousePositions[_mousePositions.Count - 1].X - _mousePositions[0].X;
         }
 
         int getLastMovementInterval()
@@ -285,7 +285,7 @@ namespace Prireria.JiveTalk.View
         {
             // The point (-1, -1) is used when nothing has been recorded, so the region test
             // normally fails.
-            Point p = _mousePositions.Count > 0 ? (Point)_mousePositions[0] : new Point(-1, -1);
+            Point p = _mousePositions.Count > 0 ? _mousePositions[0] : new Point(-1, -1);
             return _flickableControl != null && _flickableControl.ActiveNonFlickRegion.Contains(p);
         }
         public void OnMouseMove(object sender, MouseEventArgs e)
@@ -634,7 +634,7 @@ namespace Prireria.JiveTalk.View
             }
             // cap it
             scrollScaleHeight = Math.Min(scrollScaleHeight, height - 4);
-            scrollScaleHeight = Math.Max(scrollScaleHeight, 12); // round up to avoid weird sliver
+            scrollScaleHeight = Math.Max(scrollScaleHeight, ScreenDoubleBuffer.MIN_SCROLL_SCALE_HEIGHT); // round up to avoid weird sliver
 
             // When everything fits, the thumb sits at the 2 px margin, which avoids dividing by
             // zero.
@@ -688,10 +688,10 @@ namespace Prireria.JiveTalk.View
             int currentTick = Environment.TickCount;
             bool bHasShowScroll = currentTick < _showScrollTillTime;
             bool bIsNavigatorScreen = !JTWindowManager.IsScreen(_flickableControl.UIComponent);
-            bool bIsCrazyTall = _flickableControl.TotalClientHeight > _flickableControl.VisibleClientHeight;
+            bool bIsTallerThanView = _flickableControl.TotalClientHeight > _flickableControl.VisibleClientHeight;
             // Navigator screens show a forced bar even when nothing overflows. Other screens show
             // it only on overflow.
-            bool forceShowScroll = bHasShowScroll && (bIsNavigatorScreen ? true : bIsCrazyTall);
+            bool forceShowScroll = bHasShowScroll && (bIsNavigatorScreen ? true : bIsTallerThanView);
             bool bStaySolid = (IsMoving || bQuickScrollMode) ||
                 forceShowScroll;
             bool bFadeAway = !bStaySolid && (currentTick - lastPaintScrollBarTs < scrollBarFadePeriod);
@@ -725,8 +725,8 @@ namespace Prireria.JiveTalk.View
             if (!bStaySolid)
             {
                 int lastPaint = currentTick - lastPaintScrollBarTs;
-                int landmark = (scrollBarFadePeriod - lastPaint) * alpha / scrollBarFadePeriod;
-                alpha = (byte)Math.Max((byte)17, (byte)landmark);
+                int fadedAlpha = (scrollBarFadePeriod - lastPaint) * alpha / scrollBarFadePeriod;
+                alpha = (byte)Math.Max((byte)17, (byte)fadedAlpha);
                 alpha = (byte)Math.Min((byte)129, alpha);
             }
 
@@ -753,18 +753,18 @@ namespace Prireria.JiveTalk.View
 
             // A repaint is scheduled for every 40 ms frame while fading, or when the forced
             // display expires, whichever is later.
-            int compareDelta = 0;
+            int repaintDelay = 0;
             if (!bStaySolid)
             {
-                compareDelta = 40;
+                repaintDelay = 40;
             }
             else if (bHasShowScroll)
             {
-                compareDelta = Math.Max(40, _showScrollTillTime - Environment.TickCount);
+                repaintDelay = Math.Max(40, _showScrollTillTime - Environment.TickCount);
             }
-            if (compareDelta > 0)
+            if (repaintDelay > 0)
             {
-                ScreenAnimator.Animate(null, _flickableControl.UIComponent, compareDelta);
+                ScreenAnimator.Animate(null, _flickableControl.UIComponent, repaintDelay);
             }
             return true;
         }
