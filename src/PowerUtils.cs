@@ -41,7 +41,7 @@ namespace Prireria.JiveTalk
       if (!unattendedMode)
       {
         // Enters unattended mode only once; the event fires only when the state really changed.
-        bool result = Win32.PowerPolicyNotify(3 /* PPN_UNATTENDEDMODE */, 1);
+        bool result = Win32.PowerPolicyNotify(Win32.PPN_UNATTENDEDMODE, 1);
         if (Log.IsDebugEnabled) Log.debug("Enter unattended mode, result=" + result);
         unattendedMode = true;
         wasOff = true;
@@ -67,7 +67,7 @@ namespace Prireria.JiveTalk
       
       if (unattendedMode)
       {
-        bool result = Win32.PowerPolicyNotify(3 /* PPN_UNATTENDEDMODE */, 0);
+        bool result = Win32.PowerPolicyNotify(Win32.PPN_UNATTENDEDMODE, 0);
         if (Log.IsDebugEnabled) Log.debug("Leave unattended mode, result=" + result);
         unattendedMode = false;
         wasOn = true;
@@ -170,7 +170,7 @@ namespace Prireria.JiveTalk
           int now = Environment.TickCount;
           if (now - _lastIdleTimerTick < 45000) // was there an idle tick since 45 sec ago?
           {
-            long result = Win32.SetSystemPowerState((string)null, (int)Win32.PowerStateFlags.IDLE, 0);
+            long result = Win32.SetSystemPowerState(null, (int)Win32.PowerStateFlags.IDLE, 0);
             if (result == 0)
               Log.info("screen turned off");
             else
