@@ -526,8 +526,7 @@ namespace Prireria.DotNetUtils
             ci.bExclusive = exclusive? 1 : 0; 
             ci.bDisabled = 0; 
             ci.hWnd = (IntPtr) 0; 
-            // TVHT_TORIGHT has the value 0x0400, the same as WM_APP_CONNMGR.
-            ci.uMsg = TVHT_TORIGHT; 
+            ci.uMsg = WM_APP_CONNMGR; 
             ci.lParam = 0; 
  
             uint result; 
