@@ -36,8 +36,7 @@ namespace Prireria.JiveTalk.Sound
          */ 
         public static void StopAllSounds()
         {
-            // 1 is SndScope.Process.
-            if (0 != SafeNativeMethods.SndStop(1, IntPtr.Zero))
+            if (0 != SafeNativeMethods.SndStop((int)SndScope.Process, IntPtr.Zero))
             {
                 Log.error("UNABLE TO STOP ALL SOUNDS");
             }
@@ -180,8 +179,8 @@ namespace Prireria.JiveTalk.Sound
             
             // A positive frequency capability is taken as a hardware vibrator; the LED is only
             // tried without one.
-            int requestedFrequency = GetDeviceVibrateCaps(VibrationCapabilities.Frequency);
-            if (requestedFrequency > 0)
+            int frequencyLevels = GetDeviceVibrateCaps(VibrationCapabilities.Frequency);
+            if (frequencyLevels > 0)
             {
                 _useVibrateFunction = true;
             }
