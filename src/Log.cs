@@ -253,8 +253,8 @@ namespace Prireria.JiveTalk {
         /// </summary>
         internal static void Save() {
             try {
-                bool resent;
-                lock (_logContents) PersistUtils.INSTANCE.SetRecord(TYPE_LOG, KEY_DEFAULT_LOG, _logContents.ToString(), out resent);
+                bool isAdded;
+                lock (_logContents) PersistUtils.INSTANCE.SetRecord(TYPE_LOG, KEY_DEFAULT_LOG, _logContents.ToString(), out isAdded);
 
                 string levelAsString = null;
                 switch (Level) {
@@ -276,7 +276,7 @@ namespace Prireria.JiveTalk {
                 }
 
                 if (TextUtil.isNotEmpty(levelAsString)) {
-                    PersistUtils.INSTANCE.SetRecord(TYPE_LOG, KEY_LOG_LEVEL, levelAsString, out resent);
+                    PersistUtils.INSTANCE.SetRecord(TYPE_LOG, KEY_LOG_LEVEL, levelAsString, out isAdded);
                 }
             } catch (Exception e) {
                 DisplayUtils.ShowError("Unable to save log", "Error", e);
