@@ -160,8 +160,7 @@ namespace Prireria.DotNetUtils
             // Creates the Windows Mobile imaging factory COM object; a new instance is made on
             // every call.
             if (Environment.OSVersion.Platform != PlatformID.WinCE) return new ManagedImagingFactory();
-            IImagingFactory factory = (IImagingFactory)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("327ABDA8-072B-11D3-9D7B-0000F81EF32E")));
-            return factory;
+            return (IImagingFactory)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("327ABDA8-072B-11D3-9D7B-0000F81EF32E")));
         }
 
         public static Prireria.JiveTalk.View.AlphaImage ToAlphaImage(byte[] buffer) {
