@@ -214,8 +214,8 @@ namespace Prireria.JiveTalk
             //get current system time... this is java/win32 style, its the time in milliseconds
             //since jan 1, 1970 (or "the epoch")
 
-            TimeSpan jan1970 = DateTime.UtcNow - jan_01_1970;
-            return (long)jan1970.TotalMilliseconds;
+            TimeSpan sinceEpoch = DateTime.UtcNow - jan_01_1970;
+            return (long)sinceEpoch.TotalMilliseconds;
         }
 
         /// <summary>
